@@ -18,7 +18,7 @@ namespace Game
         private string _animation = "";
         public TilingHorizontalValue TilingHorizontal;
         public TilingVerticalValue TilingVertical;
-        public static Texture2D EmptyTexture = null;
+        public static TextureSections EmptyTexture = null;
         public static SpriteFont DefaultFont = null;
         public SpriteFont Font;
         public Color Color = Color.White;
