@@ -1,23 +1,65 @@
 using System;
-using Microsoft.Xna.Framework;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace Game
 {
-	// One game for the whole test run: MonoGame keeps a single Game.Instance per process.
+	// One game for the whole test run, created as Program creates it: MonoGame keeps a single Game.Instance per process.
 	public class GameFixture
 	{
-		class TestGame : Game { public TestGame() : base(false, new Vector2(640, 480)) { } }
-
-		public static readonly Game Game;
+		public static readonly GameApp Game;
 
 		static GameFixture()
 		{
-			Game = new TestGame();
+			var home = Path.Combine(Path.GetTempPath(), "BoxesAndArrowsTests" + Environment.ProcessId);
+			Directory.CreateDirectory(Path.Combine(home, "My Games", "Boxes and Arrows"));
+			Environment.SetEnvironmentVariable("HOME", home);
+			File.WriteAllText(Path.Combine(home, "My Games", "Boxes and Arrows", "Settings.ini"), "[IsFullScreen]\nFalse\n");
+			Game = new GameApp(new string[0]);
 			Game.RunOneFrame();
+			Game.Get<GameApp.SettingsValue>("Settings").FadeDuration = 0;
 		}
 	}
 
 	[CollectionDefinition("Game")]
 	public class GameCollection : ICollectionFixture<GameFixture> { }
+
+	// The game's members that the program reaches from within.
+	static class Members
+	{
+		const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+
+		public static object Call(this object target, string name, params object[] args)
+		{
+			var method = target.GetType().GetMethods(Flags).First(m => m.Name == name && m.GetParameters().Length == args.Length
+				&& m.GetParameters().Zip(args, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(ok => ok));
+			return method.Invoke(method.IsStatic ? null : target, args);
+		}
+
+		public static T Get<T>(this object target, string name)
+		{
+			for (var type = target.GetType(); type != null; type = type.BaseType)
+			{
+				var field = type.GetField(name, Flags);
+				if (field != null) return (T)field.GetValue(target);
+				var property = type.GetProperty(name, Flags);
+				if (property != null) return (T)property.GetValue(target);
+			}
+			throw new MissingMemberException(name);
+		}
+
+		public static void Set(this object target, string name, object value)
+		{
+			for (var type = target.GetType(); type != null; type = type.BaseType)
+			{
+				var field = type.GetField(name, Flags);
+				if (field != null) { field.SetValue(target, value); return; }
+				var property = type.GetProperty(name, Flags);
+				if (property != null) { property.SetValue(target, value); return; }
+			}
+			throw new MissingMemberException(name);
+		}
+	}
 }

@@ -49,7 +49,7 @@ namespace Game {
                             i += buttonShift;
                             if (i < 0 || i >= speedButtons.Count || !speedButtons[i].Enabled) break;
                             base.SimulationStepsPerSecond = Settings.Speeds.Count > 0 ? Settings.Speeds[Math.Min(i, Settings.Speeds.Count - 1)] : 1f;
-                            SetAnimationSpeed(GameState == GameStates.Start || GameState == GameStates.Normal ? (base.SimulationStepsPerSecond) : 0f);
+                            SetAnimationSpeed(GameState == GameStates.Start || GameState == GameStates.Resume ? (base.SimulationStepsPerSecond) : 0f);
                             speedButtons[i].Texture = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[i].Texture.Name + "_Active");
                             speedButtons[i].TextureOver = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[i].Texture.Name + "_Over");
                             speedButtons[i].TexturePush = ContentLoad<Microsoft.Xna.Framework.Graphics.TextureSections>(speedButtons[i].Texture.Name + "_Push");

@@ -197,7 +197,7 @@ namespace Game
                                     offmapTiles.Remove(prev);
                                     if (draggableCounterDisplays.Count <= placementIndex)
                                     {
-                                        draggableCounterDisplays.Add(new Sprite());
+                                        draggableCounterDisplays.Add(new Sprite(null));
                                         draggableCounterDisplays[placementIndex].DrawOrder
                                             = 10485760;
                                         draggableCounterDisplays[placementIndex].Font
@@ -352,7 +352,7 @@ namespace Game
                         if(Math.Abs((mouseVec-screenMiddle).X)<0.9f*screenMiddle.X && Math.Abs((mouseVec-screenMiddle).Y)<0.9f*screenMiddle.Y )
                             Sprite.DrawString(Sprite.DefaultFont, !string.IsNullOrEmpty(levelString)?"Current Level: " + levelString:""
                                 , 3f*new Vector2(0,-Sprite.DefaultFont.MeasureString(" ").Y), Sprite.HorizontalAlignment.Left
-                                , Sprite.VerticalAlignment.Bottom, Color.Red, EditorLayer:EDITORGUI);
+                                , Sprite.VerticalAlignment.Bottom, Color.Red, 0, Vector2.One, EDITORGUI);
                     }
                     if (drawFnc != null) drawFnc(gameTime);
                     if (!double.IsNaN(timeout) && !double.IsPositiveInfinity(timeout))

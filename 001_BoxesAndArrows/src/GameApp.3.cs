@@ -607,7 +607,7 @@ namespace Game
             menu.game.speedButtons[i].TexturePush = menu.game.ContentLoad<TextureSections>(menu.game.speedButtons[i].Texture.Name + "_Push");
             menu.game.speedButtons[i].TextureDisabled = menu.game.ContentLoad<TextureSections>(menu.game.speedButtons[i].Texture.Name + "_Disabled");
           }
-          menu.game.SetAnimationSpeed(menu.game.GameState == GameStates.Start || menu.game.GameState == GameStates.Pause ? menu.game.SimulationStepsPerSecond : 0);
+          menu.game.SetAnimationSpeed(menu.game.GameState == GameStates.Start || menu.game.GameState == GameStates.Resume ? menu.game.SimulationStepsPerSecond : 0);
         }
       }
 

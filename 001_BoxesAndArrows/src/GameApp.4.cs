@@ -18,7 +18,7 @@ namespace Game
 		{
 			public void kc(GameTime gameTime)
 			{
-				if (jy.currentTextDisplayRank != int.MaxValue || ka.hn.GameMode != GameModes.NonInteractive)
+				if (jy.currentTextDisplayRank != int.MaxValue || ka.game.GameMode != GameModes.NonInteractive)
 				{
 					var sounds = new List<string>(new string[1]);
 					foreach (var file in jw.addedDecorativeTilesFiles)
@@ -30,7 +30,7 @@ namespace Game
 								tile.Visible = visible;
 						}
 						List<string> levelSounds;
-						if (visible && ka.hn.soundsByLevel.TryGetValue(file.Key, out levelSounds))
+						if (visible && ka.game.soundsByLevel.TryGetValue(file.Key, out levelSounds))
 						{
 							for (int i = 0; i < levelSounds.Count; i++)
 							{
@@ -57,18 +57,18 @@ namespace Game
 							}
 						}
 					}
-					if (ka.hn.GameMode == GameModes.NonInteractive && lastTextDisplayRank != jy.currentTextDisplayRank)
+					if (ka.game.GameMode == GameModes.NonInteractive && lastTextDisplayRank != jy.currentTextDisplayRank)
 						jz.HandleSounds(sounds);
 					lastTextDisplayRank = jy.currentTextDisplayRank;
 				}
 
-				if (jy.currentTextDisplayRank == int.MaxValue && ka.hn.GameMode == GameModes.NonInteractive && jt.rank == jy.finalTextDisplayRank)
+				if (jy.currentTextDisplayRank == int.MaxValue && ka.game.GameMode == GameModes.NonInteractive && rank == jy.finalTextDisplayRank)
 				{
 					foreach (var file in jw.addedDecorativeTilesFiles)
 					{
 						if (file.Value.Key.Contains(jy.finalTextDisplayRank) && file.Value.Value.Count > 0)
 						{
-							MultilineTextDisplay.DrawText(_font, _textColor, _textScale, jt.pages, ju.textPlacementWidthHeight, jt.leftTopBorder, currentPage, currentLine, currentCharacter);
+							MultilineTextDisplay.DrawText(_font, _textColor, _textScale, pages, textPlacementWidthHeight, leftTopBorder, currentPage, currentLine, currentCharacter);
 							break;
 						}
 					}
@@ -87,11 +87,11 @@ namespace Game
 						jy.textLoop.Dispose();
 						jy.textLoop = null;
 					}
-					ka.hn.DrawEnds -= ShowText;
+					ka.game.DrawEnds -= ShowText;
 					return;
 				}
 
-				if ((object)ka.hn.start != null && ((DrawableGameComponent)ka.hn.start).Visible)
+				if ((object)ka.game.start != null && ((DrawableGameComponent)ka.game.start).Visible)
 					SetMenuButtonsVisible(false);
 
 				if (jy.currentTextDisplayRank == int.MaxValue)
@@ -104,7 +104,7 @@ namespace Game
 
 				if (checkedFirst != null && ReferenceEquals(checkedFirst, decorativeTile) && jy.textDisplayLoad == null)
 				{
-					if (ka.hn.GameMode == GameModes.NonInteractive)
+					if (ka.game.GameMode == GameModes.NonInteractive)
 					{
 						jy.textDisplayLoad = decorativeTile;
 						ShowWonMainMenu();
@@ -116,7 +116,7 @@ namespace Game
 					}
 				}
 
-				if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && jy.textDisplayLoad == null && ka.hn.GameMode == GameModes.NonInteractive)
+				if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && jy.textDisplayLoad == null && ka.game.GameMode == GameModes.NonInteractive)
 				{
 					if (!string.IsNullOrEmpty(jv.load))
 					{
@@ -129,7 +129,7 @@ namespace Game
 					}
 				}
 
-				if (jt.rank != jy.currentTextDisplayRank)
+				if (rank != jy.currentTextDisplayRank)
 				{
 					decorativeTile.Visible = false;
 					return;
@@ -158,7 +158,7 @@ namespace Game
 					}
 				}
 
-				if (currentLine < jt.pages[currentPage].Count || currentCharacter < jt.pages[currentPage][currentLine - 1].Length)
+				if (currentLine < pages[currentPage].Count || currentCharacter < pages[currentPage][currentLine - 1].Length)
 				{
 					if (jy.textDisplayLoad != null)
 					{
@@ -171,14 +171,14 @@ namespace Game
 					else
 					{
 						string loopSound = null;
-						if (jy.textLoop == null && currentCharacter > 1 && ka.hn.Settings.Assignments.TryGetValue("TextLoopSound", out loopSound))
+						if (jy.textLoop == null && currentCharacter > 1 && ka.game.Settings.Assignments.TryGetValue("TextLoopSound", out loopSound))
 							jy.textLoop = new DecorativeTile(loopSound);
 					}
 
 					if (skip)
 					{
-						currentLine = jt.pages[currentPage].Count;
-						currentCharacter = jt.pages[currentPage][currentLine - 1].Length;
+						currentLine = pages[currentPage].Count;
+						currentCharacter = pages[currentPage][currentLine - 1].Length;
 					}
 					else
 					{
@@ -188,18 +188,18 @@ namespace Game
 							jy.textDisplayDecorativeTile = null;
 						}
 						charactersPerSecondThreshold += gameTime.ElapsedGameTime.TotalSeconds;
-						if (charactersPerSecondThreshold >= 1f / ka.hn.Settings.TextCharactersPerSecond)
+						if (charactersPerSecondThreshold >= 1f / ka.game.Settings.TextCharactersPerSecond)
 						{
-							currentCharacter += (int)(charactersPerSecondThreshold * ka.hn.Settings.TextCharactersPerSecond);
+							currentCharacter += (int)(charactersPerSecondThreshold * ka.game.Settings.TextCharactersPerSecond);
 							charactersPerSecondThreshold = 0d;
-							if (jt.pages[currentPage][currentLine - 1].Length < currentCharacter)
+							if (pages[currentPage][currentLine - 1].Length < currentCharacter)
 							{
 								currentCharacter = 0;
 								currentLine++;
-								if (currentLine > jt.pages[currentPage].Count)
+								if (currentLine > pages[currentPage].Count)
 								{
 									currentLine--;
-									currentCharacter = jt.pages[currentPage][currentLine - 1].Length;
+									currentCharacter = pages[currentPage][currentLine - 1].Length;
 								}
 							}
 						}
@@ -207,9 +207,9 @@ namespace Game
 				}
 				else
 				{
-					jy.textDisplayRanks.TryGetValue(jt.rank, out jt.rankDecorativeTiles);
-					jt.rankDecorativeTiles.Remove(decorativeTile);
-					if (jt.rankDecorativeTiles.Count == 0)
+					jy.textDisplayRanks.TryGetValue(rank, out rankDecorativeTiles);
+					rankDecorativeTiles.Remove(decorativeTile);
+					if (rankDecorativeTiles.Count == 0)
 					{
 						if (jy.textLoop != null)
 						{
@@ -225,9 +225,9 @@ namespace Game
 						}
 						if (skip)
 						{
-							if (jt.pages.Count > currentPage + 1)
+							if (pages.Count > currentPage + 1)
 							{
-								jt.rankDecorativeTiles.Add(decorativeTile);
+								rankDecorativeTiles.Add(decorativeTile);
 								currentPage++;
 								currentLine = 1;
 								currentCharacter = 0;
@@ -246,7 +246,7 @@ namespace Game
 					}
 				}
 
-				MultilineTextDisplay.DrawText(_font, _textColor, _textScale, jt.pages, ju.textPlacementWidthHeight, jt.leftTopBorder, currentPage, currentLine, currentCharacter);
+				MultilineTextDisplay.DrawText(_font, _textColor, _textScale, pages, textPlacementWidthHeight, leftTopBorder, currentPage, currentLine, currentCharacter);
 				lastKeyState = keyState;
 				lastMouseState = mouseState;
 			}
@@ -269,7 +269,7 @@ namespace Game
 					jy.textDisplayDecorativeTile.Dispose();
 					jy.textDisplayDecorativeTile = null;
 				}
-				if (ka.hn.GameMode == GameModes.NonInteractive)
+				if (ka.game.GameMode == GameModes.NonInteractive)
 				{
 					ShowWonMainMenu();
 				}
@@ -283,23 +283,23 @@ namespace Game
 
 			void ShowWonMainMenu()
 			{
-				Results savedResult = ka.hn._result;
-				ka.hn._result = Results.Won;
-				ka.hn.MainMenu(null);
-				ka.hn._result = savedResult;
+				Results savedResult = ka.game._result;
+				ka.game._result = Results.Won;
+				ka.game.MainMenu(null);
+				ka.game._result = savedResult;
 			}
 
 			void SetMenuButtonsVisible(bool visible)
 			{
-				SetVisible(visible, ka.hn.exit_level, ka.hn.menu, ka.hn.restart, ka.hn.set_joker, ka.hn.solve, ka.hn.viewReplay);
-				foreach (Button button in ka.hn.speedButtons)
+				SetVisible(visible, ka.game.exit_level, ka.game.menu, ka.game.restart, ka.game.set_joker, ka.game.solve, ka.game.viewReplay);
+				foreach (Button button in ka.game.speedButtons)
 					((DrawableGameComponent)button).Visible = visible;
-				SetVisible(visible, ka.hn.speed, ka.hn.start, ka.hn.replayBack, ka.hn.replayBackFull, ka.hn.replayForward, ka.hn.replayForwardFull);
+				SetVisible(visible, ka.game.speed, ka.game.start, ka.game.replayBack, ka.game.replayBackFull, ka.game.replayForward, ka.game.replayForwardFull);
 			}
 
-			static void SetVisible(bool visible, params Button[] buttons)
+			static void SetVisible(bool visible, params Control[] buttons)
 			{
-				foreach (Button button in buttons)
+				foreach (Control button in buttons)
 				{
 					if ((object)button != null)
 						((DrawableGameComponent)button).Visible = visible;
@@ -309,12 +309,12 @@ namespace Game
 
 		private sealed class ad
 		{
-			public v kd;
-			public s ke;
-			public q kf;
-			public p kg;
-			public o kh;
-			public n ki;
+			public LevelButtonScope kd;
+			public ControlStyleScope ke;
+			public StateScope kf;
+			public LevelScope kg;
+			public SoundScope kh;
+			public MenuScope ki;
 			public string textToTranslate;
 			public Control controlToTranslate;
 			public string translatedText;
@@ -369,46 +369,46 @@ namespace Game
 
 		private sealed class ae
 		{
-			public v kl;
-			public s km;
-			public q kn;
-			public p ko;
-			public o kp;
-			public n kq;
+			public LevelButtonScope kl;
+			public ControlStyleScope km;
+			public StateScope kn;
+			public LevelScope ko;
+			public SoundScope kp;
+			public MenuScope kq;
 			public ButtonFunctions buttonFunction;
 			public string loadAdditiveTo;
 
 			public void ks(Button which)
 			{
-				if (!kq.hn.viewingReplay)
-					kq.hn.restarting = true;
-				kq.hn.LoadMode = (LoadModes)kq.hn.steps;
-				if (buttonFunction == ButtonFunctions.SolveEnd || !kq.hn.viewingReplay)
-					kq.hn.LoadMode = LoadModes.Solve;
-				kq.hn.ChangeLevel(0);
+				if (!kq.game.viewingReplay)
+					kq.game.restarting = true;
+				kq.game.LoadMode = (LoadModes)kq.game.steps;
+				if (buttonFunction == ButtonFunctions.SolveEnd || !kq.game.viewingReplay)
+					kq.game.LoadMode = LoadModes.Solve;
+				kq.game.ChangeLevel(0);
 			}
 		}
 
 		private sealed class af
 		{
 			public ae kt;
-			public v ku;
-			public s kv;
-			public q kw;
-			public p kx;
-			public o ky;
-			public n kz;
+			public LevelButtonScope ku;
+			public ControlStyleScope kv;
+			public StateScope kw;
+			public LevelScope kx;
+			public SoundScope ky;
+			public MenuScope kz;
 			public string slot;
 			public double continuationTimeout;
 			public int continuation;
 
 			public void la(Button which)
 			{
-				kz.hn.Slot = slot;
+				kz.game.Slot = slot;
 				int current = -1;
-				for (int index = 0; index < kz.hn.levels.Count; index++)
+				for (int index = 0; index < kz.game.levels.Count; index++)
 				{
-					if (kz.hn.level == kz.hn.levels[index])
+					if (kz.game.level == kz.game.levels[index])
 					{
 						current = index;
 						index++;
@@ -431,26 +431,26 @@ namespace Game
 					int delta = index - current;
 					if (continuationTimeout > 0d && continuation != -1)
 					{
-						kz.hn.LoadAdditiveTo = kz.hn.level;
-						kz.hn.IsMouseVisible = false;
-						kz.hn.ChangeLevel(continuation - current);
-						kz.hn.LoadAdditiveCount = 0;
-						kz.hn.LoadAdditiveTo = null;
-						kz.hn.level = kz.l;
+						kz.game.LoadAdditiveTo = kz.game.level;
+						kz.game.IsMouseVisible = false;
+						kz.game.ChangeLevel(continuation - current);
+						kz.game.LoadAdditiveCount = 0;
+						kz.game.LoadAdditiveTo = null;
+						kz.game.level = kz.label;
 						Input.Enabled = false;
 						Action<GameTime> timeout = null;
 						timeout = gameTime =>
 						{
 							if ((continuationTimeout -= gameTime.ElapsedGameTime.TotalSeconds) <= 0d)
 							{
-								kz.hn.DrawEnds -= timeout;
-								kz.hn.ChangeLevel(delta);
+								kz.game.DrawEnds -= timeout;
+								kz.game.ChangeLevel(delta);
 							}
 						};
-						kz.hn.DrawEnds += timeout;
+						kz.game.DrawEnds += timeout;
 						return;
 					}
-					kz.hn.ChangeLevel(delta);
+					kz.game.ChangeLevel(delta);
 					return;
 				}
 			}
@@ -466,12 +466,12 @@ namespace Game
 			public ai ll;
 			public af lm;
 			public ae ln;
-			public v lo;
-			public s lp;
-			public q lq;
-			public p lr;
-			public o ls;
-			public n lt;
+			public LevelButtonScope lo;
+			public ControlStyleScope lp;
+			public StateScope lq;
+			public LevelScope lr;
+			public SoundScope ls;
+			public MenuScope lt;
 			public Particle trophyProgressBarBeginning;
 			public Particle trophyProgressBarEnd;
 			public Button trophyProgressBarText;
@@ -496,21 +496,21 @@ namespace Game
 		private sealed class ak
 		{
 			public ae lv;
-			public v lw;
-			public s lx;
-			public q ly;
-			public p lz;
-			public o ma;
-			public n mb;
+			public LevelButtonScope lw;
+			public ControlStyleScope lx;
+			public StateScope ly;
+			public LevelScope lz;
+			public SoundScope ma;
+			public MenuScope mb;
 			public string icon;
 
 			public void mc(Button which)
 			{
-				using (var writer = new StreamWriter(Game.OpenStorageStream(mb.hn.Slot + "Icon", FileMode.Create)))
+				using (var writer = new StreamWriter(Game.OpenStorageStream(mb.game.Slot + "Icon", FileMode.Create)))
 				{
 					writer.WriteLine(icon);
 				}
-				mb.hn.ChangeLevel(1);
+				mb.game.ChangeLevel(1);
 			}
 		}
 
@@ -518,12 +518,12 @@ namespace Game
 		{
 			public ak md;
 			public ae me;
-			public v mf;
-			public s mg;
-			public q mh;
-			public p mi;
-			public o mj;
-			public n mk;
+			public LevelButtonScope mf;
+			public ControlStyleScope mg;
+			public StateScope mh;
+			public LevelScope mi;
+			public SoundScope mj;
+			public MenuScope mk;
 			public Action<GameTime> SkipChooseSlotIcon;
 			public int skipChooseSlotIconCount;
 
@@ -531,11 +531,11 @@ namespace Game
 			{
 				if (skipChooseSlotIconCount-- == 0)
 				{
-					mk.hn.UpdateEnds -= SkipChooseSlotIcon;
-					float savedFadeDuration = mk.hn.Settings.FadeDuration;
-					mk.hn.Settings.FadeDuration = 0f;
-					mk.hn.ChangeLevel(1);
-					mk.hn.Settings.FadeDuration = savedFadeDuration;
+					mk.game.UpdateEnds -= SkipChooseSlotIcon;
+					float savedFadeDuration = mk.game.Settings.FadeDuration;
+					mk.game.Settings.FadeDuration = 0f;
+					mk.game.ChangeLevel(1);
+					mk.game.Settings.FadeDuration = savedFadeDuration;
 				}
 			}
 		}
@@ -543,12 +543,12 @@ namespace Game
 		private sealed class am
 		{
 			public ae mm;
-			public v mn;
-			public s mo;
-			public q mp;
-			public p mq;
-			public o mr;
-			public n ms;
+			public LevelButtonScope mn;
+			public ControlStyleScope mo;
+			public StateScope mp;
+			public LevelScope mq;
+			public SoundScope mr;
+			public MenuScope ms;
 			public int direction;
 
 			public void mt(Button which)
@@ -556,7 +556,7 @@ namespace Game
 				int index = 0;
 				for (int i = 0; i < mo.languages.Key.Count; i++)
 				{
-					if (ms.hn.Language == "Languages\\" + mo.languages.Key[i] + "\\")
+					if (ms.game.Language == "Languages\\" + mo.languages.Key[i] + "\\")
 					{
 						index = i;
 						break;
@@ -567,12 +567,12 @@ namespace Game
 					index = mo.languages.Key.Count - 1;
 				if (index >= mo.languages.Key.Count)
 					index = 0;
-				ms.hn.Language = "Languages\\" + (UserSettings.Language = mo.languages.Key[index]) + "\\";
+				ms.game.Language = "Languages\\" + (UserSettings.Language = mo.languages.Key[index]) + "\\";
 
 				object languageControl = mo.languages.Value;
 				if (languageControl != null)
 				{
-					((Sprite)languageControl).Texture = ms.hn.ContentLoad<TextureSections>(ms.hn.Language + "Language") ?? ms.hn.ContentLoad<TextureSections>("Language");
+					((Sprite)languageControl).Texture = ms.game.ContentLoad<TextureSections>(ms.game.Language + "Language") ?? ms.game.ContentLoad<TextureSections>("Language");
 					if (languageControl is Button)
 					{
 						var languageButton = (Button)languageControl;
@@ -586,12 +586,12 @@ namespace Game
 		private sealed class an
 		{
 			public ae mu;
-			public v mv;
-			public s mw;
-			public q mx;
-			public p my;
-			public o mz;
-			public n na;
+			public LevelButtonScope mv;
+			public ControlStyleScope mw;
+			public StateScope mx;
+			public LevelScope my;
+			public SoundScope mz;
+			public MenuScope na;
 			public string link;
 
 			public void nb(Button which)
@@ -600,41 +600,41 @@ namespace Game
 				{
 					try
 					{
-						Process.Start(link);
+						Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
 					}
 					catch (Exception)
 					{
 					}
 				}
-				na.hn.Exit();
+				na.game.Exit();
 			}
 		}
 
 		private sealed class ao
 		{
 			public ae nc;
-			public v nd;
-			public s ne;
-			public q nf;
-			public p ng;
-			public o nh;
-			public n ni;
+			public LevelButtonScope nd;
+			public ControlStyleScope ne;
+			public StateScope nf;
+			public LevelScope ng;
+			public SoundScope nh;
+			public MenuScope ni;
 			public string loadLevel;
 
 			public void nj(Button which)
 			{
 				int current = -1;
 				int target = -1;
-				for (int i = 0; i < ni.hn.levels.Count; i++)
+				for (int i = 0; i < ni.game.levels.Count; i++)
 				{
-					if (ni.hn.level == ni.hn.levels[i])
+					if (ni.game.level == ni.game.levels[i])
 						current = i;
-					if (loadLevel == ni.hn.levels[i] || "..\\" + loadLevel == ni.hn.levels[i])
+					if (loadLevel == ni.game.levels[i] || "..\\" + loadLevel == ni.game.levels[i])
 						target = i;
 					if (current != -1 && target != -1)
 					{
-						ni.hn.ChangeLevel(target - current);
-						ni.hn.postAutoloadOnce = ni.l;
+						ni.game.ChangeLevel(target - current);
+						ni.game.postAutoloadOnce = ni.label;
 						return;
 					}
 				}
@@ -644,12 +644,12 @@ namespace Game
 		private sealed class ap
 		{
 			public ae nk;
-			public v nl;
-			public s nm;
-			public q nn;
-			public p no;
-			public o np;
-			public n nq;
+			public LevelButtonScope nl;
+			public ControlStyleScope nm;
+			public StateScope nn;
+			public LevelScope no;
+			public SoundScope np;
+			public MenuScope nq;
 			public string stepsDisplay;
 			public Action<GameTime> UpdateStepsDisplay;
 
@@ -662,19 +662,19 @@ namespace Game
 
 			public void ns(object sender, EventArgs e)
 			{
-				nq.hn.DrawEnds -= UpdateStepsDisplay;
+				nq.game.DrawEnds -= UpdateStepsDisplay;
 			}
 		}
 
 		private sealed partial class aq
 		{
 			public ae nt;
-			public v nu;
-			public s nv;
-			public q nw;
-			public p nx;
-			public o ny;
-			public n nz;
+			public LevelButtonScope nu;
+			public ControlStyleScope nv;
+			public StateScope nw;
+			public LevelScope nx;
+			public SoundScope ny;
+			public MenuScope nz;
 			public Button toggleFullScreen;
 			public string[] states;
 		}

@@ -9,11 +9,11 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
-using GameCommon;
+using Game;
 #endregion
 namespace Game
 {
-	public partial class GameApp : Microsoft.Xna.Framework.Game
+	public partial class GameApp : Game
 	{
 		System.Action<Button> toggleFullScreen_Click(Button toggleFullScreen, string[] states) {
 			System.Action<Button> toggleFullScreen_Click = delegate(Button which) {
@@ -43,7 +43,7 @@ namespace Game
 			};
 			return toggleFullScreen_Click;
 		}
-		System.Action<Microsoft.Xna.Framework.GameTime> Preload(ReadOnlyCollection<string> txs, ReadOnlyCollection<string> wav) {
+		System.Action<Microsoft.Xna.Framework.GameTime> PreloadFiles(ReadOnlyCollection<string> txs, ReadOnlyCollection<string> wav) {
 			int txsIndex = -1;
 			int wavIndex = 0;
 			System.Action<Microsoft.Xna.Framework.GameTime> Preload = null;
@@ -94,7 +94,7 @@ namespace Game
 			};
 			return Load;
 		}
-		System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce(System.Action<string, int> CheckAutoloadOnce, System.Action postAutoload) {
+		System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce(System.Func<string, int, bool> CheckAutoloadOnce, string postAutoload) {
 			System.Action<Microsoft.Xna.Framework.GameTime> LoadAutoloadOnce = null;
 			LoadAutoloadOnce = delegate(GameTime _) {
 				DrawEnds -= LoadAutoloadOnce;
@@ -131,11 +131,11 @@ namespace Game
 			};
 			return LoadAutoloadOnce;
 		}
-		System.Action NextMessage(System.Converter<string, bool> LoadMessageGUI) {
+		System.Action NextMessage(SoundScope soundScope, System.Converter<string, bool> LoadMessageGUI) {
 			bool persistentMessagesElements = false;
 			System.Action NextMessage = null;
 			NextMessage = delegate {
-				if (showMessages.Count > 0) {
+				if (soundScope.showMessages.Count > 0) {
 					string value;
 					{
 						this.endLevelGUI = double.NegativeInfinity;
@@ -146,8 +146,8 @@ namespace Game
 						this.endLevelGUI = double.NegativeInfinity;
 						bool defaultMessageElements = Settings.Assignments.TryGetValue("DefaultMessageElements", out value) && LoadMessageGUI(value) && this.endLevelGUI == 0;
 						this.endLevelGUI = double.NaN;
-						string currentMessageElementsFile = showMessages[0].Split()[1];
-						showMessages.RemoveAt(0);
+						string currentMessageElementsFile = soundScope.showMessages[0].Split()[1];
+						soundScope.showMessages.RemoveAt(0);
 						this.endLevelGUI = double.NegativeInfinity;
 						if (LoadMessageGUI(currentMessageElementsFile)) {
 							if (this.endLevelGUI == 0) {
@@ -157,7 +157,7 @@ namespace Game
 								double fadeStart = -1.0;
 								bool anyKeyPressed = false;
 								for (int i = nonPersistentMessagesElementsStart; i < DecorativeTile.DecorativeTiles.Count; i++) {
-									DecorativeTile.DecorativeTiles[i].Color = new Color(DecorativeTile.DecorativeTiles[i].Color.R, DecorativeTile.DecorativeTiles[i].Color.G, DecorativeTile.DecorativeTiles[i].Color.B, 0);
+									DecorativeTile.DecorativeTiles[i].Color = new Color((int)DecorativeTile.DecorativeTiles[i].Color.R, (int)DecorativeTile.DecorativeTiles[i].Color.G, (int)DecorativeTile.DecorativeTiles[i].Color.B, 0);
 								}
 								System.Action<Microsoft.Xna.Framework.GameTime> PressAnyKey = null;
 								PressAnyKey = delegate(GameTime gameTime) {
@@ -200,7 +200,7 @@ namespace Game
 									if (anyKeyPressed && fadeStart == -2) {
 										DrawEnds -= PressAnyKey;
 										if (localEscapePressed != null) {
-											if (showMessages.Count > 0) {
+											if (soundScope.showMessages.Count > 0) {
 												localEscapePressed(null);
 												if (defaultMessageElements) {
 													EscapePressed(null);
@@ -217,7 +217,7 @@ namespace Game
 												if (persistentMessagesElements) {
 													EscapePressed(null);
 												}
-												messagesPresent = false;
+												soundScope.messagesPresent = false;
 											});
 
 										}
@@ -226,7 +226,7 @@ namespace Game
 								this.DrawEnds += PressAnyKey;
 							}
 						}
-						else if (showMessages.Count > 0) {
+						else if (soundScope.showMessages.Count > 0) {
 							NextMessage();
 						}
 						else {
@@ -239,7 +239,7 @@ namespace Game
 										EscapePressed(null);
 									}
 								}
-								messagesPresent = false;
+								soundScope.messagesPresent = false;
 							});
 							
 						}
@@ -249,27 +249,27 @@ namespace Game
 			};
 			return NextMessage;
 		}
-		System.Action<Microsoft.Xna.Framework.GameTime> Move(GroupsDescription.MoveDescription.Mover mover, Vector3? positionOffsetAndLayer, Vector2 nextPosition) {
+		System.Action<Microsoft.Xna.Framework.GameTime> Move(SoundScope soundScope, GroupsDescription.MoveDescription.Mover mover, Vector3? positionOffsetAndLayer, Vector2 nextPosition) {
 			// cache initial values
 			Vector3 lastPositionAndLayer = new Vector3(mover.Icon.Position.X, mover.Icon.Position.Y, (float)mover.Icon.Layer);
-			string particle = MoveDescription.Particle;
+			string particle = soundScope.MoveDescription.Particle;
 			int layer = mover.Icon.Layer;
 			System.Action<Microsoft.Xna.Framework.GameTime> Move = null;
 			EventHandler<EventArgs> MoveCleanup = delegate(object sender, EventArgs e) {
 				this.UpdateEnds -= Move;
 			};
 			Move = delegate(Microsoft.Xna.Framework.GameTime gameTime) {
-				if (!messagesPresent) {
-					if (MoveDescription.ParticleStartTime < 0) {
-						if (double.IsNegativeInfinity(MoveDescription.ParticleStartTime)) {
-							MoveDescription.ParticleStartTime = 0;
+				if (!soundScope.messagesPresent) {
+					if (soundScope.MoveDescription.ParticleStartTime < 0) {
+						if (double.IsNegativeInfinity(soundScope.MoveDescription.ParticleStartTime)) {
+							soundScope.MoveDescription.ParticleStartTime = 0;
 						}
-						MoveDescription.ParticleStartTime = gameTime.TotalGameTime.TotalSeconds - MoveDescription.ParticleStartTime;
-						MoveDescription.MoveStartTime += gameTime.TotalGameTime.TotalSeconds;
-						MoveDescription.MoveTime += MoveDescription.MoveStartTime;
+						soundScope.MoveDescription.ParticleStartTime = gameTime.TotalGameTime.TotalSeconds - soundScope.MoveDescription.ParticleStartTime;
+						soundScope.MoveDescription.MoveStartTime += gameTime.TotalGameTime.TotalSeconds;
+						soundScope.MoveDescription.MoveTime += soundScope.MoveDescription.MoveStartTime;
 					}
 					// show particle
-					if (gameTime.TotalGameTime.TotalSeconds >= MoveDescription.ParticleStartTime) {
+					if (gameTime.TotalGameTime.TotalSeconds >= soundScope.MoveDescription.ParticleStartTime) {
 						if (particle != null) {
 							DecorativeTile decorativeTile = new DecorativeTile(particle);
 							decorativeTile.Position = nextPosition - new Vector2(positionOffsetAndLayer.Value.X, positionOffsetAndLayer.Value.Y);
@@ -278,14 +278,14 @@ namespace Game
 						}
 					}
 					// stop the mover
-					if (gameTime.TotalGameTime.TotalSeconds >= MoveDescription.MoveTime) {
+					if (gameTime.TotalGameTime.TotalSeconds >= soundScope.MoveDescription.MoveTime) {
 						mover.Icon.Position = nextPosition;
-						if (MoveDescription.Particle == null) {
+						if (soundScope.MoveDescription.Particle == null) {
 							this.UpdateEnds -= Move;
 						}
 					}
-					else if (gameTime.TotalGameTime.TotalSeconds >= MoveDescription.MoveStartTime) {
-						float scale = (float)((gameTime.TotalGameTime.TotalSeconds - MoveDescription.MoveStartTime) / (MoveDescription.MoveTime - MoveDescription.MoveStartTime));
+					else if (gameTime.TotalGameTime.TotalSeconds >= soundScope.MoveDescription.MoveStartTime) {
+						float scale = (float)((gameTime.TotalGameTime.TotalSeconds - soundScope.MoveDescription.MoveStartTime) / (soundScope.MoveDescription.MoveTime - soundScope.MoveDescription.MoveStartTime));
 						// position interpolate
 						mover.Icon.Position = new Vector2(lastPositionAndLayer.X, lastPositionAndLayer.Y) + scale * (nextPosition - new Vector2(lastPositionAndLayer.X, lastPositionAndLayer.Y));
 						if (scale > 0.5f && mover.Icon.Layer != (int)positionOffsetAndLayer.Value.Z) {

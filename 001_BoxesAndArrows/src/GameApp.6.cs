@@ -60,7 +60,7 @@ namespace Game
 			ViewReplay
 		}
 
-		public enum GameModes { Default, Reverse, Pathfinder, NonInteractive };
+		public enum GameModes { Unknown = -1, Default, Reverse, Pathfinder, NonInteractive };
 
 		public enum Results { None, Lost, Won };
 

@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
@@ -291,8 +290,7 @@ namespace Game
                                 string spriteName = "CharacterChangeTrail";
                                 if (IsometricPosition.DiagonalOnly != -1)
                                 {
-                                    characterChangeTrail.Position.X -= characterChangeTrail.Position.Y;
-                                    characterChangeTrail.Position.Y = 0;
+                                    characterChangeTrail.Position = new Vector2(characterChangeTrail.Position.X - characterChangeTrail.Position.Y, 0);
                                     if (characterChangeTrail.Position.X == Math.Min(source.Position.X, target.Position.X))
                                     {
                                         spriteName += "NE";
@@ -313,9 +311,7 @@ namespace Game
                                 {
                                     if (IsometricPosition.SwappedAxes != -1)
                                     {
-                                        float tmp = characterChangeTrail.Position.X;
-                                        characterChangeTrail.Position.X = characterChangeTrail.Position.Y;
-                                        characterChangeTrail.Position.Y = tmp;
+                                        characterChangeTrail.Position = new Vector2(characterChangeTrail.Position.Y, characterChangeTrail.Position.X);
                                     }
                                     if (characterChangeTrail.Position.X == 1 && characterChangeTrail.Position.Y == 0)
                                     {
@@ -343,7 +339,7 @@ namespace Game
                                 }
                                 if (IsometricPosition.OpposingYAxes == -1)
                                 {
-                                    characterChangeTrail.Position.X *= -1;
+                                    characterChangeTrail.Position *= new Vector2(-1, 1);
                                 }
                                 characterChangeTrail.Position = target.Position - characterChangeTrail.Position;
                                 characterChangeTrail.SetTexture(spriteName, CurrentContentFolder);
@@ -353,7 +349,7 @@ namespace Game
                                 characterChangeSource.Position = Vector2.Lerp(source.Position, target.Position, (remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
                                 if (characterChangeTrail != null)
                                 {
-                                    characterChangeTrail.Position = Vector2.Lerp(characterChangeTrail.Position, target.Position, ((remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) - characterChangeTrail.Position.Z) / (Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X) - characterChangeTrail.Position.Z));
+                                    characterChangeTrail.Position = Vector2.Lerp(characterChangeTrail.Position, target.Position, (remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
                                 }
                             }
                             if (remainingTime >= Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X))
@@ -446,12 +442,7 @@ namespace Game
             {
                 Sprite black = new Sprite(base.ContentLoad<TextureSections>("Black"));
                 black.Layer = FADE; 
-                Vector2 blackSize = 0.5f * new Vector2(Sprite.Layers[black.Layer].Base.Width, Sprite.Layers[black.Layer].Base.Height);
-                Vector2 blackTopLeftInIsometric = Vector2.Transform(Vector2.Zero, Sprite.Layers[black.Layer].FromViewport);
-                blackTopLeftInIsometric -= blackSize;
-                Vector2 blackBottomRightInIsometric = Vector2.Transform(new Vector2(base.GraphicsDevice.Viewport.Width, base.GraphicsDevice.Viewport.Height), Sprite.Layers[black.Layer].FromViewport);
-                blackBottomRightInIsometric -= blackSize;
-                black.Scale = new Vector2(Sprite.Layers[black.Layer].Viewport.IsometricTranslation.X.X, Sprite.Layers[black.Layer].Viewport.IsometricTranslation.Y.Y) * (blackBottomRightInIsometric - blackTopLeftInIsometric) / new Vector2(black.Width, black.Height);
+                CoverScreen(black);
 
                 GameMode = (GameModes)(-1);
 
@@ -480,8 +471,11 @@ namespace Game
                     }
                 };
                 DrawEnds += unhide;
+                BlackCover blackCover = new BlackCover { black = black, game = this };
+                blackCover.Unhide = blackCover.Update;
+                DrawEnds += blackCover.Unhide;
             }
-            if (DeferLaunch != 1)
+            else if (DeferLaunch != 1)
             {
                 LoadLevel();
             }
@@ -493,6 +487,16 @@ namespace Game
             Interstitials.CacheMoreApps();
         }
         protected virtual void OnPostLoadContent() { }
+
+        private void CoverScreen(Sprite black)
+        {
+                Vector2 blackSize = 0.5f * new Vector2(Sprite.Layers[black.Layer].Base.Width, Sprite.Layers[black.Layer].Base.Height);
+                Vector2 blackTopLeftInIsometric = Vector2.Transform(Vector2.Zero, Sprite.Layers[black.Layer].FromViewport);
+                blackTopLeftInIsometric -= blackSize;
+                Vector2 blackBottomRightInIsometric = Vector2.Transform(new Vector2(base.GraphicsDevice.Viewport.Width, base.GraphicsDevice.Viewport.Height), Sprite.Layers[black.Layer].FromViewport);
+                blackBottomRightInIsometric -= blackSize;
+                black.Scale = new Vector2(Sprite.Layers[black.Layer].Viewport.IsometricTranslation.X.X, Sprite.Layers[black.Layer].Viewport.IsometricTranslation.Y.Y) * (blackBottomRightInIsometric - blackTopLeftInIsometric) / new Vector2(black.Width, black.Height);
+        }
 
         private void MainMenu(Button which)
         {

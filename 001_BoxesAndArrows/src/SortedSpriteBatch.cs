@@ -259,7 +259,7 @@ namespace Game
 								}
 								else
 									s.Texture = Sprite.EmptyTexture;
-								if(s.Texture == null) Game.BreakHere(Game.BreakReason.Component);
+								if(s.Texture == null) Game.BreakHere(Game.BreakReason.SortedSpriteBatchImageNotFound);
 							}
 							if(!animatedSprites.Contains(s)) animatedSprites.Add(s);
 							spritesEmpty.Remove(s);
@@ -280,26 +280,26 @@ namespace Game
 										|| name.StartsWith("SwitchedToggleSwitch_Color_DoEffect_")
 										|| name == "ToggleSwitch"
 										|| name.StartsWith("ToggleSwitch_Color_DoEffect_"))
-										{ if(sprites.Count > 2) Game.BreakHere(Game.BreakReason.AnimationUsesMoreThanSlicingLimit); }
+										{ if(sprites.Count > 2) Game.BreakHere(Game.BreakReason.SortedSpriteBatchAnimationSliceCount); }
 									else if(name == "Decoration\\AttachedDecorativeTiles\\ExitEffects\\ExitEffect_Idle"
 										|| name == "DoorClosed_Color_DoEffect"
 										|| name == "DoorOpen_Color_DoEffect")
-										{ if(sprites.Count > 3) Game.BreakHere(Game.BreakReason.AnimationUsesMoreThanSlicingLimit); }
+										{ if(sprites.Count > 3) Game.BreakHere(Game.BreakReason.SortedSpriteBatchAnimationSliceCount); }
 									else if(name == "DoorClosed"
 										|| name == "DoorOpen"
 										|| name == "DoorOpen_Idle")
-										{ if(sprites.Count > 4) Game.BreakHere(Game.BreakReason.AnimationUsesMoreThanSlicingLimit); }
+										{ if(sprites.Count > 4) Game.BreakHere(Game.BreakReason.SortedSpriteBatchAnimationSliceCount); }
 									else if(name == "DoorClosed_DoEffect"
 										|| name == "DoorOpen_DoEffect")
-										{ if(sprites.Count > 6) Game.BreakHere(Game.BreakReason.AnimationUsesMoreThanSlicingLimit); }
-									else Game.BreakHere(Game.BreakReason.AnimationUsesMoreThanSlicingLimit);
+										{ if(sprites.Count > 6) Game.BreakHere(Game.BreakReason.SortedSpriteBatchAnimationSliceCount); }
+									else Game.BreakHere(Game.BreakReason.SortedSpriteBatchAnimationSliceCount);
 
 							}
 							if(name != "Empty" || !String.IsNullOrEmpty(contentFolder)) {
-								if(name == "Empty") Game.BreakHere(Game.BreakReason.ExceptionThrown);
-								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.AccessCacheFailed);
+								if(name == "Empty") Game.BreakHere(Game.BreakReason.SortedSpriteBatchEmptyAnimation);
+								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch0);
 								s.DrawOrder = (ak.Value[0] + (ak.Value[1] << 6)) + drawOrderOffset;
-								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.ItemSortingShallowOverlay0UsingReservedSlice);
+								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch1);
 							}
 						} else keysToRemove.Add(ak);
 					}
@@ -482,6 +482,7 @@ namespace Game
 			ScreenChange -= Resort;
 			foreach(var sp in sprites) 
 				((GameComponent) sp).Dispose();
+			Game.Components.Remove(this);
 			base.Dispose(disposing);
 		}
 		protected override void OnVisibleChanged(object sender, EventArgs args)

@@ -196,7 +196,7 @@ namespace Game {
 			}
 		}
 
-		protected override void OnExiting(object sender, EventArgs args) {
+		protected override void OnExiting(object sender, ExitingEventArgs args) {
 			if (!this.editorLaunched && !Debugger.IsAttached) {
 				try {
 					string content;

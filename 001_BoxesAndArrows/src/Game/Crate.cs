@@ -1,5 +1,5 @@
 using System.Linq;
-using GameCommon;
+using Game;
 
 namespace Game {
     class Crate : UndestroyableCrate {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using GameCommon;
+using Game;
 
 namespace Game {
     public sealed class InternedSortedSpriteBatch : SortedSpriteBatch {

@@ -1,5 +1,5 @@
 using Microsoft.Xna.Framework;
-using GameCommon;
+using Game;
 
 namespace Game
 {

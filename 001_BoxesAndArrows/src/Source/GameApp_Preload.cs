@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework;
 
 namespace Game
 {
-    public partial class GameApp : Microsoft.Xna.Framework.Game
+    public partial class GameApp : Game
     {
         private partial class Preload
         {

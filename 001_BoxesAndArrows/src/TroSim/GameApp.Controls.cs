@@ -14,11 +14,11 @@ using Microsoft.Xna.Framework.Constructs;
 
 namespace Game
 {
-    public partial class GameApp : GameCommon.Game
+    public partial class GameApp : Game
     {
         #region Fields and Constructor
 
-        private sealed partial class LoadScope
+        private sealed partial class ControlStyleScope
         {
             /// <summary>
             /// Keeps font, text color and particles of a control in line with its button state.
@@ -127,19 +127,19 @@ namespace Game
                     currentParticles.Clear();
                     Button button = control as Button;
                     if (button != null)
-                        ib.hn.buttonStates.Remove(button);
-                    ib.hn.DrawEnds -= HandleButtonStates;
+                        menu.game.buttonStates.Remove(button);
+                    menu.game.DrawEnds -= HandleButtonStates;
                 }
             }
         }
 
         private sealed partial class LevelButtonScope
         {
-            public LoadScope loadScope;
-            public q qScope;
-            public p pScope;
-            public o oScope;
-            public n gameScope;
+            public ControlStyleScope style;
+            public StateScope stateScope;
+            public LevelScope levelScope;
+            public SoundScope soundScope;
+            public MenuScope menu;
             public Control control;
             public bool fromTemplate;
             public bool additive;
@@ -152,7 +152,7 @@ namespace Game
             /// </summary>
             public void RemoveSpeedButton(object sender, EventArgs e)
             {
-                gameScope.hn.speedButtons.Remove((Button)control);
+                menu.game.speedButtons.Remove((Button)control);
             }
         }
 

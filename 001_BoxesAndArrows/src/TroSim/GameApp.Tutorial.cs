@@ -13,7 +13,7 @@ using Microsoft.Xna.Framework.Constructs;
 
 namespace Game
 {
-    public partial class GameApp : GameCommon.Game
+    public partial class GameApp : Game
     {
         #region Fields and Constructor
 
@@ -22,11 +22,11 @@ namespace Game
         /// </summary>
         private sealed class TutorialScope
         {
-            public LoadScope loadScope;
-            public q qScope;
-            public p pScope;
-            public o oScope;
-            public n gameScope;
+            public ControlStyleScope style;
+            public StateScope stateScope;
+            public LevelScope levelScope;
+            public SoundScope soundScope;
+            public MenuScope menu;
             public string tutorialLevel;
             public int tutorialStep;
             public MultilineTextDisplay tutorialText;
@@ -49,7 +49,7 @@ namespace Game
             /// <param name="gameTime">Time of the drawn frame.</param>
             public void RunTutorial(GameTime gameTime)
             {
-                GameApp game = gameScope.hn;
+                GameApp game = menu.game;
                 if (game.level != tutorialLevel && !string.IsNullOrEmpty(tutorialLevel))
                 {
                     game.DrawEnds -= Tutorial;
@@ -91,11 +91,11 @@ namespace Game
                     return;
                 if (tutorialStep == 0)
                 {
-                    loadScope.textDisplayDecorativeTileTemplate.Visible = true;
+                    style.textDisplayDecorativeTileTemplate.Visible = true;
                     tutorialText.Visible = true;
                     tutorialStep++;
                 }
-                if (tutorialStep == 1 && !loadScope.textDisplayDecorativeTileTemplate.Visible)
+                if (tutorialStep == 1 && !style.textDisplayDecorativeTileTemplate.Visible)
                 {
                     tutorialText.SetText(LevelText(12), new Vector2(Setting(13), Setting(14)), new Vector2(Setting(15), Setting(16)));
                     game.tutorial = new Vector2(Setting(2), Setting(3));
@@ -147,13 +147,13 @@ namespace Game
                     tutorialText.Visible = false;
                     tutorialStep++;
                 }
-                if (tutorialStep >= 6 && !loadScope.textDisplayDecorativeTileTemplate.Visible)
+                if (tutorialStep >= 6 && !style.textDisplayDecorativeTileTemplate.Visible)
                 {
                     int last = 36 + (tutorialStep - 6) * 5;
                     if (last < tutorialSettings.Length)
                     {
                         tutorialText.SetText(LevelText(last - 4), new Vector2(Setting(last - 3), Setting(last - 2)), new Vector2(Setting(last - 1), Setting(last)));
-                        loadScope.textDisplayDecorativeTileTemplate.Visible = true;
+                        style.textDisplayDecorativeTileTemplate.Visible = true;
                     }
                     else if (keepGroupedLevelWon != null)
                         keepGroupedLevelWon.Invoke(Results.Won);
@@ -161,7 +161,7 @@ namespace Game
                         game.MainMenu(null);
                     tutorialStep++;
                 }
-                if (loadScope.textDisplayDecorativeTileTemplate.Visible)
+                if (style.textDisplayDecorativeTileTemplate.Visible)
                 {
                     bool pressed = false;
                     for (int button = 0; button < 3; button++)
@@ -188,7 +188,7 @@ namespace Game
                         }
                     }
                     if (pressed)
-                        loadScope.textDisplayDecorativeTileTemplate.Visible = false;
+                        style.textDisplayDecorativeTileTemplate.Visible = false;
                 }
             }
 
@@ -201,16 +201,16 @@ namespace Game
             {
                 if (result == Results.Won)
                 {
-                    gameScope.hn.GroupedLevelWon = r => false;
+                    menu.game.GroupedLevelWon = r => false;
                     tutorialText.SetText(LevelText(27), new Vector2(Setting(28), Setting(29)), new Vector2(Setting(30), Setting(31)));
                     tutorialText.Visible = true;
-                    loadScope.textDisplayDecorativeTileTemplate.Visible = true;
+                    style.textDisplayDecorativeTileTemplate.Visible = true;
                     tutorialStep++;
                 }
                 else
                 {
-                    gameScope.hn.GroupedLevelWon = keepGroupedLevelWon;
-                    return gameScope.hn.GroupedLevelWon.Invoke(result);
+                    menu.game.GroupedLevelWon = keepGroupedLevelWon;
+                    return menu.game.GroupedLevelWon.Invoke(result);
                 }
                 return false;
             }
@@ -220,7 +220,7 @@ namespace Game
             /// </summary>
             private string LevelText(int index)
             {
-                return string.Concat(PathGetDirectoryName(gameScope.hn.level), '\\', tutorialSettings[index]);
+                return string.Concat(PathGetDirectoryName(menu.game.level), '\\', tutorialSettings[index]);
             }
 
             /// <summary>
@@ -236,10 +236,10 @@ namespace Game
             /// </summary>
             private Particle CreateDecoration(int index)
             {
-                string preloading = gameScope.hn.Preloading;
-                gameScope.hn.Preloading = "";
+                string preloading = menu.game.Preloading;
+                menu.game.Preloading = "";
                 Particle decoration = new DecorativeTile(tutorialSettings[index]);
-                gameScope.hn.Preloading = preloading;
+                menu.game.Preloading = preloading;
                 return decoration;
             }
 

@@ -38,6 +38,26 @@ namespace Game
 			}
 		}
 
+		/// <summary>
+		/// The touch (or pressed mouse) that drags something.
+		/// </summary>
+		public static class Touch
+		{
+			public static Sprite Dragged;
+			public static Sprite DraggedItem;
+
+			/// <summary>Screen position of the current touch or pressed mouse; NaN when there is none.</summary>
+			public static Vector2 Position
+			{
+				get
+				{
+					foreach (var touchLocation in TouchLocations)
+						return touchLocation.Position;
+					return new Vector2(float.NaN, float.NaN);
+				}
+			}
+		}
+
 		private static readonly ICollection<TouchLocation> EmptyTouchLocations = Array.AsReadOnly(new TouchLocation[0]);
 		private static readonly GamePadState EmptyGamePadState = default(GamePadState);
 

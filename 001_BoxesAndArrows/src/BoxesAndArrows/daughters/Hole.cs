@@ -19,27 +19,33 @@ namespace Game
 		public override string DoEffect(Character character)
 		{
 			base.DoEffect(character);
+			Swallow(this, character);
+			return null;
+		}
 
-			if (character.CurrentPosition == CurrentPosition)
+		/// <summary>
+		/// A character standing on the hole falls in: the level is lost.
+		/// </summary>
+		internal static void Swallow(Item hole, Character character)
+		{
+			if (character.CurrentPosition == hole.CurrentPosition)
 			{
-				Game.Result = GameApp.Results.Lost;
+				hole.Game.Result = GameApp.Results.Lost;
 
-				Type characterType = Type.GetType(GetType().Namespace + "." + character.AnimationBaseName + "In" + Name + "_" + DirectionName(character.Direction));
+				Type characterType = Type.GetType(hole.GetType().Namespace + "." + character.AnimationBaseName + "In" + typeof(Hole).Name + "_" + DirectionName(character.Direction));
 				if (characterType != null && characterType.IsSubclassOf(typeof(Tile)))
 				{
 					ConstructorInfo characterConstructor = characterType.GetConstructor(new[] { typeof(Vector2), typeof(string) } );
 					if (characterConstructor != null)
 					{
-						Tile characterInALoop = characterConstructor.Invoke(new object[] { character.CurrentPosition, ContentFolder } ) as Tile;
-						characterInALoop.AnimationSpeed = AnimationSpeed;
-						characterInALoop.SetAnimation(character.AnimationBaseName + "In" + Name + "_" + DirectionName(character.Direction) + "_DoEffect");
+						Tile characterInALoop = characterConstructor.Invoke(new object[] { character.CurrentPosition, hole.ContentFolder } ) as Tile;
+						characterInALoop.AnimationSpeed = hole.AnimationSpeed;
+						characterInALoop.SetAnimation(character.AnimationBaseName + "In" + typeof(Hole).Name + "_" + DirectionName(character.Direction) + "_DoEffect");
 
 						character.Dispose();
 					}
 				}
 			}
-
-			return null;
 		}
 	}
 }

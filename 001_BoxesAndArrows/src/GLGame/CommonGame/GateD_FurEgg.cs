@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using GameCommon;
+using Game;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -1,5 +1,5 @@
 using System;
-using GameCommon;
+using Game;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -39,7 +39,7 @@ namespace Game
             sw.WriteLine();
             sw.WriteLine();
           }
-          System.Threading.Thread.CurrentThread.Abort();
+          Environment.Exit( 1 );
         }
       }
     }

@@ -41,6 +41,7 @@ namespace Game
 			public float PixelScale = 1.0f;
 			public Vector2 FieldSize = Vector2.Zero;
 			public Vector2 CharacterChangeLatencyAndDuration = Vector2.Zero;
+			public Vector2 CharacterChangeTrail = Vector2.One;
 			public Vector2 MapCenterOffset = Vector2.Zero;
 			public Vector2 MapBorderWidth = Vector2.Zero;
 			public readonly Dictionary<string, string> Assignments = new Dictionary<string, string>();
@@ -317,6 +318,9 @@ namespace Game
 			#region Nested type: LevelState
 			public enum LevelState
 			{
+				Unknown = -3,
+				VisitedJokerSet,
+				Locked,
 				Unvisited,
 				Visited,
 				JokerSet,
@@ -428,7 +432,7 @@ namespace Game
 		private void gh( Slider slider )
 		{
 			SimulationStepsPerSecond = Math.Max( 0.1f, 10.0f * slider.Value );
-			SetAnimationSpeed( ( GameState == GameStates.Start || GameState == GameStates.PlayerWins ) ? SimulationStepsPerSecond : 0.0f );
+			SetAnimationSpeed( ( GameState == GameStates.Start || GameState == GameStates.Resume ) ? SimulationStepsPerSecond : 0.0f );
 		}
 
 		private static void gj() { }

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Standard;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -18,6 +17,8 @@ namespace Game
     {
         private const GroupsDescription.LevelState LockedLevelState = (GroupsDescription.LevelState)(-1);
 
+        private sealed partial class LevelButtonScope
+        {
         /// <summary>
         /// Called when a level is loaded.
         /// </summary>
@@ -26,7 +27,7 @@ namespace Game
             GroupsDescription.LevelState[] states = null;
             if (button != null)
             {
-                buttonStates.TryGetValue(button, out states);
+                menu.game.buttonStates.TryGetValue(button, out states);
             }
             if (button == null || states == null || states.Length == 0 || states[0] != LockedLevelState)
             {
@@ -38,24 +39,24 @@ namespace Game
                     {
                         value = 0;
                     }
-                    if (CheckAutoloadOnce(load.Split()[1], value))
+                    if (stateScope.CheckAutoloadOnce(load.Split()[1], value))
                     {
                         string target = load.Split()[2];
-                        for (int i = 0; i < levels.Count; i++)
+                        for (int i = 0; i < menu.game.levels.Count; i++)
                         {
-                            if (target == levels[i] || "..\\" + target == levels[i])
+                            if (target == menu.game.levels[i] || "..\\" + target == menu.game.levels[i])
                             {
                                 success = target;
                                 break;
                             }
                         }
-                        for (int i = 0; i < groups.Count && string.IsNullOrEmpty(success); i++)
+                        for (int i = 0; i < levelScope.groups.Count && string.IsNullOrEmpty(success); i++)
                         {
-                            for (int j = 0; j < groups[i].Spots.Count; j++)
+                            for (int j = 0; j < levelScope.groups[i].Spots.Count; j++)
                             {
-                                if (groups[i].Spots[j].Button == button)
+                                if (levelScope.groups[i].Spots[j].Button == button)
                                 {
-                                    success = level + " " + i + " " + j;
+                                    success = menu.game.level + " " + i + " " + j;
                                     
                                     break;
                                 }
@@ -68,7 +69,7 @@ namespace Game
                         load = load.Split()[2];
                     }
                 }
-                loadSuccessful = false;
+                levelScope.loadSuccessful = false;
                 string directory = load.Substring(0, load.Length - 4) + '\\';
                 //So that c:\level.lvl\ == c:\level\ == c:\level\\ == c:\level\\\.
                 if (directory.EndsWith("\\\\"))
@@ -78,26 +79,26 @@ namespace Game
                 List<string> levelsInFolder = new List<string>();
                 int now = -1;
                 int main = -1;
-                for (int i = 0; i < levels.Count; i++)
+                for (int i = 0; i < menu.game.levels.Count; i++)
                 {
-                    if (level == levels[i])
+                    if (menu.game.level == menu.game.levels[i])
                     {
                         now = i;
                     }
-                    if (load == levels[i] || "..\\" + load == levels[i])
+                    if (load == menu.game.levels[i] || "..\\" + load == menu.game.levels[i])
                     {
                         main = i;
                     }
                     if (now != -1 && main != -1)
                     {
-                        loadSuccessful = true;
+                        levelScope.loadSuccessful = true;
                         if (additive)
                         {
-                            LoadAdditiveTo = level;
+                            menu.game.LoadAdditiveTo = menu.game.level;
                         }
-                        if (passNoFade)
+                        if (style.passNoFade)
                         {
-                            string[] strings = new string[] { level, load };
+                            string[] strings = new string[] { menu.game.level, load };
                             for (int j = 0; j < strings.Length; j++)
                             {
                                 if (strings[j].StartsWith("..\\"))
@@ -119,33 +120,33 @@ namespace Game
                             }
                             if (strings[0] == strings[1])
                             {
-                                noFade = true;
+                                menu.game.noFade = true;
                             }
                         }
-                        ChangeLevel(main - now);
-                        noFade = false;
-                        postAutoloadOnce = success;
-                        LoadAdditiveTo = null;
+                        menu.game.ChangeLevel(main - now);
+                        menu.game.noFade = false;
+                        menu.game.postAutoloadOnce = success;
+                        menu.game.LoadAdditiveTo = null;
                         break;
                     }
                     foreach (string prefix in new string[] { "", "..\\" })
                     {
-                        if (prefix + directory + Game.PathGetFileName(levels[i]) == levels[i])
+                        if (prefix + directory + Game.PathGetFileName(menu.game.levels[i]) == menu.game.levels[i])
                         {
-                            levelsInFolder.Add(levels[i]);
+                            levelsInFolder.Add(menu.game.levels[i]);
                         }
                     }
                 }
                 if (levelsInFolder.Count > 0)
                 {
                     levelsInFolder.Sort(string.CompareOrdinal);
-                    loadSuccessful = true;
+                    levelScope.loadSuccessful = true;
                     GroupsDescription.GroupAndSpot selectedGroupAndSpot = null;
-                    for (int row = 0; row < groups.Count; row++)
+                    for (int row = 0; row < levelScope.groups.Count; row++)
                     {
-                        for (int column = 0; column < groups[row].Spots.Count; column++)
+                        for (int column = 0; column < levelScope.groups[row].Spots.Count; column++)
                         {
-                            if (groups[row].Spots[column].Button == button)
+                            if (levelScope.groups[row].Spots[column].Button == button)
                             {
                                 selectedGroupAndSpot = new GroupsDescription.GroupAndSpot(row, column);
                                 break;
@@ -156,7 +157,7 @@ namespace Game
                             break;
                         }
                     }
-                    string groupedLevelMenu = groupedLevelMenu_;
+                    string groupedLevelMenu = menu.label;
                     GroupsDescription.LastLoadedSpot = load;
                     if (GroupsDescription.LastLoadedSpot.StartsWith("..\\"))
                     {
@@ -166,26 +167,26 @@ namespace Game
                     {
                         GroupsDescription.LastLoadedSpot = GroupsDescription.LastLoadedSpot.Substring(0, GroupsDescription.LastLoadedSpot.Length - ".lvl".Length);
                     }
-                    string archetype = Game.PathGetDirectoryName(load) + '\\' + Game.PathGetFileNameWithoutExtension(level) + levelsInFolder.Count + ".lvl";
+                    string archetype = Game.PathGetDirectoryName(load) + '\\' + Game.PathGetFileNameWithoutExtension(menu.game.level) + levelsInFolder.Count + ".lvl";
                     int searchedColor = -1;
                     int target = -1;
-                    for (int i = 0; i < levels.Count; i++)
+                    for (int i = 0; i < menu.game.levels.Count; i++)
                     {
-                        if (level == levels[i])
+                        if (menu.game.level == menu.game.levels[i])
                         {
                             searchedColor = i;
                         }
-                        if (archetype == levels[i] || "..\\" + archetype == levels[i])
+                        if (archetype == menu.game.levels[i] || "..\\" + archetype == menu.game.levels[i])
                         {
                             target = i;
                         }
                         if (searchedColor != -1 && target != -1)
                         {
-                            string base_ = level;
-                            LoadAdditiveTo = level;
-                            ChangeLevel(target - searchedColor);
-                            LoadAdditiveTo = null;
-                            level = base_;
+                            string base_ = menu.game.level;
+                            menu.game.LoadAdditiveTo = menu.game.level;
+                            menu.game.ChangeLevel(target - searchedColor);
+                            menu.game.LoadAdditiveTo = null;
+                            menu.game.level = base_;
                             break;
                         }
                     }
@@ -193,32 +194,32 @@ namespace Game
                     {
                         Button buttonSpot = null;
                         string normalized = Localization.Translate(Game.PathGetFileNameWithoutExtension(levelsInFolder[i])).Replace('_',' ');
-                        if (generics.Count > 0)
+                        if (menu.game.generics.Count > 0)
                         {
-                            foreach (KeyValuePair<Button, string[][]> keyValuePair in generics)
+                            foreach (KeyValuePair<Button, string[][]> keyValuePair in menu.game.generics)
                             {
                                 buttonSpot = keyValuePair.Key;
                                 buttonSpot.Text = normalized;
-                                generics.Remove(keyValuePair.Key);
+                                menu.game.generics.Remove(keyValuePair.Key);
                                 break;
                             }
                         }
                         else
                         {
-                            string preloading = Preloading;
-                            Preloading = "";
-                            buttonSpot = new Button(Sprite.EmptyTexture, Sprite.EmptyTexture, Sprite.EmptyTexture, Sprite.EmptyTexture, ContentLoad<SoundEffect>(sound[1] ?? ""), null, ContentLoad<SoundEffect>(sound[2] ?? ""), ContentLoad<SoundEffect>(sound[0] ?? ""), null);
-                            Preloading = preloading;
-                            buttonSpot.Font = font[0];
-                            buttonSpot.TextColor = textColor[0].Value;
-                            buttonSpot.TextScale = textScale[0].Value;
+                            string preloading = menu.game.Preloading;
+                            menu.game.Preloading = "";
+                            buttonSpot = new Button(Sprite.EmptyTexture, Sprite.EmptyTexture, Sprite.EmptyTexture, Sprite.EmptyTexture, menu.game.ContentLoad<SoundEffect>(style.sound[1] ?? ""), null, menu.game.ContentLoad<SoundEffect>(style.sound[2] ?? ""), menu.game.ContentLoad<SoundEffect>(style.sound[0] ?? ""), null);
+                            menu.game.Preloading = preloading;
+                            buttonSpot.Font = style.font[0];
+                            buttonSpot.TextColor = style.textColor[0].Value;
+                            buttonSpot.TextScale = style.textScale[0].Value;
                             buttonSpot.Layer = GUI;
                             buttonSpot.Text = normalized;
                             Vector2 textResizeFactor = buttonSpot.TextScale * ((buttonSpot.Font ?? Sprite.DefaultFont).MeasureString(buttonSpot.Text) / new Vector2(buttonSpot.Width, buttonSpot.Height));
                             buttonSpot.Scale = textResizeFactor * buttonSpot.Scale;
                             buttonSpot.TextScale = Vector2.One / textResizeFactor * buttonSpot.TextScale;
                             buttonSpot.Position = new Vector2(0, i * buttonSpot.Height - 0.5f * ((levelsInFolder.Count - 1) * buttonSpot.Height));
-                            ApplyHandleButtonStates(buttonSpot);
+                            style.ApplyHandleButtonStates(buttonSpot);
                             if (levelsInFolder.Count == 1)
                             {
                                 buttonSpot.Visible = false;
@@ -228,7 +229,7 @@ namespace Game
                         int ahead = 0;
                         while (true)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)ChangeState(groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, ahead, LockedLevelState);
+                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, ahead, LockedLevelState);
                             if (solved == GroupsDescription.LevelState.End)
                             {
                                 ahead = int.MaxValue;
@@ -240,14 +241,14 @@ namespace Game
                             }
                             ahead++;
                         }
-                        GroupsDescription.LevelState consideredStateValue = (GroupsDescription.LevelState)ChangeState(groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, i, LockedLevelState);
+                        GroupsDescription.LevelState consideredStateValue = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, i, LockedLevelState);
                         bool locked = false;
                         if (i > ahead && i < (levelsInFolder.Count - bonusLevels))
                         {
                             locked = true;
                         }
                         GroupsDescription.LevelState[] states2 = null;
-                        buttonStates.TryGetValue(buttonSpot, out states2);
+                        menu.game.buttonStates.TryGetValue(buttonSpot, out states2);
                         if (states2 != null && states2.Length > 0)
                         {
                             states2[0] = (locked ? LockedLevelState : consideredStateValue);
@@ -280,14 +281,14 @@ namespace Game
                                     }
                                 }
                                 textureName += suffix;
-                                buttonSpot.Texture = ContentLoad<TextureSections>(textureName);
-                                buttonSpot.TextureOver = ContentLoad<TextureSections>(textureName + "_Over");
-                                buttonSpot.TexturePush = ContentLoad<TextureSections>(textureName + "_Push");
-                                buttonSpot.SoundEffectOver = ContentLoad<SoundEffect>(textureName + "_Overed") ?? buttonSpot.SoundEffectOver;
-                                buttonSpot.SoundEffectUnover = ContentLoad<SoundEffect>(textureName + "_Unover") ?? buttonSpot.SoundEffectUnover;
-                                buttonSpot.SoundEffectPush = ContentLoad<SoundEffect>(textureName + "_Pushed") ?? buttonSpot.SoundEffectPush;
-                                buttonSpot.SoundEffectUnpush = ContentLoad<SoundEffect>(textureName + "_Unpush") ?? buttonSpot.SoundEffectUnpush;
-                                buttonSpot.SoundEffectAction = ContentLoad<SoundEffect>(textureName + "_Action") ?? buttonSpot.SoundEffectAction;
+                                buttonSpot.Texture = menu.game.ContentLoad<TextureSections>(textureName);
+                                buttonSpot.TextureOver = menu.game.ContentLoad<TextureSections>(textureName + "_Over");
+                                buttonSpot.TexturePush = menu.game.ContentLoad<TextureSections>(textureName + "_Push");
+                                buttonSpot.SoundEffectOver = menu.game.ContentLoad<SoundEffect>(textureName + "_Overed") ?? buttonSpot.SoundEffectOver;
+                                buttonSpot.SoundEffectUnover = menu.game.ContentLoad<SoundEffect>(textureName + "_Unover") ?? buttonSpot.SoundEffectUnover;
+                                buttonSpot.SoundEffectPush = menu.game.ContentLoad<SoundEffect>(textureName + "_Pushed") ?? buttonSpot.SoundEffectPush;
+                                buttonSpot.SoundEffectUnpush = menu.game.ContentLoad<SoundEffect>(textureName + "_Unpush") ?? buttonSpot.SoundEffectUnpush;
+                                buttonSpot.SoundEffectAction = menu.game.ContentLoad<SoundEffect>(textureName + "_Action") ?? buttonSpot.SoundEffectAction;
                             }
                         }
                         string statesSpot = load;
@@ -299,18 +300,18 @@ namespace Game
                         Action<Button> LoadSpotLevel = null;
                         LoadSpotLevel = delegate(Button b)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)ChangeState(groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
-                            jokerAvailable = bonusLevels == 0 && jokers > 0 && (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot.Group < groups.Count - 1;
+                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
+                            menu.game.jokerAvailable = bonusLevels == 0 && menu.game.jokers > 0 && (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot.Group < levelScope.groups.Count - 1;
                             load = spot;
-                            GroupedLevelWon = delegate(Results result)
+                            menu.game.GroupedLevelWon = delegate(Results result)
                             {
-                                jokerAvailable = true;
+                                menu.game.jokerAvailable = true;
                                 bool returnValue = false;
-                                if (level == spot)
+                                if (menu.game.level == spot)
                                 {
                                     returnValue = true;
                                     ulong singleSpotValues = 0;
-                                    if (groups.Count > 1)
+                                    if (levelScope.groups.Count > 1)
                                     {
                                         bool lastSpotSolved = true;
                                         using (StringWriter writer = new StringWriter())
@@ -320,11 +321,11 @@ namespace Game
                                                 bool wasSaved = false;
                                                 List<string> autoloadOnces = null;
                                                 GroupsDescription.LevelState oldStateValue = GroupsDescription.LevelState.Unvisited;
-                                                GroupsDescription.LevelState newStateValue = Result == Results.Won ? steps == -1 ? GroupsDescription.LevelState.JokerSet : steps <= stepsLimit + 1 || stepsLimit == 0 ? GroupsDescription.LevelState.Mastered : GroupsDescription.LevelState.Solved : GroupsDescription.LevelState.Visited;
+                                                GroupsDescription.LevelState newStateValue = menu.game.Result == Results.Won ? menu.game.steps == -1 ? GroupsDescription.LevelState.JokerSet : menu.game.steps <= menu.game.stepsLimit + 1 || menu.game.stepsLimit == 0 ? GroupsDescription.LevelState.Mastered : GroupsDescription.LevelState.Solved : GroupsDescription.LevelState.Visited;
                                                 try
                                                 {
                                                     byte[] cache = null;
-                                                    using (Stream stream = Game.OpenStorageStream(Slot + Progress, FileMode.Open))
+                                                    using (Stream stream = Game.OpenStorageStream(menu.game.Slot + menu.game.Progress, FileMode.Open))
                                                     {
                                                         cache = new byte[stream.Length];
                                                         stream.Read(cache, 0, (int)stream.Length);
@@ -333,9 +334,9 @@ namespace Game
                                                     {
                                                         content = reader.ReadToEnd();
                                                         reader.BaseStream.Position = 0;
-                                                        while ((line = reader.ReadLine()) != null)
+                                                        while ((style.line = reader.ReadLine()) != null)
                                                         {
-                                                            if (line == "[AutoloadOnce]")
+                                                            if (style.line == "[AutoloadOnce]")
                                                             {
                                                                 if (autoloadOnces == null)
                                                                 {
@@ -344,11 +345,11 @@ namespace Game
                                                             }
                                                             if (autoloadOnces != null)
                                                             {
-                                                                autoloadOnces.Add(line);
+                                                                autoloadOnces.Add(style.line);
                                                             }
                                                             else
                                                             {
-                                                                string[] words = line.Split();
+                                                                string[] words = style.line.Split();
                                                                 if (words[0] == statesSpot)
                                                                 {
                                                                     wasSaved = true;
@@ -358,15 +359,15 @@ namespace Game
                                                                     }
                                                                     else
                                                                     {
-                                                                        oldStateValue = (GroupsDescription.LevelState)ChangeState(ulong.Parse(words[1]), index, LockedLevelState);
+                                                                        oldStateValue = (GroupsDescription.LevelState)stateScope.ChangeState(ulong.Parse(words[1]), index, LockedLevelState);
                                                                         lastSpotSolved = oldStateValue == GroupsDescription.LevelState.Unvisited || oldStateValue == GroupsDescription.LevelState.Visited;
-                                                                        singleSpotValues = ChangeState(ulong.Parse(words[1]), index, newStateValue);
-                                                                        line = words[0] + " " + singleSpotValues;
+                                                                        singleSpotValues = stateScope.ChangeState(ulong.Parse(words[1]), index, newStateValue);
+                                                                        style.line = words[0] + " " + singleSpotValues;
                                                                     }
                                                                 }
-                                                                if (!string.IsNullOrEmpty(line))
+                                                                if (!string.IsNullOrEmpty(style.line))
                                                                 {
-                                                                    writer.WriteLine(line);
+                                                                    writer.WriteLine(style.line);
                                                                 }
                                                             }
                                                         }
@@ -377,7 +378,7 @@ namespace Game
                                                 }
                                                 if (!wasSaved)
                                                 {
-                                                    singleSpotValues = ChangeState(ChangeState(0ul, index, newStateValue), levelsInFolder.Count, GroupsDescription.LevelState.End);
+                                                    singleSpotValues = stateScope.ChangeState(stateScope.ChangeState(0ul, index, newStateValue), levelsInFolder.Count, GroupsDescription.LevelState.End);
                                                     writer.WriteLine(statesSpot + " " + singleSpotValues);
                                                 }
                                                 if (autoloadOnces != null)
@@ -391,25 +392,25 @@ namespace Game
                                                 string write = writer.ToString();
                                                 if (content != write)
                                                 {
-                                                    using (StreamWriter file = new StreamWriter(Game.OpenStorageStream(Slot + Progress, FileMode.Create)))
+                                                    using (StreamWriter file = new StreamWriter(Game.OpenStorageStream(menu.game.Slot + menu.game.Progress, FileMode.Create)))
                                                     {
                                                         file.Write(write);
                                                     }
-                                                    if (steps == -1)
+                                                    if (menu.game.steps == -1)
                                                     {
-                                                        jokers--;
+                                                        menu.game.jokers--;
                                                     }
                                                     else if (oldStateValue == GroupsDescription.LevelState.JokerSet)
                                                     {
                                                         if (newStateValue == GroupsDescription.LevelState.Solved || newStateValue == GroupsDescription.LevelState.Mastered)
                                                         {
-                                                            jokers++;
+                                                            menu.game.jokers++;
                                                         }
                                                     }
                                                 }
                                             }
                                         }
-                                        if (Result == Results.Won)
+                                        if (menu.game.Result == Results.Won)
                                         {
                                             if (lastSpotSolved)
                                             {
@@ -417,16 +418,16 @@ namespace Game
                                                 int next = 0;
                                                 while (true)
                                                 {
-                                                    GroupsDescription.LevelState nextState = (GroupsDescription.LevelState)ChangeState(singleSpotValues, next, LockedLevelState);
+                                                    GroupsDescription.LevelState nextState = (GroupsDescription.LevelState)stateScope.ChangeState(singleSpotValues, next, LockedLevelState);
                                                     if (nextState == GroupsDescription.LevelState.End)
                                                     {
                                                         break;
                                                     }
                                                     if (nextState == GroupsDescription.LevelState.Unvisited || nextState == GroupsDescription.LevelState.Visited)
                                                     {
-                                                        if (Settings.WinToNextLevel && bonusLevels == 0 && next == index + 1 && levelsInFolder.Count > next)
+                                                        if (menu.game.Settings.WinToNextLevel && bonusLevels == 0 && next == index + 1 && levelsInFolder.Count > next)
                                                         {
-                                                            autoLoadSpotLevel = levelsInFolder[next];
+                                                            menu.game.autoLoadSpotLevel = levelsInFolder[next];
                                                         }
                                                         finished = false;
                                                         break;
@@ -447,13 +448,13 @@ namespace Game
                                     {
                                         int update = -1;
                                         int operation = -1;
-                                        for (int k = 0; k < levels.Count; k++)
+                                        for (int k = 0; k < menu.game.levels.Count; k++)
                                         {
-                                            if (level == levels[k])
+                                            if (menu.game.level == menu.game.levels[k])
                                             {
                                                 update = k;
                                             }
-                                            if (groupedLevelMenu == levels[k])
+                                            if (groupedLevelMenu == menu.game.levels[k])
                                             {
                                                 operation = k;
                                             }
@@ -461,16 +462,16 @@ namespace Game
                                             {
                                                 GroupsDescription.SelectedGroupAndSpot = selectedGroupAndSpot;
                                                 //Shows interstitial if (player takes more than 30 seconds to solve a level) && (interstitial is cached)
-                                                if (levelStartTicks > 0)
+                                                if (menu.game.levelStartTicks > 0)
                                                 {
-                                                    if (TimeSpan.FromTicks(DateTime.Now.Ticks - levelStartTicks).TotalSeconds > 30 && SDKs.Interstitials.HasCachedInterstitial())
+                                                    if (TimeSpan.FromTicks(DateTime.Now.Ticks - menu.game.levelStartTicks).TotalSeconds > 30 && SDKs.Interstitials.HasCachedInterstitial())
                                                     {
                                                         SDKs.Interstitials.ShowInterstitial();
                                                         SDKs.Interstitials.CacheInterstitial();
                                                     }
                                                 }
-                                                levelStartTicks = 0;
-                                                ChangeLevel(operation - update); //Returns to GroupedLevelMenu
+                                                menu.game.levelStartTicks = 0;
+                                                menu.game.ChangeLevel(operation - update); //Returns to GroupedLevelMenu
                                                 break;
                                             }
                                         }
@@ -485,9 +486,9 @@ namespace Game
                             LoadLevel(b);
                         };
                         buttonSpot.Push += LoadSpotLevel;
-                        controls.Add(buttonSpot);
+                        menu.game.controls.Add(buttonSpot);
                         //Autoloads the click on a single level spot.
-                        if (levelsInFolder.Count == 1 || autoLoadSpotLevel == spot || "..\\" + autoLoadSpotLevel == spot)
+                        if (levelsInFolder.Count == 1 || menu.game.autoLoadSpotLevel == spot || "..\\" + menu.game.autoLoadSpotLevel == spot)
                         {
                             Action<GameTime> AutoLoadSpotLevel = null;
                             int autoLoadSpotLevelCount = 3;
@@ -495,21 +496,22 @@ namespace Game
                             {
                                 if (autoLoadSpotLevelCount-- == 0)
                                 {
-                                    UpdateEnds -= AutoLoadSpotLevel;
-                                    float fadeDurationTmp = Settings.FadeDuration;
-                                    if (Settings.WinToNextLevel && levelsInFolder.Count != 1)
+                                    menu.game.UpdateEnds -= AutoLoadSpotLevel;
+                                    float fadeDurationTmp = menu.game.Settings.FadeDuration;
+                                    if (menu.game.Settings.WinToNextLevel && levelsInFolder.Count != 1)
                                     {
-                                        Settings.FadeDuration = 0;
+                                        menu.game.Settings.FadeDuration = 0;
                                     }
                                     LoadSpotLevel(buttonSpot);
-                                    Settings.FadeDuration = fadeDurationTmp;
+                                    menu.game.Settings.FadeDuration = fadeDurationTmp;
                                 }
                             };
-                            UpdateEnds += AutoLoadSpotLevel;
+                            menu.game.UpdateEnds += AutoLoadSpotLevel;
                         }
                     }
                 }
             }
+        }
         }
     }
 }

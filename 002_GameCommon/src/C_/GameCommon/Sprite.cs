@@ -69,11 +69,14 @@ namespace Game
             LayerValue.BaseValue.ScaleChanged += AdjustWidthHeight;
         }
         public Sprite(TextureSections texture) : this() { Texture = texture; }
+        public event EventHandler<EventArgs> Disposed;
         protected override void Dispose(bool disposing)
         {
             LayerValue.BaseValue.ScaleChanged -= AdjustWidthHeight;
             Visible = false;
+            Game.Components.Remove(this);
             base.Dispose(disposing);
+            if (Disposed != null) { Disposed(this, EventArgs.Empty); }
         }
         public Vector2 Scale { get { return _scale; } set { if (_scale != value) { _scale = value; AdjustWidthHeight(Layer); } } }
         public int Layer
@@ -160,6 +163,8 @@ namespace Game
             var containment = new BoundingBox(new Vector3(LeftTop, 0), new Vector3(LeftTop + new Vector2(Width, Height), 0)).Contains(new Vector3(Game.Rotate(p - LeftTop, MathHelper.ToRadians(-Rotation)) + LeftTop, 0));
             return containment == ContainmentType.Contains || containment == ContainmentType.Intersects;
         }
+        /// <summary>Whether a point in screen coordinates lies on this sprite.</summary>
+        public bool PointInside(Vector2 point) { return !float.IsNaN(point.X) && Contains(Vector2.Transform(point, Layers[Layer].FromViewport)); }
         public bool Intersects(Sprite other)
         {
             return other.Contains(LeftTop)

@@ -1176,7 +1176,7 @@ namespace Game
 			try
 			{
 				var appName = ( (AssemblyProductAttribute)Assembly.GetEntryAssembly().GetCustomAttributes( typeof( AssemblyProductAttribute ), false )[ 0 ] ).Product + VersionSettings.ProductNameAddition + '\\';
-				var localAppDataPath = Environment.GetFolderPath( Environment.SpecialFolder.Personal ) + "\\My Games";
+				var localAppDataPath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ) + "\\My Games";
 				if( !string.IsNullOrEmpty( localAppDataPath ) )
 					localAppDataPath.ToLower().EndsWith( Path.DirectorySeparatorChar + ".config" );
 

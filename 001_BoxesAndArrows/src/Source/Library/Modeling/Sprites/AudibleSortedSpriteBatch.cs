@@ -9,7 +9,7 @@ namespace Game
     private string attachedSoundKey;
     private LinkedListNode<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>> attachedSound;
 
-    private static readonly LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>> currentSounds = new LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>>();
+    private static readonly System.Collections.Generic.LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>> currentSounds = new System.Collections.Generic.LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>>();
     private static readonly List<SoundEffectInstance> dispose = new List<SoundEffectInstance>();
     private static readonly List<string> sameFrameDuplicateProxies = new List<string>();
     private static readonly Random Random = new Random();
