@@ -10,11 +10,14 @@ namespace Game
 	{
 		static GameApp Game { get { return GameFixture.Game; } }
 
-		// Loads a level text as the game loads a level file, with the player's stock of orders off the map.
-		public static void Load(string level)
+		// Loads a level text as the game loads a level file (the orders in it are the player's stock, off the map);
+		// returns how far the map was moved to be centred.
+		public static Vector2 Load(string level)
 		{
 			Game.Call("LoadLevel", new StringReader(level), null);
 			Game.RunOneFrame();
+			var first = level.Split(' ', '\n');
+			return Tile.Tiles[0].CurrentPosition - new Vector2(float.Parse(first[1]), float.Parse(first[2]));
 		}
 
 		static Tile At(string name, float x, float y)
