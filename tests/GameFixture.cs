@@ -11,12 +11,14 @@ namespace Game
 	{
 		public static readonly GameApp Game;
 
+		// The saves of the game: ~/My Games/<product of the program run>
+		public static readonly string Storage = Path.Combine(Path.GetTempPath(), "BoxesAndArrowsTests" + Environment.ProcessId, "My Games", Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyProductAttribute>().Product);
+
 		static GameFixture()
 		{
-			var home = Path.Combine(Path.GetTempPath(), "BoxesAndArrowsTests" + Environment.ProcessId);
-			Directory.CreateDirectory(Path.Combine(home, "My Games", "Boxes and Arrows"));
-			Environment.SetEnvironmentVariable("HOME", home);
-			File.WriteAllText(Path.Combine(home, "My Games", "Boxes and Arrows", "Settings.ini"), "[IsFullScreen]\nFalse\n");
+			Directory.CreateDirectory(Storage);
+			Environment.SetEnvironmentVariable("HOME", Path.GetDirectoryName(Path.GetDirectoryName(Storage)));
+			File.WriteAllText(Path.Combine(Storage, "Settings.ini"), "[IsFullScreen]\nFalse\n");
 			Game = new GameApp(new string[0]);
 			Game.RunOneFrame();
 			Game.Get<GameApp.SettingsValue>("Settings").FadeDuration = 0;

@@ -56,7 +56,7 @@ namespace Game
 					if (overlay == -1)
 						overlay = levels.IndexOf("..\\Levels\\_000_Menu\\Ingame\\" + value + ".lvl");
 					endLevelGUI = overlay != -1 && current != -1 ? Math.Max(0, Settings.EndLevelLatency) : 0;
-					if (endLevelGUI == 0)
+					if (overlay == -1 || current == -1)
 						return;
 					List<Button> disabled = new List<Button>();
 					foreach (Button button in speedButtons)
@@ -226,10 +226,6 @@ namespace Game
 		private void EndLevel(bool restart, GameTime gameTime)
 		{
 			EndLevel()(gameTime);
-		}
-
-		private void LoadGUI(int tileCount, string thisLevel)
-		{
 		}
 
 		private void ReplayStepBack(bool full)

@@ -484,6 +484,7 @@ namespace Game
                                 return returnValue;
                             };
                             LoadLevel(b);
+                            load = statesSpot + ".lvl";
                         };
                         buttonSpot.Push += LoadSpotLevel;
                         menu.game.controls.Add(buttonSpot);

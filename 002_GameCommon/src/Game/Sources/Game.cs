@@ -709,7 +709,7 @@ namespace Game
 
 					var files = new Dictionary<string, object>();
 
-					foreach( var file in Directory.GetFiles( ".", prefix + "*" + ( extension != null ? "." + extension : "" ), SearchOption.AllDirectories ) )
+					foreach( var file in Directory.GetFiles( ".", ( prefix + "*" + ( extension != null ? "." + extension : "" ) ).Replace( '\\', Path.DirectorySeparatorChar ), SearchOption.AllDirectories ).Select( path => path.Replace( Path.DirectorySeparatorChar, '\\' ) ) )
 					{
 						if( !file.StartsWith( ".\\" + Content.RootDirectory + '\\' ) )
 						{

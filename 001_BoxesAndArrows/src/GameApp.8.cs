@@ -1,0 +1,464 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Game
+{
+	public partial class GameApp : Game
+	{
+		/// <summary>
+		/// Builds the GUI of the level just loaded: every decoration of it that a <see cref="ButtonFunctions" /> name
+		/// or a level names becomes a control, styled by the level's GUI lines (the lines after its GameMode line).
+		/// An additive level lies over the GUI beneath it until Escape closes it.
+		/// </summary>
+		private void LoadGUI(int tileCount, string thisLevel)
+		{
+			bool additive = !string.IsNullOrEmpty(LoadAdditiveTo);
+			MenuScope menuScope = new MenuScope { game = this, label = thisLevel, keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, disabled = new List<Sprite>() };
+			SoundScope soundScope = new SoundScope { menu = menuScope, restoreSounds = new List<string> { null }, showMessages = new List<string>(), MoveDescription = new GroupsDescription.MoveDescription() };
+			soundScope.HandleSounds = soundScope.ChangeSounds;
+			LevelScope levelScope = new LevelScope { nextSounds = new List<string>(), groups = new List<GroupsDescription.Group>(), textDisplayRanks = new Dictionary<int, List<DecorativeTile>>() };
+			StateScope stateScope = new StateScope();
+			ControlStyleScope style = new ControlStyleScope
+			{
+				stateScope = stateScope,
+				levelScope = levelScope,
+				soundScope = soundScope,
+				menu = menuScope,
+				font = new SpriteFont[6],
+				textColor = new Color?[] { Color.White, null, null, null, null, null },
+				textScale = new Vector2?[] { Vector2.One, null, null, null, null, null },
+				particle = new string[6][],
+				sound = new string[6],
+				addedDecorativeTilesFiles = new Dictionary<string, KeyValuePair<List<int>, List<DecorativeTile>>>(),
+				slots = new List<KeyValuePair<float, int>>()
+			};
+			for (int i = 0; i < style.particle.Length; i++)
+				style.particle[i] = new string[0];
+			style.ApplyHandleButtonStates = style.ApplyButtonStates;
+			style.GetSpeedButtonSpeed = i => Settings.Speeds.Count > 0 ? Settings.Speeds[Math.Min(i, Settings.Speeds.Count - 1)] : 1f;
+
+			#region The GUI beneath
+			if (additive)
+			{
+				foreach (Sprite control in controls)
+					if (control.Enabled)
+					{
+						control.Enabled = false;
+						menuScope.disabled.Add(control);
+					}
+				LoadAdditiveCount++;
+			}
+			else
+			{
+				while (controls.Count > 0)
+				{
+					controls[0].Dispose();
+					controls.RemoveAt(0);
+				}
+				generics.Clear();
+				speedButtons.Clear();
+				buttonStates.Clear();
+				start = menu = restart = exit_level = set_joker = solve = viewReplay = replayBack = replayBackFull = replayForward = replayForwardFull = null;
+				speed = null;
+				LoadAdditiveCount = 0;
+			}
+			foreach (KeyValuePair<string, SoundEffectInstance> sound in currentSounds)
+				levelScope.nextSounds.Add(sound.Key);
+			if (!additive)
+				levelScope.nextSounds.AddRange(Settings.AmbientDefaults);
+			#endregion
+
+			#region Progress
+			Dictionary<string, ulong> progress = new Dictionary<string, ulong>();
+			List<string> progressLines = new List<string>(), autoloadOnces = new List<string>();
+			using (Stream stream = OpenStorageStream(Slot + Progress, FileMode.Open))
+				if (stream != null)
+					using (StreamReader reader = new StreamReader(stream))
+					{
+						string line;
+						ulong states;
+						while ((line = reader.ReadLine()) != null)
+							if (line == "[AutoloadOnce]" || autoloadOnces.Count > 0)
+								autoloadOnces.Add(line);
+							else if (!string.IsNullOrEmpty(line))
+							{
+								progressLines.Add(line);
+								if (line.Split().Length == 2 && ulong.TryParse(line.Split()[1], out states))
+									progress[line.Split()[0]] = states;
+							}
+					}
+			// 3 bits a level, the first level lowest; LockedLevelState reads
+			stateScope.ChangeState = (states, index, state) => state == LockedLevelState ? (states >> 3 * index) & 7 : states & ~(7ul << 3 * index) | (ulong)state << 3 * index;
+			stateScope.CheckAutoloadOnce = (autoload, number) =>
+			{
+				string path = autoload.EndsWith(".lvl") ? autoload.Substring(0, autoload.Length - ".lvl".Length) : autoload;
+				foreach (string line in autoloadOnces)
+					if (line.Split()[0] == path)
+						return false;
+				if (autoloadOnces.Count == 0)
+					autoloadOnces.Add("[AutoloadOnce]");
+				autoloadOnces.Add(path + " " + number.ToString("D4"));
+				using (StreamWriter writer = new StreamWriter(OpenStorageStream(Slot + Progress, FileMode.Create)))
+					writer.Write(string.Join("\r\n", progressLines) + "\r\n\r\n" + string.Join("\r\n", autoloadOnces) + "\r\n");
+				return true;
+			};
+			#endregion
+
+			#region GUI lines
+			Dictionary<string, string[]> spotLines = new Dictionary<string, string[]>();
+			string link = null;
+			foreach (string control in Settings.ControlDefaults)
+				style.ParseControlState(control.Split());
+			byte[] levelData = ContentLoad<byte[]>(thisLevel);
+			bool guiLines = false;
+			foreach (string line in levelData != null ? Encoding.UTF8.GetString(levelData).Split('\r', '\n') : new string[0])
+			{
+				string[] word = line.Trim().Split();
+				if (!guiLines)
+					guiLines = word[0] == "GameMode";
+				else if (!style.ParseControlState(word))
+				{
+					style.line = line;
+					if (word[0] == "Music" && word.Length > 1)
+						levelScope.nextSounds[0] = line.Trim().Substring("Music".Length).Trim();
+					else if (word[0] == "Ambient")
+						levelScope.nextSounds.Add(line.Trim().Substring("Ambient".Length).Trim());
+					else if (word[0] == "Spot" && word.Length > 1)
+						spotLines[word[1]] = word;
+					else if (word[0] == "SingleLineText")
+						style.gSingleLineText = true;
+					else if (word[0] == "PassNoFade")
+						style.passNoFade = true;
+					else if (word[0] == "Link" && word.Length > 1)
+						link = word[1];
+				}
+			}
+			#endregion
+
+			#region Controls
+			List<string> languages = new List<string>();
+			foreach (string prefix in new[] { "", "..\\" })
+				foreach (string file in GetFiles(prefix + "Languages\\", null))
+				{
+					string code = file.Substring((prefix + "Languages\\").Length).Split('\\')[0];
+					if (!languages.Contains(code))
+						languages.Add(code);
+				}
+			style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(languages.AsReadOnly(), null);
+			List<DecorativeTile> templates = new List<DecorativeTile>();
+			for (int i = tileCount; i < DecorativeTile.DecorativeTiles.Count; i++)
+				templates.Add(DecorativeTile.DecorativeTiles[i]);
+			foreach (DecorativeTile template in templates)
+			{
+				string name = PathGetFileName(template.Name), load = null;
+				int number = -1;
+				if (name.LastIndexOf('_') != -1 && int.TryParse(name.Substring(name.LastIndexOf('_') + 1), out number))
+					name = name.Substring(0, name.LastIndexOf('_'));
+				ButtonFunctions function;
+				if (!Enum.TryParse(name, out function) || !Enum.IsDefined(typeof(ButtonFunctions), function))
+					function = (ButtonFunctions)(-1);
+				if (function == (ButtonFunctions)(-1))
+					foreach (string target in levels)
+					{
+						string lvl = target.StartsWith("..\\") ? target.Substring("..\\".Length) : target;
+						if (lvl == template.Name + ".lvl" || lvl.StartsWith(template.Name + "\\"))
+							load = template.Name + ".lvl";
+					}
+				if (function == (ButtonFunctions)(-1) && load == null)
+					continue;
+
+				TextureSections texture = ContentLoad<TextureSections>(template.Name);
+				Control control;
+				if (function == ButtonFunctions.SoundsVolume || function == ButtonFunctions.MusicVolume || function == ButtonFunctions.AmbientVolume || function == ButtonFunctions.Speed && ContentLoad<TextureSections>(template.Name + "_Handle") != null)
+					control = new Slider(texture ?? Sprite.EmptyTexture, ContentLoad<TextureSections>(template.Name + "_Disabled"), ContentLoad<TextureSections>(template.Name + "_Handle"));
+				else
+					control = new Button(texture ?? Sprite.EmptyTexture, ContentLoad<TextureSections>(template.Name + "_Disabled"), ContentLoad<TextureSections>(template.Name + "_Over"), ContentLoad<TextureSections>(template.Name + "_Push"),
+						ContentLoad<SoundEffect>(template.Name + "_Overed") ?? ContentLoad<SoundEffect>(style.sound[1] ?? ""), ContentLoad<SoundEffect>(template.Name + "_Unover"),
+						ContentLoad<SoundEffect>(template.Name + "_Pushed") ?? ContentLoad<SoundEffect>(style.sound[2] ?? ""), ContentLoad<SoundEffect>(template.Name + "_Unpush") ?? ContentLoad<SoundEffect>(style.sound[0] ?? ""),
+						ContentLoad<SoundEffect>(template.Name + "_Action"));
+				control.Layer = template.Layer;
+				control.Position = template.Position;
+				control.Rotation = template.Rotation;
+				control.Font = style.font[0];
+				control.TextColor = style.textColor[0].Value;
+				control.TextScale = style.textScale[0].Value;
+				template.Dispose();
+
+				LevelButtonScope scope = new LevelButtonScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, control = control, fromTemplate = texture != null, load = load };
+				scope.LoadLevel = scope.LoadGroupedSpotLevel;
+				string text = load != null ? PathGetFileNameWithoutExtension(load) : function.ToString();
+				if (function == ButtonFunctions.LevelName && load == null)
+					text = PathGetFileNameWithoutExtension(LoadAdditiveTo ?? level);
+				else if (function == ButtonFunctions.SpotName && load == null)
+					text = PathGetFileName(GroupsDescription.LastLoadedSpot);
+				else if (function == ButtonFunctions.SpotNumber && load == null)
+				{
+					string current = LoadAdditiveTo ?? level;
+					int spotNumber = 0;
+					foreach (string target in levels)
+						if (PathGetDirectoryName(target) == PathGetDirectoryName(current) && string.CompareOrdinal(target, current) <= 0)
+							spotNumber++;
+					text = spotNumber.ToString(CultureInfo.InvariantCulture);
+				}
+				ad translation = new ad { kd = scope, ke = style, kf = stateScope, kg = levelScope, kh = soundScope, ki = menuScope, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
+				translation.translatedText = control.Text = Localization.Translate(text).Replace('_', ' ');
+				translation.UpdateTranslation = translation.kj;
+				translation.kj();
+				Localization.LanguageChanged += translation.UpdateTranslation;
+				control.Disposed += translation.kk;
+				string[][] particles = style.ApplyHandleButtonStates(control);
+				controls.Add(control);
+
+				Button button = control as Button;
+				ae functionScope = new ae { kl = scope, km = style, kn = stateScope, ko = levelScope, kp = soundScope, kq = menuScope, buttonFunction = function, loadAdditiveTo = LoadAdditiveTo };
+				if (load != null)
+				{
+					string[] spot;
+					spotLines.TryGetValue(PathGetFileName(template.Name), out spot);
+					for (int i = 2; spot != null && i + 1 < spot.Length; i += 2)
+						if (spot[i] == "Group")
+							number = int.Parse(spot[i + 1]);
+						else if (spot[i] == "BonusLevels")
+							scope.bonusLevels = int.Parse(spot[i + 1]);
+					button.Push += scope.LoadLevel;
+					if (!levels.Contains(load) && !levels.Contains("..\\" + load))
+					{
+						while (levelScope.groups.Count <= Math.Max(0, number))
+							levelScope.groups.Add(new GroupsDescription.Group(thisLevel));
+						GroupsDescription.Group.Spot groupSpot = new GroupsDescription.Group.Spot(template.Name, scope.bonusLevels, button, scope.LoadLevel);
+						progress.TryGetValue(load.Substring(0, load.Length - ".lvl".Length), out groupSpot.LevelsStates);
+						levelScope.groups[Math.Max(0, number)].Spots.Add(groupSpot);
+					}
+					continue;
+				}
+				switch (function)
+				{
+				case ButtonFunctions.Start:
+					if (start == null)
+						start = button;
+					button.Push += Start;
+					break;
+				case ButtonFunctions.Menu:
+					if (menu == null)
+						menu = button;
+					string pauseGUI;
+					if (additive && Settings.Assignments.TryGetValue("PauseGUI", out pauseGUI) && thisLevel != pauseGUI && thisLevel != pauseGUI + ".lvl")
+						button.Push += gf;
+					else
+						button.Push += MainMenu;
+					break;
+				case ButtonFunctions.Exit:
+					style.exitButton = button;
+					button.Push += MainMenu;
+					break;
+				case ButtonFunctions.Exit_Level:
+					if (exit_level == null)
+						exit_level = button;
+					button.Push += MainMenu;
+					break;
+				case ButtonFunctions.Restart:
+					if (restart == null)
+						restart = button;
+					button.Push += which =>
+					{
+						restarting = true;
+						ChangeLevel(0);
+					};
+					break;
+				case ButtonFunctions.Solve:
+				case ButtonFunctions.SolveEnd:
+					if (function == ButtonFunctions.Solve && solve == null)
+						solve = button;
+					button.Visible = solveSteps != -1;
+					button.Push += functionScope.ks;
+					break;
+				case ButtonFunctions.ViewReplay:
+					if (viewReplay == null)
+						viewReplay = button;
+					button.Visible = solveSteps != -1;
+					button.Push += which =>
+					{
+						LoadMode = LoadModes.ViewReplay;
+						ChangeLevel(0);
+					};
+					break;
+				case ButtonFunctions.ReplayBack:
+				case ButtonFunctions.ReplayBackFull:
+					if (function == ButtonFunctions.ReplayBack ? replayBack == null : replayBackFull == null)
+						if (function == ButtonFunctions.ReplayBack)
+							replayBack = button;
+						else
+							replayBackFull = button;
+					button.Push += which => ReplayStepBack(which == replayBackFull);
+					break;
+				case ButtonFunctions.ReplayForward:
+				case ButtonFunctions.ReplayForwardFull:
+					if (function == ButtonFunctions.ReplayForward ? replayForward == null : replayForwardFull == null)
+						if (function == ButtonFunctions.ReplayForward)
+							replayForward = button;
+						else
+							replayForwardFull = button;
+					button.Push += which => ReplayStepForward(which == replayForwardFull);
+					break;
+				case ButtonFunctions.Set_Joker:
+					if (set_joker == null)
+						set_joker = button;
+					button.Visible = jokerAvailable && jokers > 0;
+					button.Push += which =>
+					{
+						steps = -1;
+						_result = Results.Won;
+						MainMenu(null);
+					};
+					break;
+				case ButtonFunctions.Speed:
+					if (control is Slider)
+					{
+						if (speed == null)
+							speed = (Slider)control;
+						((Slider)control).Value = SimulationStepsPerSecond / 10;
+						((Slider)control).ValueChanged += gh;
+					}
+					else
+					{
+						speedButtons.Add(button);
+						button.Push += style.SelectSpeedButton;
+						control.Disposed += scope.RemoveSpeedButton;
+						if (Math.Abs(style.GetSpeedButtonSpeed(speedButtons.Count - 1) - SimulationStepsPerSecond) < 0.001f && texture != null)
+							button.Texture = ContentLoad<TextureSections>(texture.Name + "_Active") ?? texture;
+					}
+					break;
+				case ButtonFunctions.SoundsVolume:
+					((Slider)control).Value = SoundsVolume;
+					((Slider)control).ValueChanged += slider => SoundsVolume = slider.Value;
+					break;
+				case ButtonFunctions.MusicVolume:
+					((Slider)control).Value = MusicVolume;
+					((Slider)control).ValueChanged += slider => MusicVolume = slider.Value;
+					break;
+				case ButtonFunctions.AmbientVolume:
+					((Slider)control).Value = AmbientVolume;
+					((Slider)control).ValueChanged += slider => AmbientVolume = slider.Value;
+					break;
+				case ButtonFunctions.StepsDisplay:
+					ap stepsDisplay = new ap { nk = functionScope, nl = scope, nm = style, nn = stateScope, no = levelScope, np = soundScope, nq = menuScope, stepsDisplay = "StepsDisplay" };
+					stepsDisplay.UpdateStepsDisplay = stepsDisplay.nr;
+					DrawEnds += stepsDisplay.UpdateStepsDisplay;
+					control.Disposed += stepsDisplay.ns;
+					break;
+				case ButtonFunctions.Generic:
+					generics[button] = particles;
+					break;
+				case ButtonFunctions.ChooseSlot:
+					af chooseSlot = new af { kt = functionScope, ku = scope, kv = style, kw = stateScope, kx = levelScope, ky = soundScope, kz = menuScope, slot = "Slot" + Math.Max(0, number) + "\\", continuation = -1 };
+					button.Push += chooseSlot.la;
+					break;
+				case ButtonFunctions.ChooseSlotIcon:
+					ak chooseSlotIcon = new ak { lv = functionScope, lw = scope, lx = style, ly = stateScope, lz = levelScope, ma = soundScope, mb = menuScope, icon = Math.Max(0, number).ToString(CultureInfo.InvariantCulture) };
+					button.Push += chooseSlotIcon.mc;
+					using (Stream icon = OpenStorageStream(Slot + "Icon", FileMode.Open))
+						if (icon != null)
+						{
+							al skip = new al { md = chooseSlotIcon, me = functionScope, mf = scope, mg = style, mh = stateScope, mi = levelScope, mj = soundScope, mk = menuScope, skipChooseSlotIconCount = 2 };
+							skip.SkipChooseSlotIcon = skip.ml;
+							UpdateEnds += skip.SkipChooseSlotIcon;
+						}
+					break;
+				case ButtonFunctions.LanguageBack:
+				case ButtonFunctions.LanguageForward:
+					am language = new am { mm = functionScope, mn = scope, mo = style, mp = stateScope, mq = levelScope, mr = soundScope, ms = menuScope, direction = function == ButtonFunctions.LanguageBack ? -1 : 1 };
+					button.Push += language.mt;
+					break;
+				case ButtonFunctions.LanguageDisplay:
+					style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(style.languages.Key, control);
+					control.Texture = ContentLoad<TextureSections>(Language + "Language") ?? ContentLoad<TextureSections>("Language") ?? control.Texture;
+					break;
+				case ButtonFunctions.ToggleFullScreen:
+					aq toggleFullScreen = new aq { nt = functionScope, nu = scope, nv = style, nw = stateScope, nx = levelScope, ny = soundScope, nz = menuScope, toggleFullScreen = button, states = new[] { "_FullScreen", "_Windowed", template.Name } };
+					button.Texture = ContentLoad<TextureSections>(template.Name + toggleFullScreen.states[GraphicsDeviceManager.IsFullScreen ? 0 : 1]) ?? button.Texture;
+					button.Push += toggleFullScreen_Click(toggleFullScreen.toggleFullScreen, toggleFullScreen.states);
+					break;
+				case ButtonFunctions.Link:
+					an linkScope = new an { mu = functionScope, mv = scope, mw = style, mx = stateScope, my = levelScope, mz = soundScope, na = menuScope, link = link };
+					button.Push += linkScope.nb;
+					break;
+				case ButtonFunctions.Inbox:
+				case ButtonFunctions.MoreApps:
+					control.Visible = false;
+					break;
+				}
+			}
+			#endregion
+
+			#region Spots
+			foreach (GroupsDescription.Group group in levelScope.groups)
+			{
+				group.Spots.Sort(gg);
+				group.FirstUnsolvedSpot = group.Spots.Count;
+				for (int s = 0; s < group.Spots.Count; s++)
+				{
+					GroupsDescription.Group.Spot spot = group.Spots[s];
+					spot.State = GroupsDescription.LevelState.Mastered;
+					int count = 0;
+					foreach (string target in levels)
+						if ((target.StartsWith("..\\") ? target.Substring("..\\".Length) : target).StartsWith(spot.Name + "\\"))
+							count++;
+					for (int i = 0; i < count - spot.BonusLevels; i++)
+						spot.State = (GroupsDescription.LevelState)Math.Min((int)spot.State, (int)stateScope.ChangeState(spot.LevelsStates, i, LockedLevelState));
+					spot.ModeState = buttonStates[spot.Button];
+					spot.ModeState[0] = s > group.FirstUnsolvedSpot ? LockedLevelState : spot.State;
+					if (spot.State < GroupsDescription.LevelState.JokerSet && group.FirstUnsolvedSpot == group.Spots.Count)
+						group.FirstUnsolvedSpot = s;
+				}
+			}
+			GroupsDescription.GroupAndSpot selected = GroupsDescription.SelectedGroupAndSpot;
+			if (!additive && selected != null && selected.Group < levelScope.groups.Count && selected.Spot < levelScope.groups[selected.Group].Spots.Count)
+			{
+				GroupsDescription.SelectedGroupAndSpot = null;
+				levelScope.groups[selected.Group].Spots[selected.Spot].ButtonAction(levelScope.groups[selected.Group].Spots[selected.Spot].Button);
+			}
+			#endregion
+
+			soundScope.HandleSounds(levelScope.nextSounds);
+			soundsByLevel[thisLevel] = levelScope.nextSounds;
+
+			#region Escape
+			if (!additive)
+				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > 0 ? (Action<Button>)MainMenu : null;
+			else
+				EscapePressed = which =>
+				{
+					for (int i = controls.Count - 1; i >= menuScope.previousControlsCount; i--)
+					{
+						controls[i].Dispose();
+						controls.RemoveAt(i);
+					}
+					for (int i = DecorativeTile.DecorativeTiles.Count - 1; i >= tileCount; i--)
+						DecorativeTile.DecorativeTiles[i].Dispose();
+					foreach (Sprite control in menuScope.disabled)
+						control.Enabled = true;
+					EscapePressed = menuScope.keepEscapePressed;
+					if (--LoadAdditiveCount <= 0 && unPause)
+					{
+						unPause = false;
+						Simulating = true;
+						SetAnimationSpeed(SimulationStepsPerSecond);
+						AudibleSortedSpriteBatch.Sounds.Pause = false;
+					}
+					List<string> beneath = new List<string>();
+					foreach (KeyValuePair<string, SoundEffectInstance> sound in currentSounds)
+						if (beneath.Count == 0 || !soundScope.restoreSounds.Contains(sound.Key))
+							beneath.Add(beneath.Count == 0 ? soundScope.restoreSounds[0] ?? sound.Key : sound.Key);
+					soundScope.HandleSounds(beneath);
+				};
+			#endregion
+		}
+	}
+}

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Game
+{
+	[Collection("Game")]
+	public class GuiTests
+	{
+		static GameApp Game { get { return GameFixture.Game; } }
+
+		// Loads a level of the content as the program does when it changes level.
+		public static void Open(string level)
+		{
+			Game.Set("level", level);
+			Game.Call("LoadLevel");
+			Game.RunOneFrame();
+		}
+
+		public static List<Sprite> Controls { get { return Game.Get<List<Sprite>>("controls"); } }
+
+		public static Button Control(string text)
+		{
+			return (Button)Controls.Last(control => control.Text == text);
+		}
+
+		// A click on the button, as Button.Update raises it.
+		public static void Push(Button button)
+		{
+			var push = (Action<Button>)typeof(Button).GetField("Push", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(button);
+			push(button);
+			Game.RunOneFrame();
+		}
+
+		static void Escape()
+		{
+			Game.Get<Action<Button>>("EscapePressed")(null);
+		}
+
+		static GroupsDescriptionState State(Button button)
+		{
+			return (GroupsDescriptionState)(int)Game.Get<System.Collections.IDictionary>("buttonStates")[button].GetType().GetMethod("GetValue", new[] { typeof(int) }).Invoke(Game.Get<System.Collections.IDictionary>("buttonStates")[button], new object[] { 0 });
+		}
+
+		enum GroupsDescriptionState { Unknown = -3, VisitedJokerSet, Locked, Unvisited, Visited, JokerSet, Solved, Mastered }
+
+		[Fact]
+		public void TheInGameButtonsStartPauseOpenThePauseMenuRestartAndShowTheLevel()
+		{
+			Open("Levels\\01_Basics\\01_Start.lvl");
+			Assert.Equal("01 Start", Controls.Single(c => c.Position == new Vector2(0, -340)).Text);
+			Assert.Equal("Steps: 0 / 4", Controls.Single(c => c.Position == new Vector2(540, -330)).Text);
+			Assert.False(Control("Solve").Visible); // no solution kept yet
+
+			Push(Control("Start"));
+			Assert.True(Game.Simulating);
+			Assert.EndsWith("Resume", Control("Pause").Texture.Name);
+			Push(Control("Pause"));
+			Assert.False(Game.Simulating);
+			Push(Control("Go on"));
+
+			((Slider)Controls.Single(c => c is Slider)).Value = 0.5f;
+			Assert.Equal(5f, Game.SimulationStepsPerSecond);
+
+			Push(Control("Menu")); // the pause menu over the level
+			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount"));
+			Assert.False(Game.Simulating);
+			Assert.False(Controls.First(c => c.Text == "Restart").Enabled);
+			Escape();
+			Assert.Equal(0, Game.Get<int>("LoadAdditiveCount"));
+			Assert.True(Game.Simulating);
+			Assert.True(Controls.First(c => c.Text == "Restart").Enabled);
+
+			Game.DoSimulationStep();
+			Push(Control("Restart"));
+			Assert.Equal(0, Game.Get<int>("steps"));
+			Assert.False(Game.Simulating);
+		}
+
+		[Fact]
+		public void ASpotOpensItsLevelsAndAWinMarksThemSolvedInTheProgressKept()
+		{
+			Open("Levels\\000_Main.lvl");
+			Push(Control("01 Basics"));
+			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount")); // the spot's buttons lie over the menu
+			Assert.False(Control("02 More").Enabled);
+			Assert.Equal(GroupsDescriptionState.Locked, State(Control("02 Turns")));
+			Push(Control("02 Turns"));
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+			Escape();
+			Assert.True(Control("02 More").Enabled);
+
+			Push(Control("01 Basics"));
+			Push(Control("01 Start"));
+			Assert.Equal("Levels\\01_Basics\\01_Start.lvl", Game.Get<string>("level"));
+			var turn = Tile.Tiles.First(t => t.Name == "TurnRight");
+			turn.CurrentPosition = Tile.Tiles[0].CurrentPosition + new Vector2(2, 0);
+			turn.Layer = 0;
+			for (int i = 0; i < 10 && Game.Result == GameApp.Results.None; i++) Game.DoSimulationStep();
+			Assert.Equal(GameApp.Results.Won, Game.Result);
+			Game.Call("EndLevel", false, new GameTime());
+			Game.RunOneFrame();
+
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level")); // back in the menu, the spot open again
+			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
+			Assert.Equal(GroupsDescriptionState.Visited, State(Control("02 Turns")));
+			var progress = Path.Combine(GameFixture.Storage, "Slot0", "Progress");
+			Assert.StartsWith("Levels\\01_Basics " + (4 + (5 << 12)), File.ReadAllText(progress)); // 3 bits a level: Mastered, then after the 4 levels End
+
+			Open("Levels\\000_Main.lvl"); // as after a restart, from the progress kept
+			Push(Control("01 Basics"));
+			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
+		}
+
+		[Fact]
+		public void TheOptionsSlidersSetTheVolumesAndMenuGoesBack()
+		{
+			Open("Levels\\_000_Menu\\Options.lvl");
+			var music = (Slider)Controls.Single(c => c.Text == "MusicVolume");
+			music.Value = 0.25f;
+			Assert.Equal(0.25f, Game.Get<float>("MusicVolume"));
+			((Slider)Controls.Single(c => c.Text == "SoundsVolume")).Value = 0.5f;
+			Assert.Equal(0.5f, AudibleSortedSpriteBatch.Sounds.Volume);
+			Push(Control("Menu"));
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+		}
+
+		[Fact]
+		public void ALostLevelShowsItsOverlayWhoseRestartPlaysItAgain()
+		{
+			Open("Levels\\01_Basics\\01_Start.lvl");
+			Game.Result = GameApp.Results.Lost;
+			for (int i = 0; i < 120 && Game.Get<int>("LoadAdditiveCount") == 0; i++) Game.RunOneFrame();
+			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount"));
+			Assert.True(DecorativeTile.DecorativeTiles.Any(tile => tile.Name.EndsWith("\\LostBanner")));
+			Push(Control("Restart"));
+			Assert.Equal(GameApp.Results.None, Game.Result);
+			Assert.Equal(0, Game.Get<int>("LoadAdditiveCount"));
+			Assert.DoesNotContain(DecorativeTile.DecorativeTiles, tile => tile.Name.EndsWith("\\LostBanner"));
+		}
+	}
+}
