@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Game
@@ -27,6 +28,24 @@ namespace Game
 
 	[CollectionDefinition("Game")]
 	public class GameCollection : ICollectionFixture<GameFixture> { }
+
+	// What the player does with the mouse, done directly.
+	static class Player
+	{
+		// Drops an order of the stock on a cell of the map, as DrawGame does.
+		public static void Place(string order, Vector2 cell)
+		{
+			var game = GameFixture.Game;
+			var tile = Tile.Tiles.First(t => t.Name == order && !(bool)game.Call("IsOnMap", t.CurrentPosition, t.Layer));
+			var history = typeof(GameApp).Assembly.GetType("Game.OrderHistory");
+			tile.CurrentPosition = cell;
+			game.Set("lastReplaySteps", game.Get<int>("steps"));
+			history.GetMethod("Clear").Invoke(null, new object[] { game.Get<int>("steps") + 1 });
+			history.GetMethod("Record").Invoke(null, new object[] { game.Get<int>("steps"), tile, false });
+			tile.Layer = 0;
+			tile.Visible = true;
+		}
+	}
 
 	// The game's members that the program reaches from within.
 	static class Members

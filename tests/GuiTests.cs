@@ -14,22 +14,22 @@ namespace Game
 		static GameApp Game { get { return GameFixture.Game; } }
 
 		// Loads a level of the content as the program does when it changes level.
-		public static void Open(string level)
+		internal static void Open(string level)
 		{
 			Game.Set("level", level);
 			Game.Call("LoadLevel");
 			Game.RunOneFrame();
 		}
 
-		public static List<Sprite> Controls { get { return Game.Get<List<Sprite>>("controls"); } }
+		internal static List<Sprite> Controls { get { return Game.Get<List<Sprite>>("controls"); } }
 
-		public static Button Control(string text)
+		internal static Button Control(string text)
 		{
 			return (Button)Controls.Last(control => control.Text == text);
 		}
 
 		// A click on the button, as Button.Update raises it.
-		public static void Push(Button button)
+		internal static void Push(Button button)
 		{
 			var push = (Action<Button>)typeof(Button).GetField("Push", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(button);
 			push(button);
@@ -51,8 +51,8 @@ namespace Game
 		[Fact]
 		public void TheInGameButtonsStartPauseOpenThePauseMenuRestartAndShowTheLevel()
 		{
-			Open("Levels\\01_Basics\\01_Start.lvl");
-			Assert.Equal("01 Start", Controls.Single(c => c.Position == new Vector2(0, -340)).Text);
+			Open("Levels\\01_Basics\\02_Turns.lvl");
+			Assert.Equal("02 Turns", Controls.Single(c => c.Position == new Vector2(0, -340)).Text);
 			Assert.Equal("Steps: 0 / 4", Controls.Single(c => c.Position == new Vector2(540, -330)).Text);
 			Assert.False(Control("Solve").Visible); // no solution kept yet
 
@@ -97,9 +97,7 @@ namespace Game
 			Push(Control("01 Basics"));
 			Push(Control("01 Start"));
 			Assert.Equal("Levels\\01_Basics\\01_Start.lvl", Game.Get<string>("level"));
-			var turn = Tile.Tiles.First(t => t.Name == "TurnRight");
-			turn.CurrentPosition = Tile.Tiles[0].CurrentPosition + new Vector2(2, 0);
-			turn.Layer = 0;
+			Player.Place("TurnRight", Tile.Tiles[0].CurrentPosition + new Vector2(2, 0));
 			for (int i = 0; i < 10 && Game.Result == GameApp.Results.None; i++) Game.DoSimulationStep();
 			Assert.Equal(GameApp.Results.Won, Game.Result);
 			Game.Call("EndLevel", false, new GameTime());
@@ -136,7 +134,7 @@ namespace Game
 			Game.Result = GameApp.Results.Lost;
 			for (int i = 0; i < 120 && Game.Get<int>("LoadAdditiveCount") == 0; i++) Game.RunOneFrame();
 			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount"));
-			Assert.True(DecorativeTile.DecorativeTiles.Any(tile => tile.Name.EndsWith("\\LostBanner")));
+			Assert.Contains(DecorativeTile.DecorativeTiles, tile => tile.Name.EndsWith("\\LostBanner"));
 			Push(Control("Restart"));
 			Assert.Equal(GameApp.Results.None, Game.Result);
 			Assert.Equal(0, Game.Get<int>("LoadAdditiveCount"));

@@ -12,7 +12,7 @@ namespace Game
 
 		// Loads a level text as the game loads a level file (the orders in it are the player's stock, off the map);
 		// returns how far the map was moved to be centred.
-		public static Vector2 Load(string level)
+		internal static Vector2 Load(string level)
 		{
 			Game.Call("LoadLevel", new StringReader(level), null);
 			Game.RunOneFrame();

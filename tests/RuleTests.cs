@@ -24,9 +24,7 @@ namespace Game
 		// The player drops an order of the stock on a cell of the map.
 		void Place(string order, float x, float y)
 		{
-			var tile = Tile.Tiles.First(t => t.Name == order && !(bool)Game.Call("IsOnMap", t.CurrentPosition, t.Layer));
-			tile.CurrentPosition = offset + new Vector2(x, y);
-			tile.Layer = 0;
+			Player.Place(order, offset + new Vector2(x, y));
 		}
 
 		Vector2 Where(string name)

@@ -48,6 +48,8 @@ namespace Game
 			set
 			{
 				_result = value;
+				if (value == Results.Won && !viewingReplay)
+					saveReplayForLevel = level;
 				if (value == Results.None)
 					endLevelGUI = double.NaN;
 				else if (double.IsNaN(endLevelGUI) && !editorLaunched)
@@ -228,12 +230,53 @@ namespace Game
 			EndLevel()(gameTime);
 		}
 
+		/// <summary>
+		/// Brings the world back to the previous recorded step (full: to the start); the player may then go forward again.
+		/// </summary>
 		private void ReplayStepBack(bool full)
 		{
+			if (!double.IsNaN(endLevelGUI) && LoadAdditiveCount == 1 && EscapePressed != null)
+				EscapePressed(null);
+			lastReplaySteps = Math.Max(lastReplaySteps, steps);
+			ReplayStep(full ? 0 : steps - 1);
 		}
 
+		/// <summary>
+		/// Brings the world to the next step of the recorded orders (full: to the last).
+		/// </summary>
 		private void ReplayStepForward(bool full)
 		{
+			ReplayStep(full ? lastReplaySteps : steps + 1);
+		}
+
+		/// <summary>
+		/// Restores the latest recorded world not after target and plays the order history on from it up to target.
+		/// </summary>
+		private void ReplayStep(int target)
+		{
+			if (GameState == GameStates.Resume)
+				Start(null);
+			IsControlled = false;
+			Result = Results.None;
+			int recorded = StateBuffer.Instance.Latest(target);
+			if (recorded == int.MinValue)
+				return;
+			tileContentFolder = StateBuffer.Instance.Restore(recorded);
+			steps = Math.Max(recorded, 0);
+			if (recorded < 0)
+				PlaceOrders();
+			bool pause = AudibleSortedSpriteBatch.Sounds.Pause;
+			AudibleSortedSpriteBatch.Sounds.Pause = true;
+			while (steps < target && Result == Results.None)
+			{
+				StateBuffer.Instance.Record(steps, tileContentFolder);
+				DoSimulationStep();
+				PlaceOrders();
+			}
+			AudibleSortedSpriteBatch.Sounds.Pause = pause;
+			foreach (Tile tile in Tile.Tiles)
+				tile.Position = tile.CurrentPosition;
+			SetAnimationSpeed(0);
 		}
 	}
 }

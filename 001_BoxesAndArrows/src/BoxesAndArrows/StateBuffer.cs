@@ -23,6 +23,7 @@ namespace Game
 			public string ContentFolder;
 			public Vector2 CurrentPosition;
 			public int Layer;
+			public int UpdateOrder;
 			public bool Visible;
 			public string Animation;
 			public readonly List<KeyValuePair<FieldInfo, object>> Fields = new List<KeyValuePair<FieldInfo, object>>();
@@ -91,6 +92,7 @@ namespace Game
 			{
 				Tile tile = Create(tileState);
 				tile.Layer = tileState.Layer;
+				tile.UpdateOrder = tileState.UpdateOrder;
 				tile.Visible = tileState.Visible;
 				if (tileState.Order != null)
 				{
@@ -108,7 +110,7 @@ namespace Game
 
 		static TileState Capture(Tile tile, State state)
 		{
-			TileState tileState = new TileState { Type = tile.GetType(), ContentFolder = tile.ContentFolder, CurrentPosition = tile.CurrentPosition, Layer = tile.Layer, Visible = tile.Visible, Animation = tile.Animation };
+			TileState tileState = new TileState { Type = tile.GetType(), ContentFolder = tile.ContentFolder, CurrentPosition = tile.CurrentPosition, Layer = tile.Layer, UpdateOrder = tile.UpdateOrder, Visible = tile.Visible, Animation = tile.Animation };
 			for (Type type = tile.GetType(); type != typeof(Tile); type = type.BaseType)
 				foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
