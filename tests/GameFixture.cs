@@ -23,6 +23,11 @@ namespace Game
 			Game = new GameApp(new string[0]);
 			Game.RunOneFrame();
 			Game.Get<GameApp.SettingsValue>("Settings").FadeDuration = 0;
+			Input.UseTouchPanel = true; // a touch opens the black start cover
+			Player.Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Pressed, 0, Vector2.Zero);
+			Player.Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Released, 0, Vector2.Zero);
+			Game.RunOneFrame();
+			Input.UseTouchPanel = false;
 		}
 	}
 
@@ -30,7 +35,7 @@ namespace Game
 	public class GameCollection : ICollectionFixture<GameFixture> { }
 
 	// What the player does with the mouse, done directly.
-	static class Player
+	static partial class Player
 	{
 		// Drops an order of the stock on a cell of the map, as DrawGame does.
 		public static void Place(string order, Vector2 cell)
@@ -44,6 +49,28 @@ namespace Game
 			history.GetMethod("Record").Invoke(null, new object[] { game.Get<int>("steps"), tile, false });
 			tile.Layer = 0;
 			tile.Visible = true;
+		}
+	}
+
+	static partial class Player
+	{
+		// The keys held down, as SDL reports them.
+		public static void Hold(params Microsoft.Xna.Framework.Input.Keys[] keys)
+		{
+			var held = (System.Collections.Generic.List<Microsoft.Xna.Framework.Input.Keys>)typeof(Microsoft.Xna.Framework.Input.Keyboard).GetField("_keys", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			held.Clear();
+			held.AddRange(keys);
+			GameFixture.Game.RunOneFrame();
+		}
+
+		static int finger;
+
+		// A finger on the touch panel, over the point of a layer.
+		public static void Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState state, int layer, Vector2 point)
+		{
+			var screen = Vector2.Transform(point + 0.5f * new Vector2(Sprite.Layers[layer].Base.Width, Sprite.Layers[layer].Base.Height), Matrix.Invert(Sprite.Layers[layer].FromViewport));
+			typeof(Microsoft.Xna.Framework.Input.Touch.TouchPanel).GetMethod("AddEvent", BindingFlags.Static | BindingFlags.NonPublic, new[] { typeof(int), typeof(Microsoft.Xna.Framework.Input.Touch.TouchLocationState), typeof(Vector2) }).Invoke(null, new object[] { state == Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Pressed ? ++finger : finger, state, screen });
+			GameFixture.Game.RunOneFrame();
 		}
 	}
 

@@ -14,6 +14,7 @@ namespace Game
 		// returns how far the map was moved to be centred.
 		internal static Vector2 Load(string level)
 		{
+			Game.Set("level", "");
 			Game.Call("LoadLevel", new StringReader(level), null);
 			Game.RunOneFrame();
 			var first = level.Split(' ', '\n');

@@ -45,6 +45,8 @@ namespace Game
                 file.WriteLine("GameMode " + GameMode);
                 if (GameMode == GameModes.Pathfinder)
                     file.WriteLine("WinningCondition " + WinningCondition);
+                if (!float.IsNaN(timeLimit))
+                    file.WriteLine("TimeLimit " + timeLimit.ToString(CultureInfo.InvariantCulture));
                 file.WriteLine("StepsLimit " + stepsLimit);
                 file.WriteLine("DefaultSpeed " + defaultSpeed.ToString(CultureInfo.InvariantCulture));
             }

@@ -68,6 +68,7 @@ namespace Game
 				start = menu = restart = exit_level = set_joker = solve = viewReplay = replayBack = replayBackFull = replayForward = replayForwardFull = null;
 				speed = null;
 				LoadAdditiveCount = 0;
+				Input.Enabled = true;
 			}
 			foreach (KeyValuePair<string, SoundEffectInstance> sound in currentSounds)
 				levelScope.nextSounds.Add(sound.Key);
@@ -99,9 +100,8 @@ namespace Game
 			stateScope.CheckAutoloadOnce = (autoload, number) =>
 			{
 				string path = autoload.EndsWith(".lvl") ? autoload.Substring(0, autoload.Length - ".lvl".Length) : autoload;
-				foreach (string line in autoloadOnces)
-					if (line.Split()[0] == path)
-						return false;
+				if (AutoloadedOnce(autoloadOnces, path))
+					return false;
 				if (autoloadOnces.Count == 0)
 					autoloadOnces.Add("[AutoloadOnce]");
 				autoloadOnces.Add(path + " " + number.ToString("D4"));
@@ -113,7 +113,9 @@ namespace Game
 
 			#region GUI lines
 			Dictionary<string, string[]> spotLines = new Dictionary<string, string[]>();
-			string link = null;
+			List<string[]> texts = new List<string[]>(), frames = new List<string[]>();
+			string link = null, textTemplate = null, autoload = null;
+			string[] tutorial = null;
 			foreach (string control in Settings.ControlDefaults)
 				style.ParseControlState(control.Split());
 			byte[] levelData = ContentLoad<byte[]>(thisLevel);
@@ -138,6 +140,18 @@ namespace Game
 						style.passNoFade = true;
 					else if (word[0] == "Link" && word.Length > 1)
 						link = word[1];
+					else if (word[0] == "Text" && word.Length > 2)
+						texts.Add(word);
+					else if (word[0] == "TextTemplate" && word.Length > 1)
+						textTemplate = word[1];
+					else if (word[0] == "Frame" && word.Length > 2)
+						frames.Add(word);
+					else if (word[0] == "Message" && word.Length > 1)
+						soundScope.showMessages.Add(line.Trim());
+					else if (word[0] == "Tutorial")
+						tutorial = word;
+					else if (word[0].StartsWith("AutoloadOnce") && word.Length > 1)
+						autoload = line.Trim();
 				}
 			}
 			#endregion
@@ -155,9 +169,32 @@ namespace Game
 			List<DecorativeTile> templates = new List<DecorativeTile>();
 			for (int i = tileCount; i < DecorativeTile.DecorativeTiles.Count; i++)
 				templates.Add(DecorativeTile.DecorativeTiles[i]);
+			// decorations and music shown with the texts of some ranks
+			foreach (string[] frame in frames)
+			{
+				int frameTiles = DecorativeTile.DecorativeTiles.Count;
+				Action<Button> escapePressed = EscapePressed;
+				if (LoadOver(frame[1]))
+				{
+					EscapePressed = escapePressed;
+					LoadAdditiveCount--;
+					List<int> ranks = new List<int>();
+					for (int i = 2; i < frame.Length; i++)
+						ranks.Add(int.Parse(frame[i]));
+					List<DecorativeTile> tiles = new List<DecorativeTile>();
+					for (int i = frameTiles; i < DecorativeTile.DecorativeTiles.Count; i++)
+						tiles.Add(DecorativeTile.DecorativeTiles[i]);
+					style.addedDecorativeTilesFiles[frame[1]] = new KeyValuePair<List<int>, List<DecorativeTile>>(ranks, tiles);
+				}
+			}
 			foreach (DecorativeTile template in templates)
 			{
 				string name = PathGetFileName(template.Name), load = null;
+				if (name == textTemplate)
+				{
+					style.textDisplayDecorativeTileTemplate = template;
+					template.Visible = false;
+				}
 				int number = -1;
 				if (name.LastIndexOf('_') != -1 && int.TryParse(name.Substring(name.LastIndexOf('_') + 1), out number))
 					name = name.Substring(0, name.LastIndexOf('_'));
@@ -389,11 +426,47 @@ namespace Game
 					an linkScope = new an { mu = functionScope, mv = scope, mw = style, mx = stateScope, my = levelScope, mz = soundScope, na = menuScope, link = link };
 					button.Push += linkScope.nb;
 					break;
+				case ButtonFunctions.ShowAutoloadOnce:
+					ao showAutoloadOnce = new ao { nc = functionScope, nd = scope, ne = style, nf = stateScope, ng = levelScope, nh = soundScope, ni = menuScope, loadLevel = autoload != null ? autoload.Split()[1] + ".lvl" : null };
+					button.Visible = showAutoloadOnce.loadLevel != null && AutoloadedOnce(autoloadOnces, showAutoloadOnce.loadLevel);
+					button.Push += showAutoloadOnce.nj;
+					break;
 				case ButtonFunctions.Inbox:
 				case ButtonFunctions.MoreApps:
 					control.Visible = false;
 					break;
 				}
+			}
+			#endregion
+
+			#region Texts
+			texts.Sort((lhs, rhs) => int.Parse(lhs[2]).CompareTo(int.Parse(rhs[2])));
+			List<float> border = new List<float>();
+			foreach (string value in string.Join(" ", Settings.TextBorderLeftTopRightBottomOrAll).Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+				border.Add(float.Parse(value, CultureInfo.InvariantCulture));
+			Vector2 leftTop = border.Count > 0 ? new Vector2(border[0], border[Math.Min(1, border.Count - 1)]) : Vector2.Zero;
+			Vector2 rightBottom = border.Count > 3 ? new Vector2(border[2], border[3]) : leftTop;
+			foreach (string[] text in texts)
+				foreach (DecorativeTile tile in templates)
+					if (PathGetFileName(tile.Name) == text[1] && DecorativeTile.DecorativeTiles.Contains(tile))
+					{
+						ac display = new ac { ka = menuScope, jz = soundScope, jy = levelScope, jx = stateScope, jw = style, decorativeTile = tile, textPlacementWidthHeight = tile, rank = int.Parse(text[2]), leftTopBorder = leftTop, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0].Value, _textScale = style.textScale[0].Value, currentLine = 1 };
+						display.jv = new LevelButtonScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, load = text.Length > 3 ? text[3] + ".lvl" : null };
+						display.jv.LoadLevel = display.jv.LoadGroupedSpotLevel;
+						display.pages = MultilineTextDisplay.GetPages(display._font, display._textScale, tile.Name, tile, leftTop, rightBottom);
+						if (display.pages == null || display.pages.Count == 0)
+							continue;
+						if (!levelScope.textDisplayRanks.ContainsKey(display.rank))
+							levelScope.textDisplayRanks[display.rank] = new List<DecorativeTile>();
+						levelScope.textDisplayRanks[display.rank].Add(tile);
+						tile.Disposed += (sender, e) => display.detach = true;
+						display.ShowText = display.kc;
+						DrawEnds += display.ShowText;
+					}
+			foreach (int rank in levelScope.textDisplayRanks.Keys)
+			{
+				levelScope.currentTextDisplayRank = rank;
+				break;
 			}
 			#endregion
 
@@ -429,9 +502,21 @@ namespace Game
 			soundScope.HandleSounds(levelScope.nextSounds);
 			soundsByLevel[thisLevel] = levelScope.nextSounds;
 
+			if (autoload != null && !AutoloadedOnce(autoloadOnces, autoload.Split()[1]))
+			{
+				autoloadOnce = autoload;
+				DrawEnds += LoadAutoloadOnce(stateScope.CheckAutoloadOnce, thisLevel);
+			}
+			if (tutorial != null)
+			{
+				TutorialScope tutorialScope = new TutorialScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, tutorialSettings = tutorial, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0].Value, _textScale = style.textScale[0].Value };
+				tutorialScope.Tutorial = tutorialScope.RunTutorial;
+				DrawEnds += tutorialScope.Tutorial;
+			}
+
 			#region Escape
 			if (!additive)
-				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > 0 ? (Action<Button>)MainMenu : null;
+				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > 0 && levelScope.textDisplayRanks.Count == 0 ? (Action<Button>)MainMenu : null;
 			else
 				EscapePressed = which =>
 				{
@@ -459,6 +544,44 @@ namespace Game
 					soundScope.HandleSounds(beneath);
 				};
 			#endregion
+
+			if (soundScope.showMessages.Count > 0)
+			{
+				soundScope.messagesPresent = true;
+				NextMessage(soundScope, file =>
+				{
+					if (!LoadOver(file))
+						return false;
+					endLevelGUI = 0;
+					return true;
+				})();
+			}
+		}
+
+		/// <summary>
+		/// Loads a level over the one shown (as an overlay); false if there is no such level.
+		/// </summary>
+		private bool LoadOver(string file)
+		{
+			int current = levels.IndexOf(level), over = levels.IndexOf(file.EndsWith(".lvl") ? file : file + ".lvl");
+			if (over == -1)
+				over = levels.IndexOf("..\\" + (file.EndsWith(".lvl") ? file : file + ".lvl"));
+			if (current == -1 || over == -1)
+				return false;
+			string shown = level;
+			LoadAdditiveTo = level;
+			ChangeLevel(over - current);
+			LoadAdditiveTo = null;
+			level = shown;
+			return true;
+		}
+
+		private static bool AutoloadedOnce(List<string> autoloadOnces, string autoload)
+		{
+			foreach (string line in autoloadOnces)
+				if (line.Split()[0] + ".lvl" == autoload || line.Split()[0] + ".lvl" == autoload + ".lvl")
+					return true;
+			return false;
 		}
 	}
 }
