@@ -72,6 +72,20 @@ namespace Game
 			typeof(Microsoft.Xna.Framework.Input.Touch.TouchPanel).GetMethod("AddEvent", BindingFlags.Static | BindingFlags.NonPublic, new[] { typeof(int), typeof(Microsoft.Xna.Framework.Input.Touch.TouchLocationState), typeof(Vector2) }).Invoke(null, new object[] { state == Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Pressed ? ++finger : finger, state, screen });
 			GameFixture.Game.RunOneFrame();
 		}
+
+		// An order dragged by a finger from the stock to a cell of the map.
+		public static void Drag(Tile order, Vector2 cell)
+		{
+			Input.UseTouchPanel = true;
+			try
+			{
+				Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Pressed, order.Layer, order.CurrentPosition);
+				Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Moved, 0, cell);
+				Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Released, 0, cell);
+				GameFixture.Game.RunOneFrame();
+			}
+			finally { Input.UseTouchPanel = false; }
+		}
 	}
 
 	// The game's members that the program reaches from within.

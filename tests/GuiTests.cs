@@ -51,8 +51,9 @@ namespace Game
 		[Fact]
 		public void TheInGameButtonsStartPauseOpenThePauseMenuRestartAndShowTheLevel()
 		{
-			Open("Levels\\01_Basics\\02_Turns.lvl");
+			Open("Levels\\Story\\01_Rob\\02_Turns.lvl");
 			Assert.Equal("02 Turns", Controls.Single(c => c.Position == new Vector2(0, -340)).Text);
+			Game.RunOneFrame(); // the display shows what the frame before counted
 			Assert.Equal("Steps: 0 / 4", Controls.Single(c => c.Position == new Vector2(540, -330)).Text);
 			Assert.False(Control("Solve").Visible); // no solution kept yet
 
@@ -85,18 +86,18 @@ namespace Game
 		public void ASpotOpensItsLevelsAndAWinMarksThemSolvedInTheProgressKept()
 		{
 			Open("Levels\\000_Main.lvl");
-			Push(Control("01 Basics"));
+			Push(Control("Basics"));
 			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount")); // the spot's buttons lie over the menu
-			Assert.False(Control("02 More").Enabled);
+			Assert.False(Control("More").Enabled);
 			Assert.Equal(GroupsDescriptionState.Locked, State(Control("02 Turns")));
 			Push(Control("02 Turns"));
 			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
 			Escape();
-			Assert.True(Control("02 More").Enabled);
+			Assert.True(Control("More").Enabled);
 
-			Push(Control("01 Basics"));
+			Push(Control("Basics"));
 			Push(Control("01 Start"));
-			Assert.Equal("Levels\\01_Basics\\01_Start.lvl", Game.Get<string>("level"));
+			Assert.Equal("Levels\\Story\\01_Rob\\01_Start.lvl", Game.Get<string>("level"));
 			Player.Place("TurnRight", Tile.Tiles[0].CurrentPosition + new Vector2(2, 0));
 			for (int i = 0; i < 10 && Game.Result == GameApp.Results.None; i++) Game.DoSimulationStep();
 			Assert.Equal(GameApp.Results.Won, Game.Result);
@@ -107,10 +108,10 @@ namespace Game
 			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
 			Assert.Equal(GroupsDescriptionState.Visited, State(Control("02 Turns")));
 			var progress = Path.Combine(GameFixture.Storage, "Slot0", "Progress");
-			Assert.StartsWith("Levels\\01_Basics " + (4 + (5 << 12)), File.ReadAllText(progress)); // 3 bits a level: Mastered, then after the 4 levels End
+			Assert.StartsWith("Levels\\Story\\01_Rob " + (4 + (5 << 12)), File.ReadAllText(progress)); // 3 bits a level: Mastered, then after the 4 levels End
 
 			Open("Levels\\000_Main.lvl"); // as after a restart, from the progress kept
-			Push(Control("01 Basics"));
+			Push(Control("Basics"));
 			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
 		}
 
@@ -118,19 +119,41 @@ namespace Game
 		public void TheOptionsSlidersSetTheVolumesAndMenuGoesBack()
 		{
 			Open("Levels\\_000_Menu\\Options.lvl");
-			var music = (Slider)Controls.Single(c => c.Text == "MusicVolume");
+			var music = (Slider)Controls.Single(c => c.Text == "Music");
 			music.Value = 0.25f;
 			Assert.Equal(0.25f, Game.Get<float>("MusicVolume"));
-			((Slider)Controls.Single(c => c.Text == "SoundsVolume")).Value = 0.5f;
+			((Slider)Controls.Single(c => c.Text == "Sounds")).Value = 0.5f;
 			Assert.Equal(0.5f, AudibleSortedSpriteBatch.Sounds.Volume);
 			Push(Control("Menu"));
 			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
 		}
 
+		static string Translate(string id)
+		{
+			return (string)typeof(GameApp).Assembly.GetType("Game.Localization").GetMethod("Translate").Invoke(null, new object[] { id });
+		}
+
+		[Fact]
+		public void TheLanguageButtonsSwitchTheLanguageAndTranslateTheControls()
+		{
+			Open("Levels\\_000_Menu\\Options.lvl");
+			for (int i = 0; i < 3 && Control("<").Enabled && !Controls.Any(c => c.Text == "Deutsch"); i++)
+				Push(Control(">"));
+			Assert.Equal("Languages\\de\\", Game.Language);
+			Assert.Equal("Menü", Controls.Last(c => c.Position == new Vector2(0, 260)).Text); // translated again
+			Assert.Equal("Languages\\de\\Language", Controls.Single(c => c.Position == new Vector2(0, 120)).Texture.Name);
+			Assert.Equal("Kisten und Pfeile", Translate("Game Title"));
+			Assert.Equal("Unknown_Id", Translate("Unknown_Id")); // a missing id shows itself
+
+			Push(Control("<"));
+			Assert.Equal("Menu", Controls.Last(c => c.Position == new Vector2(0, 260)).Text);
+			Assert.Equal("English", Controls.Single(c => c.Position == new Vector2(0, 120)).Text);
+		}
+
 		[Fact]
 		public void ALostLevelShowsItsOverlayWhoseRestartPlaysItAgain()
 		{
-			Open("Levels\\01_Basics\\01_Start.lvl");
+			Open("Levels\\Story\\01_Rob\\01_Start.lvl");
 			Game.Result = GameApp.Results.Lost;
 			for (int i = 0; i < 120 && Game.Get<int>("LoadAdditiveCount") == 0; i++) Game.RunOneFrame();
 			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount"));

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Input.Touch;
 using Xunit;
 
 namespace Game
@@ -93,19 +92,8 @@ namespace Game
 			Player.Hold();
 			Game.RunOneFrame();
 			Assert.Equal(new Vector2(0, -1), Game.Get<Vector2>("tutorial"));
-			var order = Tile.Tiles.First(t => t.Name == "TurnRight");
-			Input.UseTouchPanel = true;
-			try
-			{
-				foreach (var cell in new[] { new Vector2(-1, -1), new Vector2(0, -1) })
-				{
-					Player.Touch(TouchLocationState.Pressed, order.Layer, order.CurrentPosition);
-					Player.Touch(TouchLocationState.Moved, 0, cell);
-					Player.Touch(TouchLocationState.Released, 0, cell);
-					Game.RunOneFrame();
-				}
-			}
-			finally { Input.UseTouchPanel = false; }
+			foreach (var cell in new[] { new Vector2(-1, -1), new Vector2(0, -1) })
+				Player.Drag(Tile.Tiles.First(t => t.Name == "TurnRight"), cell);
 			Assert.DoesNotContain(Tile.Tiles, t => t.Name == "TurnRight" && t.CurrentPosition == new Vector2(-1, -1));
 			Assert.Contains(Tile.Tiles, t => t.Name == "TurnRight" && t.CurrentPosition == new Vector2(0, -1));
 		}

@@ -23,7 +23,7 @@ namespace Game
 		[Fact]
 		public void StepBackThenForwardReturnsTheSameWorldAndFullBackTheStart()
 		{
-			GuiTests.Open("Levels\\01_Basics\\01_Start.lvl");
+			GuiTests.Open("Levels\\Story\\01_Rob\\01_Start.lvl");
 			PlaceTurnRight();
 			var start = World();
 			for (int i = 0; i < 3; i++) Game.DoSimulationStep();
@@ -43,13 +43,13 @@ namespace Game
 		[Fact]
 		public void TheBestSolutionIsKeptAndItsReplayWins()
 		{
-			GuiTests.Open("Levels\\01_Basics\\01_Start.lvl");
+			GuiTests.Open("Levels\\Story\\01_Rob\\01_Start.lvl");
 			PlaceTurnRight();
 			while (Game.Result == GameApp.Results.None) Game.DoSimulationStep();
 			Assert.Equal(GameApp.Results.Won, Game.Result);
 			var won = Game.Get<int>("steps");
 			GuiTests.Push(GuiTests.Control("Restart")); // loading anew keeps the solution
-			Assert.StartsWith(won + "\n0 TurnRight 0 -1", File.ReadAllText(Path.Combine(GameFixture.Storage, "Slot0", "Levels", "01_Basics", "01_Start.lvl")).Replace("\r", ""));
+			Assert.StartsWith(won + "\n0 TurnRight 0 -1", File.ReadAllText(Path.Combine(GameFixture.Storage, "Slot0", "Levels", "Story", "01_Rob", "01_Start.lvl")).Replace("\r", ""));
 
 			GuiTests.Push(GuiTests.Control("Replay"));
 			Assert.True(Game.Get<bool>("viewingReplay"));

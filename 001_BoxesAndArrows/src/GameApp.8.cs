@@ -71,7 +71,8 @@ namespace Game
 				Input.Enabled = true;
 			}
 			foreach (KeyValuePair<string, SoundEffectInstance> sound in currentSounds)
-				levelScope.nextSounds.Add(sound.Key);
+				if (additive || levelScope.nextSounds.Count == 0) // the music goes on, the ambient loops are the level's own
+					levelScope.nextSounds.Add(sound.Key);
 			if (!additive)
 				levelScope.nextSounds.AddRange(Settings.AmbientDefaults);
 			#endregion
@@ -161,7 +162,7 @@ namespace Game
 			foreach (string prefix in new[] { "", "..\\" })
 				foreach (string file in GetFiles(prefix + "Languages\\", null))
 				{
-					string code = file.Substring((prefix + "Languages\\").Length).Split('\\')[0];
+					string code = file.Substring(file.IndexOf("Languages\\") + "Languages\\".Length).Split('\\')[0];
 					if (!languages.Contains(code))
 						languages.Add(code);
 				}
