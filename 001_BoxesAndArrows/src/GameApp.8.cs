@@ -580,7 +580,7 @@ namespace Game
 		private static bool AutoloadedOnce(List<string> autoloadOnces, string autoload)
 		{
 			foreach (string line in autoloadOnces)
-				if (line.Split()[0] + ".lvl" == autoload || line.Split()[0] + ".lvl" == autoload + ".lvl")
+				if (line.Split()[0] == autoload || line.Split()[0] + ".lvl" == autoload)
 					return true;
 			return false;
 		}
