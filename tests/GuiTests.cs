@@ -109,6 +109,16 @@ namespace Game
 			Assert.Equal(GroupsDescriptionState.Visited, State(Control("02 Turns")));
 			var progress = Path.Combine(GameFixture.Storage, "Slot0", "Progress");
 			Assert.StartsWith("Levels\\Story\\01_Rob " + (4 + (5 << 12)), File.ReadAllText(progress)); // 3 bits a level: Mastered, then after the 4 levels End
+			Escape(); // the spot opened again closes as the first one did
+			Assert.True(Control("More").Enabled);
+
+			Push(Control("Basics"));
+			Assert.True(Control("01 Start").Position.Y < Control("02 Turns").Position.Y); // in the order of the first opening
+			Push(Control("01 Start"));
+			Push(Control("Leave")); // a visit does not lower the state
+			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
+			Assert.Equal(GroupsDescriptionState.Visited, State(Control("02 Turns")));
+			Assert.StartsWith("Levels\\Story\\01_Rob " + (4 + (5 << 12)), File.ReadAllText(progress));
 
 			Open("Levels\\000_Main.lvl"); // as after a restart, from the progress kept
 			Push(Control("Basics"));

@@ -96,8 +96,8 @@ namespace Game
 									progress[line.Split()[0]] = states;
 							}
 					}
-			// 3 bits a level, the first level lowest; LockedLevelState reads
-			stateScope.ChangeState = (states, index, state) => state == LockedLevelState ? (states >> 3 * index) & 7 : states & ~(7ul << 3 * index) | (ulong)state << 3 * index;
+			// 3 bits a level, the first level lowest; LockedLevelState reads; a state never falls
+			stateScope.ChangeState = (states, index, state) => state == LockedLevelState ? (states >> 3 * index) & 7 : states & ~(7ul << 3 * index) | (ulong)Math.Max((int)state, (int)((states >> 3 * index) & 7)) << 3 * index;
 			stateScope.CheckAutoloadOnce = (autoload, number) =>
 			{
 				string path = autoload.EndsWith(".lvl") ? autoload.Substring(0, autoload.Length - ".lvl".Length) : autoload;
@@ -492,12 +492,6 @@ namespace Game
 						group.FirstUnsolvedSpot = s;
 				}
 			}
-			GroupsDescription.GroupAndSpot selected = GroupsDescription.SelectedGroupAndSpot;
-			if (!additive && selected != null && selected.Group < levelScope.groups.Count && selected.Spot < levelScope.groups[selected.Group].Spots.Count)
-			{
-				GroupsDescription.SelectedGroupAndSpot = null;
-				levelScope.groups[selected.Group].Spots[selected.Spot].ButtonAction(levelScope.groups[selected.Group].Spots[selected.Spot].Button);
-			}
 			#endregion
 
 			soundScope.HandleSounds(levelScope.nextSounds);
@@ -526,6 +520,7 @@ namespace Game
 						controls[i].Dispose();
 						controls.RemoveAt(i);
 					}
+					generics.Clear(); // the generic buttons went with their GUI; a new GUI hands its own out in order
 					for (int i = DecorativeTile.DecorativeTiles.Count - 1; i >= tileCount; i--)
 						DecorativeTile.DecorativeTiles[i].Dispose();
 					foreach (Sprite control in menuScope.disabled)
@@ -545,6 +540,14 @@ namespace Game
 					soundScope.HandleSounds(beneath);
 				};
 			#endregion
+
+			// the spot that was open before the level, open again over this GUI as a click opens it
+			GroupsDescription.GroupAndSpot selected = GroupsDescription.SelectedGroupAndSpot;
+			if (!additive && selected != null && selected.Group < levelScope.groups.Count && selected.Spot < levelScope.groups[selected.Group].Spots.Count)
+			{
+				GroupsDescription.SelectedGroupAndSpot = null;
+				levelScope.groups[selected.Group].Spots[selected.Spot].ButtonAction(levelScope.groups[selected.Group].Spots[selected.Spot].Button);
+			}
 
 			if (soundScope.showMessages.Count > 0)
 			{
