@@ -126,6 +126,31 @@ namespace Game
 		}
 
 		[Fact]
+		public void AWinAtTheHighestSpeedKeepsItsStepsWhileTheEndIsShown()
+		{
+			var progress = Path.Combine(GameFixture.Storage, "Slot0", "Progress");
+			var solution = Path.Combine(GameFixture.Storage, "Slot0", "Levels", "Story", "01_Rob", "01_Start.lvl");
+			Directory.CreateDirectory(Path.GetDirectoryName(solution));
+			File.Delete(progress);
+			File.Delete(solution);
+			Open("Levels\\000_Main.lvl");
+			Push(Control("Basics"));
+			Push(Control("01 Start"));
+			Player.Place("TurnRight", Tile.Tiles[0].CurrentPosition + new Vector2(2, 0));
+			((Slider)Controls.Single(c => c is Slider)).Value = 1; // 10 steps a second
+			Push(Control("Start"));
+			for (int i = 0; i < 300 && Game.Result == GameApp.Results.None; i++) Game.RunOneFrame();
+			for (int i = 0; i < 120; i++) Game.RunOneFrame(); // the end of the level shown for two seconds
+			Assert.Equal(5, Game.Get<int>("steps"));
+
+			Game.Call("EndLevel", false, new GameTime());
+			Game.RunOneFrame();
+			Assert.Equal(GroupsDescriptionState.Mastered, State(Control("01 Start")));
+			Assert.StartsWith("5\n", File.ReadAllText(solution).Replace("\r", ""));
+			File.Delete(progress); // 02 Turns locked again for the other tests
+		}
+
+		[Fact]
 		public void TheOptionsSlidersSetTheVolumesAndMenuGoesBack()
 		{
 			Open("Levels\\_000_Menu\\Options.lvl");

@@ -48,6 +48,8 @@ namespace Game
 			set
 			{
 				_result = value;
+				if (value != Results.None)
+					Simulating = false; // the steps and the solution stay as they were when the level ended
 				if (value == Results.Won && !viewingReplay)
 					saveReplayForLevel = level;
 				if (value == Results.None)
