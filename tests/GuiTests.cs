@@ -150,6 +150,34 @@ namespace Game
 			File.Delete(progress); // 02 Turns locked again for the other tests
 		}
 
+		static void CloseMessage()
+		{
+			Player.Hold(Microsoft.Xna.Framework.Input.Keys.Space);
+			Player.Hold();
+			for (int i = 0; i < 10; i++) Game.RunOneFrame(); // the banner fades out
+		}
+
+		[Fact]
+		public void TheMessageBeforeALevelClosesAloneAndComesAgainAfterARestart()
+		{
+			Open("Levels\\03_Modes\\04_Time.lvl");
+			Game.RunOneFrame();
+			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount")); // the banner lies over the level and its GUI
+			Assert.False(Control("Start").Enabled);
+			CloseMessage();
+			Assert.Equal(0, Game.Get<int>("LoadAdditiveCount"));
+			Assert.DoesNotContain(DecorativeTile.DecorativeTiles, tile => tile.Name.EndsWith("\\NoteBanner"));
+			Push(Control("Start"));
+			Assert.True(Game.Simulating);
+			Push(Control("Restart"));
+			Game.RunOneFrame();
+			Assert.Equal(1, Game.Get<int>("LoadAdditiveCount")); // a message again
+			CloseMessage();
+			Assert.DoesNotContain(DecorativeTile.DecorativeTiles, tile => tile.Name.EndsWith("\\NoteBanner"));
+			Assert.Equal(Game.Get<Button>("menu"), Control("Menu"));
+			Assert.True(Control("Menu").Enabled);
+		}
+
 		[Fact]
 		public void TheOptionsSlidersSetTheVolumesAndMenuGoesBack()
 		{

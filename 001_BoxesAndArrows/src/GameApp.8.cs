@@ -552,13 +552,20 @@ namespace Game
 			if (soundScope.showMessages.Count > 0)
 			{
 				soundScope.messagesPresent = true;
-				NextMessage(soundScope, file =>
+				Action nextMessage = NextMessage(soundScope, file =>
 				{
 					if (!LoadOver(file))
 						return false;
 					endLevelGUI = 0;
 					return true;
-				})();
+				});
+				Action<GameTime> showMessage = null;
+				showMessage = gameTime => // over the level once it is loaded whole, its GUI included
+				{
+					DrawEnds -= showMessage;
+					nextMessage();
+				};
+				DrawEnds += showMessage;
 			}
 		}
 
