@@ -72,6 +72,17 @@ namespace Game
 		}
 
 		[Fact]
+		public void EnableFurEggHandsTheMovesToAFurEgg()
+		{
+			Load(Row + "; Floor 0 2; Floor 1 2; Floor 2 2; Floor 3 2; Robot_Right 0 0; FurEgg_Right 0 2; EnableFurEgg 11 -7");
+			Place("EnableFurEgg", 1, 0);
+			Steps(3);
+			Assert.Equal(typeof(FurEgg), Character.Active);
+			Assert.Equal(new Vector2(1, 0), Where("Robot_Right"));
+			Assert.Equal(new Vector2(2, 2), Where("FurEgg_Right"));
+		}
+
+		[Fact]
 		public void BlockTileLeavesABlockedTileBehindTheLizard()
 		{
 			Load(Row + "; Lizard_Right 0 0; BlockTile 11 -7");
