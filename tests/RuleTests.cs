@@ -141,6 +141,23 @@ namespace Game
 		}
 
 		[Fact]
+		public void ACratePushedIntoAHoleFillsItAndTheFilledHoleIsCrossed()
+		{
+			Load(Row + "; Robot_Right 0 0; Crate 1 0; Hole 3 0");
+			Steps(3); // pushed onto the hole, it falls in on the next step
+			Assert.False(Has("Crate", 3, 0));
+			Assert.True(Has("CrateInHole", 3, 0));
+			Steps(1); // over the filled hole to the end of the row
+			Assert.Equal(new Vector2(4, 0), Where("Robot_Right"));
+			Assert.Equal(GameApp.Results.None, Game.Result);
+
+			Load(Row + "; Floor 5 0; Robot_Right 0 0; Crate 1 0; HoleOpen 3 0 0; Exit 5 0");
+			Steps(6);
+			Assert.True(Has("CrateInHoleOpen", 3, 0));
+			Assert.Equal(GameApp.Results.Won, Game.Result);
+		}
+
+		[Fact]
 		public void MoneyIsTaken()
 		{
 			Load(Row + "; Robot_Right 0 0; Money 2 0");

@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using System;
+using System.Linq;
 using System.Reflection;
 
 namespace Game
@@ -23,12 +24,18 @@ namespace Game
 			return null;
 		}
 
+		protected override void SimulationStep0(GameTime gameTime)
+		{
+			base.SimulationStep0(gameTime);
+			Fill(this);
+		}
+
 		/// <summary>
 		/// A character standing on the hole falls in: the level is lost.
 		/// </summary>
 		internal static void Swallow(Item hole, Character character)
 		{
-			if (character.CurrentPosition == hole.CurrentPosition)
+			if (character.CurrentPosition == hole.CurrentPosition && !Tiles[hole.CurrentPosition].Any(tile => tile is CrateInHole))
 			{
 				hole.Game.Result = GameApp.Results.Lost;
 
@@ -46,6 +53,23 @@ namespace Game
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// A crate pushed onto the hole falls in and fills it.
+		/// </summary>
+		internal static bool Fill(Item hole)
+		{
+			Crate crate = Tiles[hole.CurrentPosition].OfType<Crate>().FirstOrDefault();
+			if (crate == null || Tiles[hole.CurrentPosition].Any(tile => tile is CrateInHole))
+			{
+				return false;
+			}
+			Tile crateInHole = (Tile)Activator.CreateInstance(Type.GetType(hole.GetType().Namespace + "." + typeof(Crate).Name + "In" + hole.Name), hole.CurrentPosition, hole.ContentFolder);
+			crateInHole.AnimationSpeed = hole.AnimationSpeed;
+			crateInHole.SetAnimation(crateInHole.Name + "_DoEffect");
+			crate.Dispose();
+			return true;
 		}
 	}
 }

@@ -15,5 +15,14 @@ namespace Game
 			Hole.Swallow(this, character);
 			return null;
 		}
+
+		protected override void SimulationStep0(GameTime gameTime)
+		{
+			base.SimulationStep0(gameTime);
+			if (Hole.Fill(this))
+			{
+				SetAnimation(Name + "_" + typeof(Crate).Name + "_DoEffect");
+			}
+		}
 	}
 }
