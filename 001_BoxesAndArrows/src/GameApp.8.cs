@@ -417,6 +417,7 @@ namespace Game
 				case ButtonFunctions.LanguageDisplay:
 					style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(style.languages.Key, control);
 					control.Texture = ContentLoad<TextureSections>(Language + "Language") ?? ContentLoad<TextureSections>("Language") ?? control.Texture;
+					translation.kj();
 					break;
 				case ButtonFunctions.ToggleFullScreen:
 					aq toggleFullScreen = new aq { nt = functionScope, nu = scope, nv = style, nw = stateScope, nx = levelScope, ny = soundScope, nz = menuScope, toggleFullScreen = button, states = new[] { "_FullScreen", "_Windowed", template.Name } };
