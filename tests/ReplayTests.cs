@@ -15,6 +15,11 @@ namespace Game
 			return string.Join(";", Tile.Tiles.Select(tile => tile.Name + tile.CurrentPosition + (tile is Character ? ((Character)tile).Direction + "" + ((Character)tile).Order : "")).OrderBy(tile => tile));
 		}
 
+		static string Colours()
+		{
+			return string.Join(";", Tile.Tiles.OfType<GroupedItem>().Select(tile => tile.Name + tile.CurrentPosition + tile.Get<Particle>("colorSprite").Animation).OrderBy(tile => tile));
+		}
+
 		static void PlaceTurnRight()
 		{
 			Player.Place("TurnRight", Tile.Tiles[0].CurrentPosition + new Vector2(2, 0));
@@ -38,6 +43,17 @@ namespace Game
 			Assert.Equal(start, World());
 			Game.Call("ReplayStepForward", true); // on to the last step reached
 			Assert.Equal(third, World());
+		}
+
+		[Fact]
+		public void StepBackShowsTheGroupColoursAsTheStepWasPlayed()
+		{
+			GuiTests.Open("Levels\\Story\\02_Rob\\07_Switches.lvl");
+			Game.DoSimulationStep(); // on the Switch: the red doors are switched
+			var switched = Colours();
+			Game.DoSimulationStep();
+			Game.Call("ReplayStepBack", false);
+			Assert.Equal(switched, Colours());
 		}
 
 		[Fact]

@@ -101,7 +101,7 @@ namespace Game
 					((Character)tile).Order = order;
 					tile.CurrentPosition = tileState.CurrentPosition;
 				}
-				if (!string.IsNullOrEmpty(tileState.Animation))
+				if (!string.IsNullOrEmpty(tileState.Animation) && tileState.Animation != tile.Animation)
 					tile.SetAnimation(tileState.Animation, 1, 0, 1, true);
 			}
 			Character.Active = state.Active;
