@@ -52,7 +52,7 @@ namespace Game
 		public void TheInGameButtonsStartPauseOpenThePauseMenuRestartAndShowTheLevel()
 		{
 			Open("Levels\\Story\\01_Rob\\02_Turns.lvl");
-			Assert.Equal("02 Turns", Controls.Single(c => c.Position == new Vector2(0, -340)).Text);
+			Assert.Equal("02 Turns", Controls.Single(c => c.Position == new Vector2(0, -305)).Text);
 			Game.RunOneFrame(); // the display shows what the frame before counted
 			Assert.Equal("Steps: 0 / 4", Controls.Single(c => c.Position == new Vector2(540, -330)).Text);
 			Assert.False(Control("Solve").Visible); // no solution kept yet

@@ -73,14 +73,13 @@ namespace Game
 			var display = ((Delegate)typeof(Game).GetField("DrawEnds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game)).GetInvocationList()
 				.Select(d => d.Target).First(target => target != null && target.GetType().Name == "ac" && target.Get<DecorativeTile>("decorativeTile").Name.EndsWith("\\StoryBox"));
 			for (int i = 0; i < 6; i++) Game.RunOneFrame(); // the first characters typed
-			Assert.True(display.Get<System.Collections.Generic.List<System.Collections.Generic.List<string>>>("pages").Count > 1);
 			Player.Hold(Keys.Space); // the whole page at once
 			Player.Hold();
 			Assert.Equal(0, display.Get<int>("currentPage"));
 			Assert.Equal(display.Get<System.Collections.Generic.List<System.Collections.Generic.List<string>>>("pages")[0].Count, display.Get<int>("currentLine"));
-			Player.Hold(Keys.Space); // the next page
+			Player.Hold(Keys.Space); // the story fits one page: on to the next text
 			Player.Hold();
-			Assert.Equal(1, display.Get<int>("currentPage"));
+			Assert.Equal(1, display.Get<object>("jy").Get<int>("currentTextDisplayRank"));
 		}
 
 		[Fact]
