@@ -28,6 +28,8 @@ namespace Game
 			Player.Touch(Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Released, 0, Vector2.Zero);
 			Game.RunOneFrame();
 			Input.UseTouchPanel = false;
+			GuiTests.Push(GuiTests.Control("Slot 1")); // the slot screen, then the icon choice, lead to the menu
+			GuiTests.Push(GuiTests.Control("Robot"));
 		}
 	}
 

@@ -179,6 +179,46 @@ namespace Game
 		}
 
 		[Fact]
+		public void EachSlotKeepsItsOwnIconAndProgress()
+		{
+			Open("Levels\\000_ChooseSlot.lvl");
+			Push(Control("Slot 3"));
+			Push(Control("Lizard"));
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+			Assert.Equal("1", File.ReadAllText(Path.Combine(GameFixture.Storage, "Slot2", "Icon")).Trim());
+			Push(Control("Basics"));
+			Push(Control("01 Start"));
+			Push(Control("Leave"));
+			Assert.StartsWith("Levels\\Story\\01_Rob " + (1 + (5 << 12)), File.ReadAllText(Path.Combine(GameFixture.Storage, "Slot2", "Progress"))); // Visited
+
+			Open("Levels\\000_ChooseSlot.lvl");
+			Push(Control("Slot 1")); // its icon is chosen: on to the menu
+			for (int i = 0; i < 3; i++) Game.RunOneFrame();
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+			Assert.Equal("Slot0\\", Game.Get<string>("Slot"));
+		}
+
+		[Fact]
+		public void TheModesGroupPlaysItsStoryOnceAndItsButtonPlaysItAgain()
+		{
+			var progress = Path.Combine(GameFixture.Storage, "Slot0", "Progress");
+			Directory.CreateDirectory(Path.GetDirectoryName(progress));
+			File.Delete(progress);
+			Open("Levels\\000_Main.lvl");
+			Push(Control("Modes")); // the first opening plays the story
+			Assert.Equal("Levels\\03_Modes\\05_Story.lvl", Game.Get<string>("level"));
+			Player.Hold(Microsoft.Xna.Framework.Input.Keys.Escape); // skipped
+			Player.Hold();
+			Game.RunOneFrame();
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+			Push(Control("Modes")); // then not
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
+			Push(Control("Story again"));
+			Assert.Equal("Levels\\03_Modes\\05_Story.lvl", Game.Get<string>("level"));
+			File.Delete(progress);
+		}
+
+		[Fact]
 		public void TheOptionsSlidersSetTheVolumesAndMenuGoesBack()
 		{
 			Open("Levels\\_000_Menu\\Options.lvl");

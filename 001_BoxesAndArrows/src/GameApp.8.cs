@@ -20,7 +20,7 @@ namespace Game
 		private void LoadGUI(int tileCount, string thisLevel)
 		{
 			bool additive = !string.IsNullOrEmpty(LoadAdditiveTo);
-			MenuScope menuScope = new MenuScope { game = this, label = thisLevel, keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, disabled = new List<Sprite>() };
+			MenuScope menuScope = new MenuScope { game = this, label = additive ? LoadAdditiveTo : thisLevel, keepEscapePressed = EscapePressed, previousControlsCount = controls.Count, disabled = new List<Sprite>() };
 			SoundScope soundScope = new SoundScope { menu = menuScope, restoreSounds = new List<string> { null }, showMessages = new List<string>(), MoveDescription = new GroupsDescription.MoveDescription() };
 			soundScope.HandleSounds = soundScope.ChangeSounds;
 			LevelScope levelScope = new LevelScope { nextSounds = new List<string>(), groups = new List<GroupsDescription.Group>(), textDisplayRanks = new Dictionary<int, List<DecorativeTile>>() };
@@ -153,6 +153,8 @@ namespace Game
 						tutorial = word;
 					else if (word[0].StartsWith("AutoloadOnce") && word.Length > 1)
 						autoload = line.Trim();
+					else if (word[0] == "PostIntro") // the menu that the intro leads to
+						postIntro = levels.IndexOf(thisLevel);
 				}
 			}
 			#endregion
@@ -168,6 +170,7 @@ namespace Game
 				}
 			style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(languages.AsReadOnly(), null);
 			List<DecorativeTile> templates = new List<DecorativeTile>();
+			al skip = null; // the icon choice is skipped once for all its icons
 			for (int i = tileCount; i < DecorativeTile.DecorativeTiles.Count; i++)
 				templates.Add(DecorativeTile.DecorativeTiles[i]);
 			// decorations and music shown with the texts of some ranks
@@ -231,7 +234,7 @@ namespace Game
 
 				LevelButtonScope scope = new LevelButtonScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, control = control, fromTemplate = texture != null, load = load };
 				scope.LoadLevel = scope.LoadGroupedSpotLevel;
-				string text = load != null ? PathGetFileNameWithoutExtension(load) : function.ToString();
+				string text = load != null ? PathGetFileNameWithoutExtension(load) : PathGetFileName(template.Name);
 				if (function == ButtonFunctions.LevelName && load == null)
 					text = PathGetFileNameWithoutExtension(LoadAdditiveTo ?? level);
 				else if (function == ButtonFunctions.SpotName && load == null)
@@ -402,9 +405,9 @@ namespace Game
 					ak chooseSlotIcon = new ak { lv = functionScope, lw = scope, lx = style, ly = stateScope, lz = levelScope, ma = soundScope, mb = menuScope, icon = Math.Max(0, number).ToString(CultureInfo.InvariantCulture) };
 					button.Push += chooseSlotIcon.mc;
 					using (Stream icon = OpenStorageStream(Slot + "Icon", FileMode.Open))
-						if (icon != null)
+						if (icon != null && skip == null)
 						{
-							al skip = new al { md = chooseSlotIcon, me = functionScope, mf = scope, mg = style, mh = stateScope, mi = levelScope, mj = soundScope, mk = menuScope, skipChooseSlotIconCount = 2 };
+							skip = new al { md = chooseSlotIcon, me = functionScope, mf = scope, mg = style, mh = stateScope, mi = levelScope, mj = soundScope, mk = menuScope, skipChooseSlotIconCount = 2 };
 							skip.SkipChooseSlotIcon = skip.ml;
 							UpdateEnds += skip.SkipChooseSlotIcon;
 						}
@@ -501,7 +504,7 @@ namespace Game
 			if (autoload != null && !AutoloadedOnce(autoloadOnces, autoload.Split()[1]))
 			{
 				autoloadOnce = autoload;
-				DrawEnds += LoadAutoloadOnce(stateScope.CheckAutoloadOnce, thisLevel);
+				DrawEnds += LoadAutoloadOnce(stateScope.CheckAutoloadOnce, menuScope.label);
 			}
 			if (tutorial != null)
 			{
@@ -512,7 +515,7 @@ namespace Game
 
 			#region Escape
 			if (!additive)
-				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > 0 && levelScope.textDisplayRanks.Count == 0 ? (Action<Button>)MainMenu : null;
+				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > Math.Max(0, postIntro) && levelScope.textDisplayRanks.Count == 0 ? (Action<Button>)MainMenu : null;
 			else
 				EscapePressed = which =>
 				{
