@@ -170,7 +170,6 @@ namespace Game
 				}
 			style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(languages.AsReadOnly(), null);
 			List<DecorativeTile> templates = new List<DecorativeTile>();
-			al skip = null; // the icon choice is skipped once for all its icons
 			for (int i = tileCount; i < DecorativeTile.DecorativeTiles.Count; i++)
 				templates.Add(DecorativeTile.DecorativeTiles[i]);
 			// decorations and music shown with the texts of some ranks
@@ -191,6 +190,7 @@ namespace Game
 					style.addedDecorativeTilesFiles[frame[1]] = new KeyValuePair<List<int>, List<DecorativeTile>>(ranks, tiles);
 				}
 			}
+			al skip = null; // the icon choice is skipped once for all its icons
 			foreach (DecorativeTile template in templates)
 			{
 				string name = PathGetFileName(template.Name), load = null;
