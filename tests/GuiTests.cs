@@ -80,6 +80,10 @@ namespace Game
 			Push(Control("Restart"));
 			Assert.Equal(0, Game.Get<int>("steps"));
 			Assert.False(Game.Simulating);
+
+			Open("Test\\Level.lvl"); // its help GUI loads a frame over itself
+			Assert.Contains(DecorativeTile.DecorativeTiles, tile => tile.Name.EndsWith("\\StoryPicture"));
+			Assert.Single(Controls, c => c.Text == "Start");
 		}
 
 		[Fact]

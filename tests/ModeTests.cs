@@ -80,21 +80,33 @@ namespace Game
 			Player.Hold(Keys.Space); // the story fits one page: on to the next text
 			Player.Hold();
 			Assert.Equal(1, display.Get<object>("jy").Get<int>("currentTextDisplayRank"));
+
+			GuiTests.Open("Test\\Story.lvl"); // a story that leads to a group of levels, no spot of the menu
+			for (int i = 0; i < 5 && !GuiTests.Controls.Any(c => c.Text == "01 Start"); i++) // the whole page, then on
+			{
+				Player.Hold(Keys.Space);
+				Player.Hold();
+			}
+			Assert.True(GuiTests.Control("01 Start").Visible);
 		}
 
 		[Fact]
 		public void TheTutorialRefusesADropOutsideItsCell()
 		{
+			Game.Set("GroupedLevelWon", null); // opened as at the start, from no spot of the menu
 			GuiTests.Open("Levels\\03_Modes\\06_Tutorial.lvl");
 			Game.RunOneFrame();
 			Player.Hold(Keys.Space); // past the first page
 			Player.Hold();
 			Game.RunOneFrame();
 			Assert.Equal(new Vector2(0, -1), Game.Get<Vector2>("tutorial"));
+			Assert.Null(Game.Preloading); // the text of the step loaded, the loading state is back
 			foreach (var cell in new[] { new Vector2(-1, -1), new Vector2(0, -1) })
 				Player.Drag(Tile.Tiles.First(t => t.Name == "TurnRight"), cell);
 			Assert.DoesNotContain(Tile.Tiles, t => t.Name == "TurnRight" && t.CurrentPosition == new Vector2(-1, -1));
 			Assert.Contains(Tile.Tiles, t => t.Name == "TurnRight" && t.CurrentPosition == new Vector2(0, -1));
+			GuiTests.Push(GuiTests.Control("Leave"));
+			Assert.Equal("Levels\\000_Main.lvl", Game.Get<string>("level"));
 		}
 	}
 }

@@ -40,6 +40,11 @@ namespace Game
 			var sound = playing.Single(s => s.Value.Key == "Tiles\\TakenMoney.wav").Key;
 			Assert.Equal(AudibleSortedSpriteBatch.Sounds.Volume, sound.Volume);
 			Assert.Equal(SoundState.Playing, sound.State);
+
+			var money = Tile.Tiles.First(t => t.Name == "TakenMoney"); // hidden, then shown again
+			money.Visible = false;
+			money.Visible = true;
+			Assert.Equal(SoundState.Playing, playing.Single(s => s.Value.Key == "Tiles\\TakenMoney.wav").Key.State);
 		}
 	}
 }

@@ -351,7 +351,7 @@ namespace Game
 								printable += "    ";
 						}
 					}
-					sprite.Text = printable;
+					translatedText = sprite.Text = printable;
 				}
 				if (!kd.fromTemplate)
 				{

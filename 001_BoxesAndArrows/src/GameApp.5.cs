@@ -280,7 +280,8 @@ namespace Game
 					// stop the mover
 					if (gameTime.TotalGameTime.TotalSeconds >= soundScope.MoveDescription.MoveTime) {
 						mover.Icon.Position = nextPosition;
-						if (soundScope.MoveDescription.Particle == null) {
+						mover.Icon.Layer = (int)positionOffsetAndLayer.Value.Z;
+						if (particle == null) {
 							this.UpdateEnds -= Move;
 						}
 					}

@@ -583,10 +583,10 @@ namespace Game
 				over = levels.IndexOf("..\\" + (file.EndsWith(".lvl") ? file : file + ".lvl"));
 			if (current == -1 || over == -1)
 				return false;
-			string shown = level;
+			string shown = level, beneath = LoadAdditiveTo; // an additive GUI may load a frame over itself
 			LoadAdditiveTo = level;
 			ChangeLevel(over - current);
-			LoadAdditiveTo = null;
+			LoadAdditiveTo = beneath;
 			level = shown;
 			return true;
 		}

@@ -137,6 +137,7 @@ namespace Game
 			if(!takeNumber(new KeyValuePair<Int32[], Char>(endFrame, '-')) || !takeNumber(new KeyValuePair<Int32[], Char>(frame, '_'))) {
 				install = name;
 				frame[0] = -1;
+				endFrame[0] = -1;
 			}
 			string withoutSlice = install;
 			if(takeNumber(new KeyValuePair<Int32[], Char>(order, '_'))) {

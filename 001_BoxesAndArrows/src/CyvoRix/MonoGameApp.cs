@@ -138,7 +138,8 @@ namespace Game {
 			foreach (string arg in args) {
 				if (arg == @"Unlocked") {
 					this.Progress = this.Progress + @"_" + arg;
-					if (Game.OpenStorageStream(this.Slot + this.Progress, FileMode.Open) == null) {
+					using (Stream progress = Game.OpenStorageStream(this.Slot + this.Progress, FileMode.Open))
+					if (progress == null) {
 						string[] unlockedProgress = new string[] {
 							@"Levels\Story\01_Egg 5828884187",
 							@"Levels\Story\01_Liz 5828884187",

@@ -16,7 +16,7 @@ namespace Game
 		{
 			public static List<List<string>> GetPages(SpriteFont font, Vector2 scale, string text, DecorativeTile decorativeTile, Vector2 leftTopBorder, Vector2 rightBottomBorder)
 			{
-				if (decorativeTile.Layer < -10 || decorativeTile.Layer > 10)
+				if (decorativeTile != null && (decorativeTile.Layer < -10 || decorativeTile.Layer > 10))
 				{
 					if (Sprite.Layers[decorativeTile.Layer].Viewport.Scale != Vector2.One)
 					{
@@ -24,7 +24,6 @@ namespace Game
 						Sprite.Layers[decorativeTile.Layer + 1].Viewport.Scale = Vector2.One;
 					}
 				}
-				scale = Vector2.One;
 				try
 				{
 					if (decorativeTile != null && !string.IsNullOrEmpty(text))
@@ -193,7 +192,10 @@ namespace Game
 						catch (Exception)
 						{
 						}
-						Game.Instance.Preloading = preloading;
+						finally
+						{
+							Game.Instance.Preloading = preloading;
+						}
 					}
 				}
 				catch (Exception)

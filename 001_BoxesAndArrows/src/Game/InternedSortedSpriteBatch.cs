@@ -33,6 +33,7 @@ namespace Game {
                     return;
                 }
                 if (InternedSortedSpriteBatch.DisposalsPerSecond < 0f || float.IsInfinity(InternedSortedSpriteBatch.DisposalsPerSecond)) {
+                    internedSortedSpriteBatch.Parent = null;
                     internedSortedSpriteBatch._InvokeBaseDispose(true);
                     return;
                 }

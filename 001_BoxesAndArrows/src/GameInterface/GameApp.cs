@@ -385,7 +385,7 @@ namespace Game
                             baseLevel = baseLevel.Substring("..\\".Length);
                         if (!string.IsNullOrEmpty(baseLevel))
                         {
-                            baseLevel = Path.GetDirectoryName(baseLevel) + "\\Help\\" + Path.GetFileName(baseLevel);
+                            baseLevel = PathGetDirectoryName(baseLevel) + "\\Help\\" + PathGetFileName(baseLevel);
                             thisGUILevels.Add(baseLevel);
                         }
                     }
@@ -464,9 +464,10 @@ namespace Game
                                         if (controls[c] is Control)
                                         {
                                             controlList.Add((Control)controls[c]);
+                                            string[][] buttonParticles; // each button toggles its own
                                             if (controls[c] is Button &&
-                                                generics.TryGetValue((Button)controls[c], out particles))
-                                                ((Button)controls[c]).Push += helpToggle;
+                                                generics.TryGetValue((Button)controls[c], out buttonParticles))
+                                                ((Button)controls[c]).Push += delegate(Button which) { particles = buttonParticles; helpToggle(which); };
                                         }
                                 }
                                 LoadAdditiveCount = 0;

@@ -54,6 +54,11 @@ namespace Game
                 {
                     game.DrawEnds -= Tutorial;
                     game.tutorial = new Vector2(float.NaN, float.NaN);
+                    if (tutorialParticle0 != null)
+                    {
+                        tutorialParticle0.Dispose();
+                        tutorialParticle0 = null;
+                    }
                     if (tutorialParticle1 != null)
                     {
                         tutorialParticle1.Dispose();
@@ -119,7 +124,8 @@ namespace Game
                 if (tutorialStep == 2 && game.draggedOrder != null && game.draggedOrder.Visible)
                 {
                     tutorialText.SetText(LevelText(17), new Vector2(Setting(18), Setting(19)), new Vector2(Setting(20), Setting(21)));
-                    tutorialParticle0.Dispose();
+                    if (tutorialParticle0 != null)
+                        tutorialParticle0.Dispose();
                     tutorialParticle0 = null;
                     if (tutorialParticle1 == null)
                         tutorialParticle1 = CreateDecoration(5);
@@ -210,7 +216,7 @@ namespace Game
                 else
                 {
                     menu.game.GroupedLevelWon = keepGroupedLevelWon;
-                    return menu.game.GroupedLevelWon.Invoke(result);
+                    return menu.game.GroupedLevelWon != null && menu.game.GroupedLevelWon.Invoke(result);
                 }
                 return false;
             }

@@ -22,8 +22,8 @@ namespace Game
       get { return _group; }
       set
       {
+        if ( (int) value < 0 ) value = (uint) ( Colors.Length - 1 );
         if ( value >= Colors.Length ) value = 0;
-        if ( value < 0 ) value = (uint) ( Colors.Length - 1 );
         _group = value;
         if ( colorSprite != null ) colorSprite.Color = Colors[ _group ];
       }

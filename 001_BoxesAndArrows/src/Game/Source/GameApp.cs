@@ -382,8 +382,6 @@ namespace Game
 						Sprite.Layers[ decorativeTile.Layer + 1 ].Viewport.Scale = Vector2.One;
 					}
 
-				scale = Vector2.One;
-
 				if ( decorativeTile != null && decorativeTile.Visible && pages.Count > 0 )
 				{
 					color = new Color( decorativeTile.Color.R * color.R / 255f / 255f, decorativeTile.Color.G * color.G / 255f / 255f, decorativeTile.Color.B * color.B / 255f / 255f, decorativeTile.Color.A * color.A / 255f / 255f );

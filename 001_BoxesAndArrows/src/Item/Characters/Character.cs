@@ -256,12 +256,12 @@ namespace Game
                             Order = null;
                             orderReset = false;
                         }
-                        result = tile.DoEffect(this);
-                        if (!string.IsNullOrEmpty(result))
+                        var effect = tile.DoEffect(this);
+                        if (!string.IsNullOrEmpty(effect))
                         {
-                            if (!SetAnimation(AnimationBaseName + "_" + result + "_" + DirectionName(Direction), 1, 0, 1, true))
+                            if (SetAnimation(AnimationBaseName + "_" + effect + "_" + DirectionName(Direction), 1, 0, 1, true))
                             {
-                                result = null;
+                                result = effect;
                             }
                         }
                     }

@@ -229,7 +229,7 @@ namespace Game
                         int ahead = 0;
                         while (true)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, ahead, LockedLevelState);
+                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, ahead, LockedLevelState);
                             if (solved == GroupsDescription.LevelState.End)
                             {
                                 ahead = int.MaxValue;
@@ -241,7 +241,7 @@ namespace Game
                             }
                             ahead++;
                         }
-                        GroupsDescription.LevelState consideredStateValue = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, i, LockedLevelState);
+                        GroupsDescription.LevelState consideredStateValue = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, i, LockedLevelState);
                         bool locked = false;
                         if (i > ahead && i < (levelsInFolder.Count - bonusLevels))
                         {
@@ -300,8 +300,8 @@ namespace Game
                         Action<Button> LoadSpotLevel = null;
                         LoadSpotLevel = delegate(Button b)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
-                            menu.game.jokerAvailable = bonusLevels == 0 && menu.game.jokers > 0 && (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot.Group < levelScope.groups.Count - 1;
+                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
+                            menu.game.jokerAvailable = bonusLevels == 0 && menu.game.jokers > 0 && (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot != null && selectedGroupAndSpot.Group < levelScope.groups.Count - 1;
                             load = spot;
                             menu.game.GroupedLevelWon = delegate(Results result)
                             {

@@ -155,7 +155,7 @@ namespace Game
             else
               instance.Dispose();
           attachedDecorativeTileInstances.Clear();
-          attachedDecorativeTileKey = anim;
+          attachedDecorativeTileKey = Visible ? anim : null; // a hidden sprite gets its tiles once it is shown
 
           string attachedDecorativeTileList = null;
           if (Visible && attachedDecorativeTileInstances.Count == 0 && AttachedDecorativeTiles != null && AttachedDecorativeTiles.TryGetValue(anim, out attachedDecorativeTileList))

@@ -90,7 +90,10 @@ namespace Game
       base.OnVisibleChanged(sender, args);
 
       if (Visible)
+      {
+        attachedSoundKey = null; // hidden, it had no sound: the one of its animation starts now
         CheckCreateAttachedSound();
+      }
       else
         DisposeAttachedSound();
     }
