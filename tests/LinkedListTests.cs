@@ -30,6 +30,19 @@ namespace Game
 			Assert.Null(list.Last);
 			list.RemoveFirst();
 			Assert.Equal(0, list.Count);
+
+			var d = list.AddLast(4);
+			list.AddLast(5);
+			var pairs = new List<string>(); // loops over the list nest
+			foreach (int i in list)
+				foreach (int j in list)
+					pairs.Add(i + "" + j);
+			Assert.Equal(new[] { "44", "45", "54", "55" }, pairs);
+			list.Clear();
+			list.AddLast(6);
+			list.Remove(d); // a node of before the clear changes nothing
+			Assert.Equal(1, list.Count);
+			Assert.Equal(6, list.First.Value);
 		}
 	}
 }

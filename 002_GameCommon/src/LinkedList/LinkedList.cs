@@ -111,7 +111,7 @@ namespace Game
 		public IEnumerator GetEnumerator()
 		{
 			enumerator.Reset();
-			return enumerator;
+			return (Enumerator)enumerator; // a copy of its own for each loop, so that loops over the list may nest
 		}
 
 		static Action<LinkedListNode<T>, LinkedListNode<T>> SetNext;
@@ -168,6 +168,8 @@ namespace Game
 
 		public void Clear()
 		{
+			while (First != null)
+				RemoveFirst(); // unlinks each node, so that a node of before the clear is no longer taken for one of the list
 			First = Last = null;
 			Count = 0;
 		}

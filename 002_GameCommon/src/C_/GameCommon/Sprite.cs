@@ -601,6 +601,7 @@ namespace Game
                 static LayerSpriteBatch()
                 {
                     BasicEffect basicEffect = null;
+                    RasterizerState otherRasterizerState = null; // the state with the other scissor test, made once
                     defaultSpriteBlendState = new SpriteBlendState();
                     defaultBlendState = new BlendState
                     {
@@ -639,7 +640,8 @@ namespace Game
                                     internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.ScissorRectangle = clipping;
                                     if (internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState.ScissorTestEnable != (internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.ScissorRectangle != new Rectangle(0, 0, internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.Viewport.Width, internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.Viewport.Height)))
                                     {
-                                        internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState = new RasterizerState
+                                        var rasterizerState = internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState;
+                                        internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState = otherRasterizerState ?? new RasterizerState
                                         {
                                             CullMode = internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState.CullMode,
                                             DepthBias = internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState.DepthBias,
@@ -650,6 +652,7 @@ namespace Game
                                             Tag = internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState.Tag,
                                             ScissorTestEnable = !internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState.ScissorTestEnable
                                         };
+                                        otherRasterizerState = rasterizerState;
                                     }
                                 }
                                 internalLayer.SpriteBatch.SpriteBatch.Begin(SpriteSortMode.Deferred, blendState, null, null, internalLayer.SpriteBatch.SpriteBatch.GraphicsDevice.RasterizerState, null, internalLayer.ToViewport);
@@ -698,7 +701,7 @@ namespace Game
                                     if (draw.Texture != null)
                                     {
                                         offsets = zeroOffsets;
-                                        if (new Vector2(draw.Texture.Width, draw.Texture.Height) != Vector2.Zero && draw.TilingHorizontal != TilingHorizontalValue.None || draw.TilingVertical != TilingVerticalValue.None)
+                                        if (new Vector2(draw.Texture.Width, draw.Texture.Height) != Vector2.Zero && (draw.TilingHorizontal != TilingHorizontalValue.None || draw.TilingVertical != TilingVerticalValue.None))
                                         {
                                             offsets = dynamicOffsets;
                                             offsets.Clear();

@@ -872,7 +872,7 @@ namespace Game
 								}
 
 								if( contentDescriptor.Store == Store.Embedded && baseName.StartsWith( "..\\" ) )
-									stream = TitleContainer.OpenStream( baseName.Substring( "..\\".Length ) + "." + extension );
+									stream = TitleContainer.OpenStream( baseName.Substring( "..\\".Length ) + ( string.IsNullOrEmpty( contentDescriptor.Extension ) ? "" : "." + contentDescriptor.Extension ) );
 
 								if( stream != null )
 								{
@@ -1005,7 +1005,7 @@ namespace Game
 
 				return LoadSettings( buffer, settings );
 			}
-			catch( Exception ) { return settings; }
+			catch( Exception ) { if( stream != null ) stream.Close(); return settings; }
 		}
 		protected static object LoadSettings( string file, object settings )
 		{

@@ -53,7 +53,7 @@ namespace Microsoft.Xna.Framework.Graphics
             // Calculate the width and height
             Vector2 halfDimensions = Vector2.Zero;
             foreach (TextureSection section in textureSections)
-                halfDimensions = Vector2.Max(halfDimensions, Vector2.Max(section.Offset, -section.Offset) + 0.5f * (section.Rectangle.HasValue ? new Vector2(section.Rectangle.Value.Width, section.Rectangle.Value.Height) : new Vector2(section.Texture.Width, section.Texture.Height)));
+                halfDimensions = Vector2.Max(halfDimensions, Vector2.Max(section.Offset, -section.Offset) / PixelScale + 0.5f * (section.Rectangle.HasValue ? new Vector2(section.Rectangle.Value.Width, section.Rectangle.Value.Height) : new Vector2(section.Texture.Width, section.Texture.Height)));
             halfDimensions *= PixelScale;
             Width = (int)(2f * halfDimensions.X);
             Height = (int)(2f * halfDimensions.Y);
