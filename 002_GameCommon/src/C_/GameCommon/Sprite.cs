@@ -701,7 +701,7 @@ namespace Game
                                     if (draw.Texture != null)
                                     {
                                         offsets = zeroOffsets;
-                                        if (new Vector2(draw.Texture.Width, draw.Texture.Height) != Vector2.Zero && (draw.TilingHorizontal != TilingHorizontalValue.None || draw.TilingVertical != TilingVerticalValue.None))
+                                        if (draw.Texture.Width != 0 && draw.Texture.Height != 0 && (draw.TilingHorizontal != TilingHorizontalValue.None || draw.TilingVertical != TilingVerticalValue.None))
                                         {
                                             offsets = dynamicOffsets;
                                             offsets.Clear();
