@@ -71,7 +71,7 @@ namespace Game
 		{
 			GuiTests.Open("Levels\\03_Modes\\05_Story.lvl");
 			var display = ((Delegate)typeof(Game).GetField("DrawEnds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game)).GetInvocationList()
-				.Select(d => d.Target).First(target => target != null && target.GetType().Name == "ac" && target.Get<DecorativeTile>("decorativeTile").Name.EndsWith("\\StoryBox"));
+				.Select(d => d.Target).First(target => target != null && target.GetType().Name == "TextDisplayScope" && target.Get<DecorativeTile>("decorativeTile").Name.EndsWith("\\StoryBox"));
 			for (int i = 0; i < 6; i++) Game.RunOneFrame(); // the first characters typed
 			Player.Hold(Keys.Space); // the whole page at once
 			Player.Hold();
@@ -79,7 +79,7 @@ namespace Game
 			Assert.Equal(display.Get<System.Collections.Generic.List<System.Collections.Generic.List<string>>>("pages")[0].Count, display.Get<int>("currentLine"));
 			Player.Hold(Keys.Space); // the story fits one page: on to the next text
 			Player.Hold();
-			Assert.Equal(1, display.Get<object>("jy").Get<int>("currentTextDisplayRank"));
+			Assert.Equal(1, display.Get<object>("levelScope").Get<int>("currentTextDisplayRank"));
 
 			GuiTests.Open("Test\\Story.lvl"); // a story that leads to a group of levels, no spot of the menu
 			for (int i = 0; i < 5 && !GuiTests.Controls.Any(c => c.Text == "01 Start"); i++) // the whole page, then on

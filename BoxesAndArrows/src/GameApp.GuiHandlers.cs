@@ -14,23 +14,23 @@ namespace Game
 {
 	public partial class GameApp : Game
 	{
-		private sealed partial class ac
+		private sealed partial class TextDisplayScope
 		{
-			public void kc(GameTime gameTime)
+			public void Update(GameTime gameTime)
 			{
-				if (jy.currentTextDisplayRank != int.MaxValue || ka.game.GameMode != GameModes.NonInteractive)
+				if (levelScope.currentTextDisplayRank != int.MaxValue || menu.game.GameMode != GameModes.NonInteractive)
 				{
 					var sounds = new List<string>(new string[1]);
-					foreach (var file in jw.addedDecorativeTilesFiles)
+					foreach (var file in style.addedDecorativeTilesFiles)
 					{
-						bool visible = file.Value.Key.Contains(jy.currentTextDisplayRank);
+						bool visible = file.Value.Key.Contains(levelScope.currentTextDisplayRank);
 						foreach (DecorativeTile tile in file.Value.Value)
 						{
 							if (tile.Visible != visible)
 								tile.Visible = visible;
 						}
 						List<string> levelSounds;
-						if (visible && ka.game.soundsByLevel.TryGetValue(file.Key, out levelSounds))
+						if (visible && menu.game.soundsByLevel.TryGetValue(file.Key, out levelSounds))
 						{
 							for (int i = 0; i < levelSounds.Count; i++)
 							{
@@ -57,16 +57,16 @@ namespace Game
 							}
 						}
 					}
-					if (ka.game.GameMode == GameModes.NonInteractive && lastTextDisplayRank != jy.currentTextDisplayRank)
-						jz.HandleSounds(sounds);
-					lastTextDisplayRank = jy.currentTextDisplayRank;
+					if (menu.game.GameMode == GameModes.NonInteractive && lastTextDisplayRank != levelScope.currentTextDisplayRank)
+						soundScope.HandleSounds(sounds);
+					lastTextDisplayRank = levelScope.currentTextDisplayRank;
 				}
 
-				if (jy.currentTextDisplayRank == int.MaxValue && ka.game.GameMode == GameModes.NonInteractive && rank == jy.finalTextDisplayRank)
+				if (levelScope.currentTextDisplayRank == int.MaxValue && menu.game.GameMode == GameModes.NonInteractive && rank == levelScope.finalTextDisplayRank)
 				{
-					foreach (var file in jw.addedDecorativeTilesFiles)
+					foreach (var file in style.addedDecorativeTilesFiles)
 					{
-						if (file.Value.Key.Contains(jy.finalTextDisplayRank) && file.Value.Value.Count > 0)
+						if (file.Value.Key.Contains(levelScope.finalTextDisplayRank) && file.Value.Value.Count > 0)
 						{
 							MultilineTextDisplay.DrawText(_font, _textColor, _textScale, pages, textPlacementWidthHeight, leftTopBorder, currentPage, currentLine, currentCharacter);
 							break;
@@ -74,27 +74,27 @@ namespace Game
 					}
 				}
 
-				if (detach || jy.detachAll)
+				if (detach || levelScope.detachAll)
 				{
-					if (jy.detachAll && jy.textDisplayDecorativeTile != null)
+					if (levelScope.detachAll && levelScope.textDisplayDecorativeTile != null)
 					{
-						jy.textDisplayDecorativeTile.Dispose();
-						jy.textDisplayDecorativeTile = null;
+						levelScope.textDisplayDecorativeTile.Dispose();
+						levelScope.textDisplayDecorativeTile = null;
 					}
 					decorativeTile.Visible = false;
-					if (jy.textLoop != null)
+					if (levelScope.textLoop != null)
 					{
-						jy.textLoop.Dispose();
-						jy.textLoop = null;
+						levelScope.textLoop.Dispose();
+						levelScope.textLoop = null;
 					}
-					ka.game.DrawEnds -= ShowText;
+					menu.game.DrawEnds -= ShowText;
 					return;
 				}
 
-				if ((object)ka.game.start != null && ((DrawableGameComponent)ka.game.start).Visible)
+				if ((object)menu.game.start != null && ((DrawableGameComponent)menu.game.start).Visible)
 					SetMenuButtonsVisible(false);
 
-				if (jy.currentTextDisplayRank == int.MaxValue)
+				if (levelScope.currentTextDisplayRank == int.MaxValue)
 					Input.Enabled = true;
 
 				Input.Enabled = true;
@@ -102,26 +102,26 @@ namespace Game
 				MouseState mouseState = Input.Mouse.GetState();
 				Input.Enabled = false;
 
-				if (checkedFirst != null && ReferenceEquals(checkedFirst, decorativeTile) && jy.textDisplayLoad == null)
+				if (checkedFirst != null && ReferenceEquals(checkedFirst, decorativeTile) && levelScope.textDisplayLoad == null)
 				{
-					if (ka.game.GameMode == GameModes.NonInteractive)
+					if (menu.game.GameMode == GameModes.NonInteractive)
 					{
-						jy.textDisplayLoad = decorativeTile;
+						levelScope.textDisplayLoad = decorativeTile;
 						ShowWonMainMenu();
 					}
 					else
 					{
 						Input.Enabled = true;
-						jy.detachAll = true;
+						levelScope.detachAll = true;
 					}
 				}
 
-				if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && jy.textDisplayLoad == null && ka.game.GameMode == GameModes.NonInteractive)
+				if (keyState.IsKeyDown(Keys.Escape) && !lastKeyState.IsKeyDown(Keys.Escape) && levelScope.textDisplayLoad == null && menu.game.GameMode == GameModes.NonInteractive)
 				{
-					if (!string.IsNullOrEmpty(jv.load))
+					if (!string.IsNullOrEmpty(levelButtonScope.load))
 					{
-						jv.LoadLevel(null);
-						jy.textDisplayLoad = jy.loadSuccessful ? decorativeTile : null;
+						levelButtonScope.LoadLevel(null);
+						levelScope.textDisplayLoad = levelScope.loadSuccessful ? decorativeTile : null;
 					}
 					else if (checkedFirst == null)
 					{
@@ -129,7 +129,7 @@ namespace Game
 					}
 				}
 
-				if (rank != jy.currentTextDisplayRank)
+				if (rank != levelScope.currentTextDisplayRank)
 				{
 					decorativeTile.Visible = false;
 					return;
@@ -137,7 +137,7 @@ namespace Game
 
 				decorativeTile.Visible = true;
 				bool skip = false;
-				if ((currentLine > 1 || currentCharacter > 1) && jy.textDisplayLoad == null)
+				if ((currentLine > 1 || currentCharacter > 1) && levelScope.textDisplayLoad == null)
 				{
 					if (mouseState.LeftButton == ButtonState.Released && lastMouseState.LeftButton == ButtonState.Pressed
 						|| mouseState.MiddleButton == ButtonState.Released && lastMouseState.MiddleButton == ButtonState.Pressed
@@ -160,19 +160,19 @@ namespace Game
 
 				if (currentLine < pages[currentPage].Count || currentCharacter < pages[currentPage][currentLine - 1].Length)
 				{
-					if (jy.textDisplayLoad != null)
+					if (levelScope.textDisplayLoad != null)
 					{
-						if (jy.textLoop != null)
+						if (levelScope.textLoop != null)
 						{
-							jy.textLoop.Dispose();
-							jy.textLoop = null;
+							levelScope.textLoop.Dispose();
+							levelScope.textLoop = null;
 						}
 					}
 					else
 					{
 						string loopSound = null;
-						if (jy.textLoop == null && currentCharacter > 1 && ka.game.Settings.Assignments.TryGetValue("TextLoopSound", out loopSound))
-							jy.textLoop = new DecorativeTile(loopSound);
+						if (levelScope.textLoop == null && currentCharacter > 1 && menu.game.Settings.Assignments.TryGetValue("TextLoopSound", out loopSound))
+							levelScope.textLoop = new DecorativeTile(loopSound);
 					}
 
 					if (skip)
@@ -182,15 +182,15 @@ namespace Game
 					}
 					else
 					{
-						if (jy.textDisplayDecorativeTile != null)
+						if (levelScope.textDisplayDecorativeTile != null)
 						{
-							jy.textDisplayDecorativeTile.Dispose();
-							jy.textDisplayDecorativeTile = null;
+							levelScope.textDisplayDecorativeTile.Dispose();
+							levelScope.textDisplayDecorativeTile = null;
 						}
 						charactersPerSecondThreshold += gameTime.ElapsedGameTime.TotalSeconds;
-						if (charactersPerSecondThreshold >= 1f / ka.game.Settings.TextCharactersPerSecond)
+						if (charactersPerSecondThreshold >= 1f / menu.game.Settings.TextCharactersPerSecond)
 						{
-							currentCharacter += (int)(charactersPerSecondThreshold * ka.game.Settings.TextCharactersPerSecond);
+							currentCharacter += (int)(charactersPerSecondThreshold * menu.game.Settings.TextCharactersPerSecond);
 							charactersPerSecondThreshold = 0d;
 							if (pages[currentPage][currentLine - 1].Length < currentCharacter)
 							{
@@ -207,21 +207,21 @@ namespace Game
 				}
 				else
 				{
-					jy.textDisplayRanks.TryGetValue(rank, out rankDecorativeTiles);
+					levelScope.textDisplayRanks.TryGetValue(rank, out rankDecorativeTiles);
 					rankDecorativeTiles.Remove(decorativeTile);
 					if (rankDecorativeTiles.Count == 0)
 					{
-						if (jy.textLoop != null)
+						if (levelScope.textLoop != null)
 						{
-							jy.textLoop.Dispose();
-							jy.textLoop = null;
+							levelScope.textLoop.Dispose();
+							levelScope.textLoop = null;
 						}
-						if (jy.textDisplayDecorativeTile == null && jw.textDisplayDecorativeTileTemplate != null)
+						if (levelScope.textDisplayDecorativeTile == null && style.textDisplayDecorativeTileTemplate != null)
 						{
-							jy.textDisplayDecorativeTile = new DecorativeTile(jw.textDisplayDecorativeTileTemplate.Name);
-							jy.textDisplayDecorativeTile.Layer = jw.textDisplayDecorativeTileTemplate.Layer;
-							jy.textDisplayDecorativeTile.Position = jw.textDisplayDecorativeTileTemplate.Position;
-							jy.textDisplayDecorativeTile.Rotation = jw.textDisplayDecorativeTileTemplate.Rotation;
+							levelScope.textDisplayDecorativeTile = new DecorativeTile(style.textDisplayDecorativeTileTemplate.Name);
+							levelScope.textDisplayDecorativeTile.Layer = style.textDisplayDecorativeTileTemplate.Layer;
+							levelScope.textDisplayDecorativeTile.Position = style.textDisplayDecorativeTileTemplate.Position;
+							levelScope.textDisplayDecorativeTile.Rotation = style.textDisplayDecorativeTileTemplate.Rotation;
 						}
 						if (skip)
 						{
@@ -234,12 +234,12 @@ namespace Game
 							}
 							else
 							{
-								if (jy.textDisplayLoad == null && !string.IsNullOrEmpty(jv.load))
+								if (levelScope.textDisplayLoad == null && !string.IsNullOrEmpty(levelButtonScope.load))
 								{
-									jv.LoadLevel(null);
-									jy.textDisplayLoad = jy.loadSuccessful ? decorativeTile : null;
+									levelButtonScope.LoadLevel(null);
+									levelScope.textDisplayLoad = levelScope.loadSuccessful ? decorativeTile : null;
 								}
-								if (jy.textDisplayLoad == null)
+								if (levelScope.textDisplayLoad == null)
 									AdvanceTextDisplayRank();
 							}
 						}
@@ -253,23 +253,23 @@ namespace Game
 
 			void AdvanceTextDisplayRank()
 			{
-				foreach (int rank in jy.textDisplayRanks.Keys)
+				foreach (int rank in levelScope.textDisplayRanks.Keys)
 				{
-					if (rank > jy.currentTextDisplayRank)
+					if (rank > levelScope.currentTextDisplayRank)
 					{
-						jy.currentTextDisplayRank = rank;
+						levelScope.currentTextDisplayRank = rank;
 						return;
 					}
 				}
 
-				jy.finalTextDisplayRank = jy.currentTextDisplayRank;
-				jy.currentTextDisplayRank = int.MaxValue;
-				if (jy.textDisplayDecorativeTile != null)
+				levelScope.finalTextDisplayRank = levelScope.currentTextDisplayRank;
+				levelScope.currentTextDisplayRank = int.MaxValue;
+				if (levelScope.textDisplayDecorativeTile != null)
 				{
-					jy.textDisplayDecorativeTile.Dispose();
-					jy.textDisplayDecorativeTile = null;
+					levelScope.textDisplayDecorativeTile.Dispose();
+					levelScope.textDisplayDecorativeTile = null;
 				}
-				if (ka.game.GameMode == GameModes.NonInteractive)
+				if (menu.game.GameMode == GameModes.NonInteractive)
 				{
 					ShowWonMainMenu();
 				}
@@ -277,24 +277,24 @@ namespace Game
 				{
 					SetMenuButtonsVisible(true);
 					Input.Enabled = true;
-					jy.detachAll = true;
+					levelScope.detachAll = true;
 				}
 			}
 
 			void ShowWonMainMenu()
 			{
-				Results savedResult = ka.game._result;
-				ka.game._result = Results.Won;
-				ka.game.MainMenu(null);
-				ka.game._result = savedResult;
+				Results savedResult = menu.game._result;
+				menu.game._result = Results.Won;
+				menu.game.MainMenu(null);
+				menu.game._result = savedResult;
 			}
 
 			void SetMenuButtonsVisible(bool visible)
 			{
-				SetVisible(visible, ka.game.exit_level, ka.game.menu, ka.game.restart, ka.game.set_joker, ka.game.solve, ka.game.viewReplay);
-				foreach (Button button in ka.game.speedButtons)
+				SetVisible(visible, menu.game.exit_level, menu.game.menu, menu.game.restart, menu.game.set_joker, menu.game.solve, menu.game.viewReplay);
+				foreach (Button button in menu.game.speedButtons)
 					((DrawableGameComponent)button).Visible = visible;
-				SetVisible(visible, ka.game.speed, ka.game.start, ka.game.replayBack, ka.game.replayBackFull, ka.game.replayForward, ka.game.replayForwardFull);
+				SetVisible(visible, menu.game.speed, menu.game.start, menu.game.replayBack, menu.game.replayBackFull, menu.game.replayForward, menu.game.replayForwardFull);
 			}
 
 			static void SetVisible(bool visible, params Control[] buttons)
@@ -307,21 +307,21 @@ namespace Game
 			}
 		}
 
-		private sealed class ad
+		private sealed class TranslationScope
 		{
-			public LevelButtonScope kd;
-			public ControlStyleScope ke;
-			public StateScope kf;
-			public LevelScope kg;
-			public SoundScope kh;
-			public MenuScope ki;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string textToTranslate;
 			public Control controlToTranslate;
 			public string translatedText;
 			public Vector2 initialTextScale;
 			public Action UpdateTranslation;
 
-			public void kj()
+			public void Translate()
 			{
 				var sprite = (Sprite)controlToTranslate;
 				if (float.IsNaN(initialTextScale.X))
@@ -353,7 +353,7 @@ namespace Game
 					}
 					translatedText = sprite.Text = printable;
 				}
-				if (!kd.fromTemplate)
+				if (!levelButtonScope.fromTemplate)
 				{
 					Vector2 ratio = initialTextScale * (font.MeasureString(sprite.Text) / new Vector2(sprite.Width, sprite.Height));
 					sprite.Scale = ratio * sprite.Scale;
@@ -361,54 +361,54 @@ namespace Game
 				}
 			}
 
-			public void kk(object sender, EventArgs e)
+			public void OnDisposed(object sender, EventArgs e)
 			{
 				Localization.LanguageChanged -= UpdateTranslation;
 			}
 		}
 
-		private sealed class ae
+		private sealed class ButtonFunctionScope
 		{
-			public LevelButtonScope kl;
-			public ControlStyleScope km;
-			public StateScope kn;
-			public LevelScope ko;
-			public SoundScope kp;
-			public MenuScope kq;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public ButtonFunctions buttonFunction;
 			public string loadAdditiveTo;
 
-			public void ks(Button which)
+			public void Solve(Button which)
 			{
-				if (!kq.game.viewingReplay)
-					kq.game.restarting = true;
-				kq.game.LoadMode = (LoadModes)kq.game.steps;
-				if (buttonFunction == ButtonFunctions.SolveEnd || !kq.game.viewingReplay)
-					kq.game.LoadMode = LoadModes.Solve;
-				kq.game.ChangeLevel(0);
+				if (!menu.game.viewingReplay)
+					menu.game.restarting = true;
+				menu.game.LoadMode = (LoadModes)menu.game.steps;
+				if (buttonFunction == ButtonFunctions.SolveEnd || !menu.game.viewingReplay)
+					menu.game.LoadMode = LoadModes.Solve;
+				menu.game.ChangeLevel(0);
 			}
 		}
 
-		private sealed class af
+		private sealed class ChooseSlotScope
 		{
-			public ae kt;
-			public LevelButtonScope ku;
-			public ControlStyleScope kv;
-			public StateScope kw;
-			public LevelScope kx;
-			public SoundScope ky;
-			public MenuScope kz;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string slot;
 			public double continuationTimeout;
 			public int continuation;
 
-			public void la(Button which)
+			public void ChooseSlot(Button which)
 			{
-				kz.game.Slot = slot;
+				menu.game.Slot = slot;
 				int current = -1;
-				for (int index = 0; index < kz.game.levels.Count; index++)
+				for (int index = 0; index < menu.game.levels.Count; index++)
 				{
-					if (kz.game.level == kz.game.levels[index])
+					if (menu.game.level == menu.game.levels[index])
 					{
 						current = index;
 						index++;
@@ -417,9 +417,9 @@ namespace Game
 						continue;
 
 					bool free = true;
-					for (int i = 0; i < kv.slots.Count; i++)
+					for (int i = 0; i < style.slots.Count; i++)
 					{
-						if (index == kv.slots[i].Value)
+						if (index == style.slots[i].Value)
 						{
 							free = false;
 							break;
@@ -431,56 +431,56 @@ namespace Game
 					int delta = index - current;
 					if (continuationTimeout > 0d && continuation != -1)
 					{
-						kz.game.LoadAdditiveTo = kz.game.level;
-						kz.game.IsMouseVisible = false;
-						kz.game.ChangeLevel(continuation - current);
-						kz.game.LoadAdditiveCount = 0;
-						kz.game.LoadAdditiveTo = null;
-						kz.game.level = kz.label;
+						menu.game.LoadAdditiveTo = menu.game.level;
+						menu.game.IsMouseVisible = false;
+						menu.game.ChangeLevel(continuation - current);
+						menu.game.LoadAdditiveCount = 0;
+						menu.game.LoadAdditiveTo = null;
+						menu.game.level = menu.label;
 						Input.Enabled = false;
 						Action<GameTime> timeout = null;
 						timeout = gameTime =>
 						{
 							if ((continuationTimeout -= gameTime.ElapsedGameTime.TotalSeconds) <= 0d)
 							{
-								kz.game.DrawEnds -= timeout;
-								kz.game.ChangeLevel(delta);
+								menu.game.DrawEnds -= timeout;
+								menu.game.ChangeLevel(delta);
 							}
 						};
-						kz.game.DrawEnds += timeout;
+						menu.game.DrawEnds += timeout;
 						return;
 					}
-					kz.game.ChangeLevel(delta);
+					menu.game.ChangeLevel(delta);
 					return;
 				}
 			}
 		}
 
-		private sealed class ai
+		private sealed class TrophyProgressBarMiddleScope
 		{
 			public Particle trophyProgressBarMiddle;
 		}
 
-		private sealed class aj
+		private sealed class TrophyProgressBarScope
 		{
-			public ai ll;
-			public af lm;
-			public ae ln;
-			public LevelButtonScope lo;
-			public ControlStyleScope lp;
-			public StateScope lq;
-			public LevelScope lr;
-			public SoundScope ls;
-			public MenuScope lt;
+			public TrophyProgressBarMiddleScope middle;
+			public ChooseSlotScope chooseSlot;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public Particle trophyProgressBarBeginning;
 			public Particle trophyProgressBarEnd;
 			public Button trophyProgressBarText;
 
-			public void lu(object sender, EventArgs e)
+			public void OnDisposed(object sender, EventArgs e)
 			{
-				if (ll.trophyProgressBarMiddle != null)
-					ll.trophyProgressBarMiddle.Dispose();
-				ll.trophyProgressBarMiddle = null;
+				if (middle.trophyProgressBarMiddle != null)
+					middle.trophyProgressBarMiddle.Dispose();
+				middle.trophyProgressBarMiddle = null;
 				if (trophyProgressBarBeginning != null)
 					trophyProgressBarBeginning.Dispose();
 				trophyProgressBarBeginning = null;
@@ -493,70 +493,70 @@ namespace Game
 			}
 		}
 
-		private sealed class ak
+		private sealed class ChooseSlotIconScope
 		{
-			public ae lv;
-			public LevelButtonScope lw;
-			public ControlStyleScope lx;
-			public StateScope ly;
-			public LevelScope lz;
-			public SoundScope ma;
-			public MenuScope mb;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string icon;
 
-			public void mc(Button which)
+			public void ChooseSlotIcon(Button which)
 			{
-				using (var writer = new StreamWriter(Game.OpenStorageStream(mb.game.Slot + "Icon", FileMode.Create)))
+				using (var writer = new StreamWriter(Game.OpenStorageStream(menu.game.Slot + "Icon", FileMode.Create)))
 				{
 					writer.WriteLine(icon);
 				}
-				mb.game.ChangeLevel(1);
+				menu.game.ChangeLevel(1);
 			}
 		}
 
-		private sealed class al
+		private sealed class SkipChooseSlotIconScope
 		{
-			public ak md;
-			public ae me;
-			public LevelButtonScope mf;
-			public ControlStyleScope mg;
-			public StateScope mh;
-			public LevelScope mi;
-			public SoundScope mj;
-			public MenuScope mk;
+			public ChooseSlotIconScope chooseSlotIcon;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public Action<GameTime> SkipChooseSlotIcon;
 			public int skipChooseSlotIconCount;
 
-			public void ml(GameTime gameTime)
+			public void Update(GameTime gameTime)
 			{
 				if (skipChooseSlotIconCount-- == 0)
 				{
-					mk.game.UpdateEnds -= SkipChooseSlotIcon;
-					float savedFadeDuration = mk.game.Settings.FadeDuration;
-					mk.game.Settings.FadeDuration = 0f;
-					mk.game.ChangeLevel(1);
-					mk.game.Settings.FadeDuration = savedFadeDuration;
+					menu.game.UpdateEnds -= SkipChooseSlotIcon;
+					float savedFadeDuration = menu.game.Settings.FadeDuration;
+					menu.game.Settings.FadeDuration = 0f;
+					menu.game.ChangeLevel(1);
+					menu.game.Settings.FadeDuration = savedFadeDuration;
 				}
 			}
 		}
 
-		private sealed class am
+		private sealed class LanguageScope
 		{
-			public ae mm;
-			public LevelButtonScope mn;
-			public ControlStyleScope mo;
-			public StateScope mp;
-			public LevelScope mq;
-			public SoundScope mr;
-			public MenuScope ms;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public int direction;
 
-			public void mt(Button which)
+			public void ChangeLanguage(Button which)
 			{
 				int index = 0;
-				for (int i = 0; i < mo.languages.Key.Count; i++)
+				for (int i = 0; i < style.languages.Key.Count; i++)
 				{
-					if (ms.game.Language == "Languages\\" + mo.languages.Key[i] + "\\")
+					if (menu.game.Language == "Languages\\" + style.languages.Key[i] + "\\")
 					{
 						index = i;
 						break;
@@ -564,15 +564,15 @@ namespace Game
 				}
 				index += direction;
 				if (index < 0)
-					index = mo.languages.Key.Count - 1;
-				if (index >= mo.languages.Key.Count)
+					index = style.languages.Key.Count - 1;
+				if (index >= style.languages.Key.Count)
 					index = 0;
-				ms.game.Language = "Languages\\" + (UserSettings.Language = mo.languages.Key[index]) + "\\";
+				menu.game.Language = "Languages\\" + (UserSettings.Language = style.languages.Key[index]) + "\\";
 
-				object languageControl = mo.languages.Value;
+				object languageControl = style.languages.Value;
 				if (languageControl != null)
 				{
-					((Sprite)languageControl).Texture = ms.game.ContentLoad<TextureSections>(ms.game.Language + "Language") ?? ms.game.ContentLoad<TextureSections>("Language");
+					((Sprite)languageControl).Texture = menu.game.ContentLoad<TextureSections>(menu.game.Language + "Language") ?? menu.game.ContentLoad<TextureSections>("Language");
 					if (languageControl is Button)
 					{
 						var languageButton = (Button)languageControl;
@@ -583,18 +583,18 @@ namespace Game
 			}
 		}
 
-		private sealed class an
+		private sealed class LinkScope
 		{
-			public ae mu;
-			public LevelButtonScope mv;
-			public ControlStyleScope mw;
-			public StateScope mx;
-			public LevelScope my;
-			public SoundScope mz;
-			public MenuScope na;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string link;
 
-			public void nb(Button which)
+			public void OpenLink(Button which)
 			{
 				if (!string.IsNullOrEmpty(link))
 				{
@@ -606,75 +606,75 @@ namespace Game
 					{
 					}
 				}
-				na.game.Exit();
+				menu.game.Exit();
 			}
 		}
 
-		private sealed class ao
+		private sealed class ShowAutoloadOnceScope
 		{
-			public ae nc;
-			public LevelButtonScope nd;
-			public ControlStyleScope ne;
-			public StateScope nf;
-			public LevelScope ng;
-			public SoundScope nh;
-			public MenuScope ni;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string loadLevel;
 
-			public void nj(Button which)
+			public void ShowAutoloadOnce(Button which)
 			{
 				int current = -1;
 				int target = -1;
-				for (int i = 0; i < ni.game.levels.Count; i++)
+				for (int i = 0; i < menu.game.levels.Count; i++)
 				{
-					if (ni.game.level == ni.game.levels[i])
+					if (menu.game.level == menu.game.levels[i])
 						current = i;
-					if (loadLevel == ni.game.levels[i] || "..\\" + loadLevel == ni.game.levels[i])
+					if (loadLevel == menu.game.levels[i] || "..\\" + loadLevel == menu.game.levels[i])
 						target = i;
 					if (current != -1 && target != -1)
 					{
-						ni.game.ChangeLevel(target - current);
-						ni.game.postAutoloadOnce = ni.label;
+						menu.game.ChangeLevel(target - current);
+						menu.game.postAutoloadOnce = menu.label;
 						return;
 					}
 				}
 			}
 		}
 
-		private sealed class ap
+		private sealed class StepsDisplayScope
 		{
-			public ae nk;
-			public LevelButtonScope nl;
-			public ControlStyleScope nm;
-			public StateScope nn;
-			public LevelScope no;
-			public SoundScope np;
-			public MenuScope nq;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public string stepsDisplay;
 			public Action<GameTime> UpdateStepsDisplay;
 
-			public void nr(GameTime gameTime)
+			public void Update(GameTime gameTime)
 			{
 				string text = Localization.Translate(stepsDisplay).Replace('_', ' ');
-				if (((Sprite)nl.control).Text != text)
-					((Sprite)nl.control).Text = text;
+				if (((Sprite)levelButtonScope.control).Text != text)
+					((Sprite)levelButtonScope.control).Text = text;
 			}
 
-			public void ns(object sender, EventArgs e)
+			public void OnDisposed(object sender, EventArgs e)
 			{
-				nq.game.DrawEnds -= UpdateStepsDisplay;
+				menu.game.DrawEnds -= UpdateStepsDisplay;
 			}
 		}
 
-		private sealed partial class aq
+		private sealed partial class ToggleFullScreenScope
 		{
-			public ae nt;
-			public LevelButtonScope nu;
-			public ControlStyleScope nv;
-			public StateScope nw;
-			public LevelScope nx;
-			public SoundScope ny;
-			public MenuScope nz;
+			public ButtonFunctionScope functionScope;
+			public LevelButtonScope levelButtonScope;
+			public ControlStyleScope style;
+			public StateScope stateScope;
+			public LevelScope levelScope;
+			public SoundScope soundScope;
+			public MenuScope menu;
 			public Button toggleFullScreen;
 			public string[] states;
 		}

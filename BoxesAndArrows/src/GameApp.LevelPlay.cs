@@ -10,14 +10,14 @@ namespace Game
 {
 	public partial class GameApp : Game
 	{
-		private sealed partial class ac
+		private sealed partial class TextDisplayScope
 		{
-			public MenuScope ka;
-			public SoundScope jz;
-			public LevelScope jy;
-			public StateScope jx;
-			public ControlStyleScope jw;
-			public LevelButtonScope jv;
+			public MenuScope menu;
+			public SoundScope soundScope;
+			public LevelScope levelScope;
+			public StateScope stateScope;
+			public ControlStyleScope style;
+			public LevelButtonScope levelButtonScope;
 			public DecorativeTile decorativeTile;
 			public DecorativeTile checkedFirst;
 			public DecorativeTile textPlacementWidthHeight;

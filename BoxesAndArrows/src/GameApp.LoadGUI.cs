@@ -190,7 +190,7 @@ namespace Game
 					style.addedDecorativeTilesFiles[frame[1]] = new KeyValuePair<List<int>, List<DecorativeTile>>(ranks, tiles);
 				}
 			}
-			al skip = null; // the icon choice is skipped once for all its icons
+			SkipChooseSlotIconScope skip = null; // the icon choice is skipped once for all its icons
 			foreach (DecorativeTile template in templates)
 			{
 				string name = PathGetFileName(template.Name), load = null;
@@ -248,17 +248,17 @@ namespace Game
 							spotNumber++;
 					text = spotNumber.ToString(CultureInfo.InvariantCulture);
 				}
-				ad translation = new ad { kd = scope, ke = style, kf = stateScope, kg = levelScope, kh = soundScope, ki = menuScope, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
+				TranslationScope translation = new TranslationScope { levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, textToTranslate = text, controlToTranslate = control, initialTextScale = new Vector2(float.NaN) };
 				translation.translatedText = control.Text = Localization.Translate(text).Replace('_', ' ');
-				translation.UpdateTranslation = translation.kj;
-				translation.kj();
+				translation.UpdateTranslation = translation.Translate;
+				translation.Translate();
 				Localization.LanguageChanged += translation.UpdateTranslation;
-				control.Disposed += translation.kk;
+				control.Disposed += translation.OnDisposed;
 				string[][] particles = style.ApplyHandleButtonStates(control);
 				controls.Add(control);
 
 				Button button = control as Button;
-				ae functionScope = new ae { kl = scope, km = style, kn = stateScope, ko = levelScope, kp = soundScope, kq = menuScope, buttonFunction = function, loadAdditiveTo = LoadAdditiveTo };
+				ButtonFunctionScope functionScope = new ButtonFunctionScope { levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, buttonFunction = function, loadAdditiveTo = LoadAdditiveTo };
 				if (load != null)
 				{
 					string[] spot;
@@ -291,7 +291,7 @@ namespace Game
 						menu = button;
 					string pauseGUI;
 					if (additive && Settings.Assignments.TryGetValue("PauseGUI", out pauseGUI) && thisLevel != pauseGUI && thisLevel != pauseGUI + ".lvl")
-						button.Push += gf;
+						button.Push += ShowPauseGUI;
 					else
 						button.Push += MainMenu;
 					break;
@@ -318,7 +318,7 @@ namespace Game
 					if (function == ButtonFunctions.Solve && solve == null)
 						solve = button;
 					button.Visible = solveSteps != -1;
-					button.Push += functionScope.ks;
+					button.Push += functionScope.Solve;
 					break;
 				case ButtonFunctions.ViewReplay:
 					if (viewReplay == null)
@@ -365,7 +365,7 @@ namespace Game
 						if (speed == null)
 							speed = (Slider)control;
 						((Slider)control).Value = SimulationStepsPerSecond / 10;
-						((Slider)control).ValueChanged += gh;
+						((Slider)control).ValueChanged += ChangeSpeed;
 					}
 					else
 					{
@@ -389,52 +389,52 @@ namespace Game
 					((Slider)control).ValueChanged += slider => AmbientVolume = slider.Value;
 					break;
 				case ButtonFunctions.StepsDisplay:
-					ap stepsDisplay = new ap { nk = functionScope, nl = scope, nm = style, nn = stateScope, no = levelScope, np = soundScope, nq = menuScope, stepsDisplay = "StepsDisplay" };
-					stepsDisplay.UpdateStepsDisplay = stepsDisplay.nr;
+					StepsDisplayScope stepsDisplay = new StepsDisplayScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, stepsDisplay = "StepsDisplay" };
+					stepsDisplay.UpdateStepsDisplay = stepsDisplay.Update;
 					DrawEnds += stepsDisplay.UpdateStepsDisplay;
-					control.Disposed += stepsDisplay.ns;
+					control.Disposed += stepsDisplay.OnDisposed;
 					break;
 				case ButtonFunctions.Generic:
 					generics[button] = particles;
 					break;
 				case ButtonFunctions.ChooseSlot:
-					af chooseSlot = new af { kt = functionScope, ku = scope, kv = style, kw = stateScope, kx = levelScope, ky = soundScope, kz = menuScope, slot = "Slot" + Math.Max(0, number) + "\\", continuation = -1 };
-					button.Push += chooseSlot.la;
+					ChooseSlotScope chooseSlot = new ChooseSlotScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, slot = "Slot" + Math.Max(0, number) + "\\", continuation = -1 };
+					button.Push += chooseSlot.ChooseSlot;
 					break;
 				case ButtonFunctions.ChooseSlotIcon:
-					ak chooseSlotIcon = new ak { lv = functionScope, lw = scope, lx = style, ly = stateScope, lz = levelScope, ma = soundScope, mb = menuScope, icon = Math.Max(0, number).ToString(CultureInfo.InvariantCulture) };
-					button.Push += chooseSlotIcon.mc;
+					ChooseSlotIconScope chooseSlotIcon = new ChooseSlotIconScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, icon = Math.Max(0, number).ToString(CultureInfo.InvariantCulture) };
+					button.Push += chooseSlotIcon.ChooseSlotIcon;
 					using (Stream icon = OpenStorageStream(Slot + "Icon", FileMode.Open))
 						if (icon != null && skip == null)
 						{
-							skip = new al { md = chooseSlotIcon, me = functionScope, mf = scope, mg = style, mh = stateScope, mi = levelScope, mj = soundScope, mk = menuScope, skipChooseSlotIconCount = 2 };
-							skip.SkipChooseSlotIcon = skip.ml;
+							skip = new SkipChooseSlotIconScope { chooseSlotIcon = chooseSlotIcon, functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, skipChooseSlotIconCount = 2 };
+							skip.SkipChooseSlotIcon = skip.Update;
 							UpdateEnds += skip.SkipChooseSlotIcon;
 						}
 					break;
 				case ButtonFunctions.LanguageBack:
 				case ButtonFunctions.LanguageForward:
-					am language = new am { mm = functionScope, mn = scope, mo = style, mp = stateScope, mq = levelScope, mr = soundScope, ms = menuScope, direction = function == ButtonFunctions.LanguageBack ? -1 : 1 };
-					button.Push += language.mt;
+					LanguageScope language = new LanguageScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, direction = function == ButtonFunctions.LanguageBack ? -1 : 1 };
+					button.Push += language.ChangeLanguage;
 					break;
 				case ButtonFunctions.LanguageDisplay:
 					style.languages = new KeyValuePair<ReadOnlyCollection<string>, Control>(style.languages.Key, control);
 					control.Texture = ContentLoad<TextureSections>(Language + "Language") ?? ContentLoad<TextureSections>("Language") ?? control.Texture;
-					translation.kj();
+					translation.Translate();
 					break;
 				case ButtonFunctions.ToggleFullScreen:
-					aq toggleFullScreen = new aq { nt = functionScope, nu = scope, nv = style, nw = stateScope, nx = levelScope, ny = soundScope, nz = menuScope, toggleFullScreen = button, states = new[] { "_FullScreen", "_Windowed", template.Name } };
+					ToggleFullScreenScope toggleFullScreen = new ToggleFullScreenScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, toggleFullScreen = button, states = new[] { "_FullScreen", "_Windowed", template.Name } };
 					button.Texture = ContentLoad<TextureSections>(template.Name + toggleFullScreen.states[GraphicsDeviceManager.IsFullScreen ? 0 : 1]) ?? button.Texture;
 					button.Push += toggleFullScreen_Click(toggleFullScreen.toggleFullScreen, toggleFullScreen.states);
 					break;
 				case ButtonFunctions.Link:
-					an linkScope = new an { mu = functionScope, mv = scope, mw = style, mx = stateScope, my = levelScope, mz = soundScope, na = menuScope, link = link };
-					button.Push += linkScope.nb;
+					LinkScope linkScope = new LinkScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, link = link };
+					button.Push += linkScope.OpenLink;
 					break;
 				case ButtonFunctions.ShowAutoloadOnce:
-					ao showAutoloadOnce = new ao { nc = functionScope, nd = scope, ne = style, nf = stateScope, ng = levelScope, nh = soundScope, ni = menuScope, loadLevel = autoload != null ? autoload.Split()[1] + ".lvl" : null };
+					ShowAutoloadOnceScope showAutoloadOnce = new ShowAutoloadOnceScope { functionScope = functionScope, levelButtonScope = scope, style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, loadLevel = autoload != null ? autoload.Split()[1] + ".lvl" : null };
 					button.Visible = showAutoloadOnce.loadLevel != null && AutoloadedOnce(autoloadOnces, showAutoloadOnce.loadLevel);
-					button.Push += showAutoloadOnce.nj;
+					button.Push += showAutoloadOnce.ShowAutoloadOnce;
 					break;
 				case ButtonFunctions.Inbox:
 				case ButtonFunctions.MoreApps:
@@ -455,9 +455,9 @@ namespace Game
 				foreach (DecorativeTile tile in templates)
 					if (PathGetFileName(tile.Name) == text[1] && DecorativeTile.DecorativeTiles.Contains(tile))
 					{
-						ac display = new ac { ka = menuScope, jz = soundScope, jy = levelScope, jx = stateScope, jw = style, decorativeTile = tile, textPlacementWidthHeight = tile, rank = int.Parse(text[2]), leftTopBorder = leftTop, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0].Value, _textScale = style.textScale[0].Value, currentLine = 1 };
-						display.jv = new LevelButtonScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, load = text.Length > 3 ? text[3] + ".lvl" : null };
-						display.jv.LoadLevel = display.jv.LoadGroupedSpotLevel;
+						TextDisplayScope display = new TextDisplayScope { menu = menuScope, soundScope = soundScope, levelScope = levelScope, stateScope = stateScope, style = style, decorativeTile = tile, textPlacementWidthHeight = tile, rank = int.Parse(text[2]), leftTopBorder = leftTop, _font = style.font[0] ?? Sprite.DefaultFont, _textColor = style.textColor[0].Value, _textScale = style.textScale[0].Value, currentLine = 1 };
+						display.levelButtonScope = new LevelButtonScope { style = style, stateScope = stateScope, levelScope = levelScope, soundScope = soundScope, menu = menuScope, load = text.Length > 3 ? text[3] + ".lvl" : null };
+						display.levelButtonScope.LoadLevel = display.levelButtonScope.LoadGroupedSpotLevel;
 						display.pages = MultilineTextDisplay.GetPages(display._font, display._textScale, tile.Name, tile, leftTop, rightBottom);
 						if (display.pages == null || display.pages.Count == 0)
 							continue;
@@ -465,7 +465,7 @@ namespace Game
 							levelScope.textDisplayRanks[display.rank] = new List<DecorativeTile>();
 						levelScope.textDisplayRanks[display.rank].Add(tile);
 						tile.Disposed += (sender, e) => display.detach = true;
-						display.ShowText = display.kc;
+						display.ShowText = display.Update;
 						DrawEnds += display.ShowText;
 					}
 			foreach (int rank in levelScope.textDisplayRanks.Keys)
@@ -478,7 +478,7 @@ namespace Game
 			#region Spots
 			foreach (GroupsDescription.Group group in levelScope.groups)
 			{
-				group.Spots.Sort(gg);
+				group.Spots.Sort(CompareSpots);
 				group.FirstUnsolvedSpot = group.Spots.Count;
 				for (int s = 0; s < group.Spots.Count; s++)
 				{
@@ -515,7 +515,7 @@ namespace Game
 
 			#region Escape
 			if (!additive)
-				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? gf : levels.IndexOf(thisLevel) > Math.Max(0, postIntro) && levelScope.textDisplayRanks.Count == 0 ? (Action<Button>)MainMenu : null;
+				EscapePressed = GameMode != GameModes.NonInteractive && Settings.Assignments.ContainsKey("PauseGUI") ? ShowPauseGUI : levels.IndexOf(thisLevel) > Math.Max(0, postIntro) && levelScope.textDisplayRanks.Count == 0 ? (Action<Button>)MainMenu : null;
 			else
 				EscapePressed = which =>
 				{

@@ -145,7 +145,7 @@ namespace Game
 		}
 		#endregion
 
-		private void gf( Button which )
+		private void ShowPauseGUI( Button which )
 		{
 			if ( menu == null || menu.Visible )
 			{
@@ -414,7 +414,7 @@ namespace Game
 		}
 		#endregion
 
-		private static int gg( GroupsDescription.Group.Spot lhs, GroupsDescription.Group.Spot rhs )
+		private static int CompareSpots( GroupsDescription.Group.Spot lhs, GroupsDescription.Group.Spot rhs )
 		{
 			var arr = new[] { PathGetFileName( lhs.Name ), PathGetFileName( rhs.Name ) };
 			for ( int i = 0; i < arr.Length; i++ )
@@ -427,7 +427,7 @@ namespace Game
 			return int.Parse( arr[ 0 ] ).CompareTo( int.Parse( arr[ 1 ] ) );
 		}
 
-		private void gh( Slider slider )
+		private void ChangeSpeed( Slider slider )
 		{
 			SimulationStepsPerSecond = Math.Max( 0.1f, 10.0f * slider.Value );
 			SetAnimationSpeed( ( GameState == GameStates.Start || GameState == GameStates.Resume ) ? SimulationStepsPerSecond : 0.0f );
