@@ -162,11 +162,11 @@ namespace Game
                 if (isLooped)
                   t = t.Substring(0, t.Length - "_Looped".Length);
 
-                string type;
-                int series, animationNumber, tileNumber, subTileNumber, animationSpeedNumber;
-                if (SortedSpriteBatch.Parse(ref t, out type, out series, out animationNumber, out tileNumber, out subTileNumber, out animationSpeedNumber))
-                  if ((contentFolder + attachedSoundKey).ToLower() == t.ToLower() && type == "" && series == -1 && animationNumber == -1 && tileNumber == -1 && animationSpeedNumber == -1)
-                    if (i.Substring(0, i.Length - ".wav".Length).ToLower() == (contentFolder + attachedSoundKey + (subTileNumber != -1 ? "_" + subTileNumber : "") + (isLooped ? "_Looped" : "")).ToLower())
+                string postFix;
+                int animationNumber, sliceIndex, orderInSlice, frameNumber, endFrameNumber;
+                if (SortedSpriteBatch.Parse(ref t, out postFix, out animationNumber, out sliceIndex, out orderInSlice, out frameNumber, out endFrameNumber))
+                  if ((contentFolder + attachedSoundKey).ToLower() == t.ToLower() && postFix == "" && animationNumber == -1 && sliceIndex == -1 && orderInSlice == -1 && endFrameNumber == -1)
+                    if (i.Substring(0, i.Length - ".wav".Length).ToLower() == (contentFolder + attachedSoundKey + (frameNumber != -1 ? "_" + frameNumber : "") + (isLooped ? "_Looped" : "")).ToLower())
                       files.Add(new KeyValuePair<string, bool>(i, isLooped));
               }
 

@@ -21,14 +21,14 @@ namespace Game
             {
                 if (Order != value)
                 {
-                    Type TValue = null;
+                    Type replacedMarker = null;
                     if (Order != null)
                     {
                         if (value != null || orderReset)
                         {
                             if (OrderChange != null)
                             {
-                                TValue = typeof(object);
+                                replacedMarker = typeof(object);
                                 OrderChange(Order.GetType(), orderSprite);
                             }
                         }
@@ -43,7 +43,7 @@ namespace Game
                     {
                         if (OrderChange != null)
                         {
-                            OrderChange(TValue, this);
+                            OrderChange(replacedMarker, this);
                         }
                         orderSprite = new Particle(Order.Name, Order.ContentFolder);
                         orderSprite.Scale = .5f * Order.Scale;
@@ -360,7 +360,7 @@ namespace Game
                                     }
                                     if (string.IsNullOrEmpty(result))
                                     {
-                                        var peformPosition = true;
+                                        var moveForward = true;
                                         foreach (var tile in whereToGo[(int)how].Value)
                                         {
                                             if (tile is MovableItem)
@@ -371,7 +371,7 @@ namespace Game
                                                 if (direction != Direction)
                                                 {
                                                     isWaiting = true;
-                                                    peformPosition = false;
+                                                    moveForward = false;
                                                     SetAnimation(AnimationBaseName + "_" + DirectionName(Direction) + "_Idle", 1, 0, 1, true);
                                                     if (Animation != AnimationBaseName + "_" + DirectionName(Direction) + "_Idle")
                                                     {
@@ -388,7 +388,7 @@ namespace Game
                                                 }
                                             }
                                         }
-                                        if (peformPosition)
+                                        if (moveForward)
                                         {
                                             CurrentPosition += Direction;
                                         }
@@ -404,7 +404,7 @@ namespace Game
                                 blocked = true;
                                 if (Game.GameMode != GameApp.GameModes.NonInteractive)
                                 {
-                                    var result1 = true;
+                                    var allBlocked = true;
                                     foreach (var tile in Tile.Tiles)
                                     {
                                         if (tile is Character)
@@ -413,13 +413,13 @@ namespace Game
                                             {
                                                 if (!((Character)tile).blocked)
                                                 {
-                                                    result1 = false;
+                                                    allBlocked = false;
                                                     break;
                                                 }
                                             }
                                         }
                                     }
-                                    if (result1)
+                                    if (allBlocked)
                                     {
                                         Game.Result = GameApp.Results.Lost;
                                         SetAnimation(AnimationBaseName + "_" + DirectionName(Direction) + "_Stuck", 1, 0, 1, true);

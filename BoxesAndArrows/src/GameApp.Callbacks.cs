@@ -165,13 +165,13 @@ namespace Game
 									{
 										fadeStart = gameTime.TotalGameTime.TotalSeconds;
 									}
-									double num8 = Math.Min(1.0, 1.0 / (double)this.Settings.FadeDuration * (gameTime.TotalGameTime.TotalSeconds - fadeStart));
+									double fadeAmount = Math.Min(1.0, 1.0 / (double)this.Settings.FadeDuration * (gameTime.TotalGameTime.TotalSeconds - fadeStart));
 									if (fadeStart != -2.0) {
 										for (int j = nonPersistentMessagesElementsStart; j < DecorativeTile.DecorativeTiles.Count; j++) {
-											DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (int)(byte)(((double)(anyKeyPressed ? 1 : 0) != 0) ? ((1.0 - num8) * 255.0) : (num8 * 255.0)));
+											DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (int)(byte)(((double)(anyKeyPressed ? 1 : 0) != 0) ? ((1.0 - fadeAmount) * 255.0) : (fadeAmount * 255.0)));
 										}
 										
-										if (num8 == 1.0) {
+										if (fadeAmount == 1.0) {
 											fadeStart = -2.0;
 										}
 									}
@@ -342,35 +342,35 @@ namespace Game
 			ShowEndLevelGUI = delegate(Microsoft.Xna.Framework.GameTime gameTime) {
 				if (double.IsNaN(endLevelGUI))
 				{
-					foreach (Button button3 in this.speedButtons)
+					foreach (Button speedButton in this.speedButtons)
 					{
-						GroupsDescription.LevelState[] value2;
-						this.buttonStates.TryGetValue(button3, out value2);
-						if (value2 != null && value2.Length > 0 && value2[0] == (GroupsDescription.LevelState)(-1))
+						GroupsDescription.LevelState[] speedButtonStates;
+						this.buttonStates.TryGetValue(speedButton, out speedButtonStates);
+						if (speedButtonStates != null && speedButtonStates.Length > 0 && speedButtonStates[0] == (GroupsDescription.LevelState)(-1))
 						{
-							value2[0] = GroupsDescription.LevelState.Unvisited;
+							speedButtonStates[0] = GroupsDescription.LevelState.Unvisited;
 						}
 					}
-					foreach (Button button4 in disabled)
+					foreach (Button button in disabled)
 					{
-						button4.Enabled = true;
+						button.Enabled = true;
 					}
 					if (this.restart != null)
 					{
-						GroupsDescription.LevelState[] value3;
-						this.buttonStates.TryGetValue(this.restart, out value3);
-						if (value3 != null && value3.Length > 0 && value3[0] == GroupsDescription.LevelState.Unvisited)
+						GroupsDescription.LevelState[] restartStates;
+						this.buttonStates.TryGetValue(this.restart, out restartStates);
+						if (restartStates != null && restartStates.Length > 0 && restartStates[0] == GroupsDescription.LevelState.Unvisited)
 						{
-							value3[0] = (GroupsDescription.LevelState)(-3);
+							restartStates[0] = (GroupsDescription.LevelState)(-3);
 						}
 					}
 					if (this.replayBack != null)
 					{
-						GroupsDescription.LevelState[] value4;
-						this.buttonStates.TryGetValue(this.replayBack, out value4);
-						if (value4 != null && value4.Length > 0 && value4[0] == GroupsDescription.LevelState.Unvisited)
+						GroupsDescription.LevelState[] replayBackStates;
+						this.buttonStates.TryGetValue(this.replayBack, out replayBackStates);
+						if (replayBackStates != null && replayBackStates.Length > 0 && replayBackStates[0] == GroupsDescription.LevelState.Unvisited)
 						{
-							value4[0] = (GroupsDescription.LevelState)(-3);
+							replayBackStates[0] = (GroupsDescription.LevelState)(-3);
 						}
 					}
 					this.DrawEnds -= ShowEndLevelGUI;
@@ -381,9 +381,9 @@ namespace Game
 					endLevelGUI -= gameTime.ElapsedGameTime.TotalSeconds;
 					if (endLevelGUI < 0)
 					{
-						foreach (Button button2 in disabled)
+						foreach (Button button in disabled)
 						{
-							button2.Enabled = true;
+							button.Enabled = true;
 						}
 						string saveLevel = level;
 						LoadAdditiveTo = level;

@@ -111,7 +111,7 @@ namespace Game {
             }
 
             Microsoft.Xna.Framework.Input.MouseState mouseState = Input.Mouse.GetState();
-            Microsoft.Xna.Framework.Vector2 dragged = new Microsoft.Xna.Framework.Vector2(), dragged0 = new Microsoft.Xna.Framework.Vector2(), cell = new Microsoft.Xna.Framework.Vector2(), mapStepCell = new Microsoft.Xna.Framework.Vector2(), mapCell = new Microsoft.Xna.Framework.Vector2(),
+            Microsoft.Xna.Framework.Vector2 dragged = new Microsoft.Xna.Framework.Vector2(), draggedOffmap = new Microsoft.Xna.Framework.Vector2(), cell = new Microsoft.Xna.Framework.Vector2(), mapStepCell = new Microsoft.Xna.Framework.Vector2(), mapCell = new Microsoft.Xna.Framework.Vector2(),
                 offsetCell = Sprite.Layers[mapLayer].Viewport.Scale * (Settings.OrderTouchOffset / new Microsoft.Xna.Framework.Vector2(Sprite.Layers[mapLayer].Viewport.IsometricTranslation.X.X, Sprite.Layers[mapLayer].Viewport.IsometricTranslation.Y.Y) / Sprite.Layers[mapLayer].Base.Scale);
             foreach (int layer in new int[] { OFFMAP, mapLayer })
             {
@@ -120,7 +120,7 @@ namespace Game {
                     0.5f * mapSize + 0.5f * Microsoft.Xna.Framework.Vector2.One; //то сместим результат так, как будто карта находится в центре
                 if (layer == OFFMAP)
                 {
-                    dragged0 = dragged;
+                    draggedOffmap = dragged;
                     cell = new Microsoft.Xna.Framework.Vector2((int)Math.Floor(dragged.X), (int)Math.Floor(dragged.Y));
                 }
                 else
@@ -185,15 +185,15 @@ namespace Game {
                             -Microsoft.Xna.Framework.Vector2.UnitX, -Microsoft.Xna.Framework.Vector2.One, -Microsoft.Xna.Framework.Vector2.UnitY, new Microsoft.Xna.Framework.Vector2(1, -1), }))
                             foreach (Tile tile in Tile.Tiles[dragMapFirst ? mapStepCell : cell + dragCenter])
                             {
-                                bool dragTile = dragMapFirst || Math.Abs((tile.CurrentPosition - (dragged0 - 0.5f * Microsoft.Xna.Framework.Vector2.One)).X) < 0.5f && Math.Abs((tile.CurrentPosition - (dragged0 - 0.5f * Microsoft.Xna.Framework.Vector2.One)).Y) < 0.5f;
+                                bool dragTile = dragMapFirst || Math.Abs((tile.CurrentPosition - (draggedOffmap - 0.5f * Microsoft.Xna.Framework.Vector2.One)).X) < 0.5f && Math.Abs((tile.CurrentPosition - (draggedOffmap - 0.5f * Microsoft.Xna.Framework.Vector2.One)).Y) < 0.5f;
                                 if (float.IsNaN(tutorial.X) || !float.IsNaN(tutorial.Y))
                                     if (!viewingReplay && dragTile && dragMapFirst == (tile.Layer == mapLayer) && GameMode != GameModes.NonInteractive && double.IsNaN(endLevelGUI) && LoadAdditiveCount <= 0 && IsDraggable(tile.GetType()) && tile.Visible)
                                     {
                                         bool noItem = true;
                                         if (IsOnMap(tile.CurrentPosition, tile.Layer)) foreach (Tile tile2 in Tile.Tiles) if (tile2 != tile && tile2 is Item)
                                                 {
-                                                    Microsoft.Xna.Framework.Vector2 item1Position = (tile2 is MovableItem && SimulationStep < 0.5f && GameMode != GameModes.Reverse) ? ((MovableItem)tile2).LastPosition : tile2.CurrentPosition;
-                                                    if (item1Position == tile.CurrentPosition) { noItem = false; break; }
+                                                    Microsoft.Xna.Framework.Vector2 tile2Position = (tile2 is MovableItem && SimulationStep < 0.5f && GameMode != GameModes.Reverse) ? ((MovableItem)tile2).LastPosition : tile2.CurrentPosition;
+                                                    if (tile2Position == tile.CurrentPosition) { noItem = false; break; }
                                                 }
                                         if (noItem)
                                         {

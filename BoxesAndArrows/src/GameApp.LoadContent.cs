@@ -39,15 +39,15 @@ namespace Game
                 return string.CompareOrdinal(lhs, rhs);
             });
 
-            for (int L = 0; L < levelsList.Count; ++L)
+            for (int i = 0; i < levelsList.Count; ++i)
             {
-                if (levelsList[L].StartsWith(Content.RootDirectory + '\\'))
+                if (levelsList[i].StartsWith(Content.RootDirectory + '\\'))
                 {
-                    levelsList[L] = levelsList[L].Substring(Content.RootDirectory.Length + 1);
+                    levelsList[i] = levelsList[i].Substring(Content.RootDirectory.Length + 1);
                 }
                 else
                 {
-                    levelsList[L] = "..\\" + levelsList[L];
+                    levelsList[i] = "..\\" + levelsList[i];
                 }
             }
             levels = levelsList.AsReadOnly();
@@ -59,12 +59,12 @@ namespace Game
             SimulationStep0 += (gameTime) => { if (GameMode != GameModes.NonInteractive && Result == Results.None && IsControlled && !viewingReplay) { StateBuffer.Instance.Record(steps, tileContentFolder); } };
             SimulationStep0 += (gameTime) =>
             {
-                Action<GameTime> fnc = (gameTime0) =>
+                Action<GameTime> countStep = (gameTime0) =>
                 {
                     steps += 1;
                 };
-                SimulationStep1 -= fnc;
-                SimulationStep1 += fnc;
+                SimulationStep1 -= countStep;
+                SimulationStep1 += countStep;
 
                 if ((stepsLimit > 0 && steps == stepsLimit) || (timeLimit == 0))
                 {
@@ -259,7 +259,7 @@ namespace Game
                 }
             }
 
-            Action<Character, Type> doubleIsoPowered = (source, targetType) =>
+            Action<Character, Type> showCharacterChange = (source, targetType) =>
             {
                 if (IsControlled)
                 {
@@ -366,9 +366,9 @@ namespace Game
                     }
                 }
             };
-            Enable<FurEgg>.Changed += doubleIsoPowered;
-            Enable<Lizard>.Changed += doubleIsoPowered;
-            Enable<Robot>.Changed += doubleIsoPowered;
+            Enable<FurEgg>.Changed += showCharacterChange;
+            Enable<Lizard>.Changed += showCharacterChange;
+            Enable<Robot>.Changed += showCharacterChange;
 
             Character.OrderChange += (type, particle) =>
             {

@@ -149,22 +149,22 @@ namespace Game
 		{
 			if ( menu == null || menu.Visible )
 			{
-				string arg;
-				if ( Settings.Assignments.TryGetValue( "PauseGUI", out arg ) )
+				string pauseGUI;
+				if ( Settings.Assignments.TryGetValue( "PauseGUI", out pauseGUI ) )
 				{
-					if ( !arg.EndsWith( ".lvl" ) )
-						arg += ".lvl";
-					int level0Index = -1;
-					int end1Index = -1;
+					if ( !pauseGUI.EndsWith( ".lvl" ) )
+						pauseGUI += ".lvl";
+					int currentIndex = -1;
+					int pauseGUIIndex = -1;
 					for ( int i = 0; i < levels.Count; i++ )
 					{
 						if ( level == levels[ i ] )
-							level0Index = i;
+							currentIndex = i;
 
-						if ( arg == levels[ i ] || "..\\" + arg == levels[ i ] )
-							end1Index = i;
+						if ( pauseGUI == levels[ i ] || "..\\" + pauseGUI == levels[ i ] )
+							pauseGUIIndex = i;
 
-						if ( level0Index != -1 && end1Index != -1 )
+						if ( currentIndex != -1 && pauseGUIIndex != -1 )
 						{
 							if ( draggedOrder != null )
 							{
@@ -182,7 +182,7 @@ namespace Game
 								AudibleSortedSpriteBatch.Sounds.Pause = true;
 							}
 
-							ChangeLevel( end1Index - level0Index );
+							ChangeLevel( pauseGUIIndex - currentIndex );
 
 							LoadAdditiveTo = null;
 							level = savedLevel;
@@ -211,7 +211,7 @@ namespace Game
 
 				try
 				{
-					var aaa = GraphicsDevice.DisplayMode; // if failed, then device wasn't initialized yet
+					var displayMode = GraphicsDevice.DisplayMode; // if failed, then device wasn't initialized yet
 				}
 				catch ( InvalidOperationException )
 				{

@@ -38,14 +38,14 @@ namespace Game
 
         public readonly ReadOnlyCollection<Type> Types;
         public readonly List<Condition> Children = new List<Condition>();
-        public D PreloadTextures;
+        public NameCombinations PreloadTextures;
 
-        public Condition(Type[] types, D preloadTextures)
+        public Condition(Type[] types, NameCombinations preloadTextures)
           : this(types, preloadTextures, null)
         {
         }
 
-        public Condition(Type[] types, D preloadTextures, Condition[] children)
+        public Condition(Type[] types, NameCombinations preloadTextures, Condition[] children)
         {
           Types = Array.AsReadOnly(types ?? new Type[] { });
           foreach (var child in children ?? new Condition[] { })
@@ -60,7 +60,7 @@ namespace Game
         public bool Process(string contentFolder, Dictionary<Type, object> tiles)
         {
           bool returnValue = false;
-          bool origialDispose = Condition.dispose;
+          bool originalDispose = Condition.dispose;
           Condition.dispose = false;
           bool pass = Types.Count == 0;
           foreach (Type type in Types)
@@ -121,7 +121,7 @@ namespace Game
             if (Children.Count == 0)
               returnValue = true;
           }
-          if (origialDispose)
+          if (originalDispose)
           {
             if (animationSprite != null)
             {
@@ -138,11 +138,11 @@ namespace Game
 
       private static readonly Dictionary<string, Condition> preload = new Dictionary<string, Condition>();
 
-      private class D
+      private class NameCombinations
       {
         public ReadOnlyCollection<string> Strings;
 
-        public D(params ICollection<string>[] strings)
+        public NameCombinations(params ICollection<string>[] strings)
         {
           if (strings != null)
           {

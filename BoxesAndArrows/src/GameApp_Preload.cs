@@ -110,235 +110,235 @@ namespace Game
 
                             preload[path] = result = new
                                 Condition(null,
-                                new D(new ICollection<string>[] { mixedkeys.Keys }),
+                                new NameCombinations(new ICollection<string>[] { mixedkeys.Keys }),
                                 new Condition[] {
                                 #region Conditional pre-load
                                 #region Sprite Conditions
                                 new
                                 Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name },
                                                       directionIdle,
                                                       idle })),
 
                                 new
                                 Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name },
                                                       walk,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name },
                                                       directionIdle,
                                                       stuck })),
 
                                 new
                                 Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                new D(new string[][] { new string[] { typeof(Lizard).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name },
                                                       directionIdle,
                                                       idle })),
 
                                 new
                                 Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                new D(new string[][] { new string[] { typeof(Lizard).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name },
                                                       walk,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                new D(new string[][] { new string[] { typeof(Lizard).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name },
                                                       directionIdle,
                                                       stuck })),
 
                                 new
                                 Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name },
                                                       directionIdle,
                                                       idle })),
 
                                 new
                                 Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name },
                                                       walk,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name },
                                                       directionIdle,
                                                       stuck })),
 
                                 new
                                 Condition(new Type[] { typeof(BlockTile) },
-                                new D(new string[][] { new string[] { typeof(BlockedTile).Name }, indexIdleDoEffectIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(BlockedTile).Name }, indexIdleDoEffectIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(BlockTile) },
-                                new D(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(BlockTile).Name }, directionIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(BlockTile).Name }, directionIdle })),
                                 #endregion
                                 #region Teleport Conditions
                                 new
                                 Condition(new Type[] { typeof(Crate) },
-                                new D(new string[][] { new string[] { typeof(Crate).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Crate).Name },
                                                       doEffect,
                                                       directionIndexIdle }),
                                 new Condition[]
                                 {
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Crate).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Crate).Name },
                                                            directionIdle })),
 
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(Crate).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(Crate).Name },
                                                            directionIdle })),
 
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Crate).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Crate).Name },
                                                            directionIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(DestroyCrate) },
-                                new D(new string[][] { new string[] { typeof(DestroyCrate).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(DestroyCrate).Name },
                                                       doEffect,
                                                       directionIndexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(DestroyCrate) },
-                                new D(new string[][] { new string[] { typeof(DestroyedCrate).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(DestroyedCrate).Name },
                                                       indexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(DestroyCrate) },
-                                new D(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(DestroyCrate).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(DestroyCrate).Name },
                                                       directionIdle })),
                                 #endregion
                                 #region End-Level Conditions
                                 new
                                 Condition(new Type[] { typeof(DoorClosed), typeof(DoorOpen) },
-                                new D(new string[][] { new string[] { typeof(DoorClosed).Name, typeof(DoorOpen).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(DoorClosed).Name, typeof(DoorOpen).Name },
                                                        color,
                                                        indexIdleDoEffectIdle }),
                                 new[] {
                                     new
                                     Condition(new Type[] { typeof(Crate) },
-                                    new D(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(DoorClosed).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(DoorClosed).Name },
                                                            indexIdleDoEffectIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(Exit) },
-                                new D(new string[][] { new string[] { "" } }),
+                                new NameCombinations(new string[][] { new string[] { "" } }),
                                 new Condition[] {
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(Exit).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(Exit).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(Exit).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(Exit).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(Exit).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(Exit).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(GateFurEggD) },
-                                new D(new string[][] { new string[] { "" } }),
+                                new NameCombinations(new string[][] { new string[] { "" } }),
                                 new Condition[] {
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(GateFurEggD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(GateFurEggD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(GateFurEggD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(GateFurEggD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(GateLizardD) },
-                                new D(new string[][] { new string[] { "" } }),
+                                new NameCombinations(new string[][] { new string[] { "" } }),
                                 new Condition[] {
 
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(GateLizardD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(GateLizardD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(GateLizardD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(GateLizardD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(GateRobotD) },
-                                new D(new string[][] { new string[] { "" } }),
+                                new NameCombinations(new string[][] { new string[] { "" } }),
                                 new Condition[] {
 
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(GateRobotD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(GateRobotD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(GateRobotD).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(GateRobotD).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(HoleClosed), typeof(HoleOpen) },
-                                new D(new string[][] { new string[] { typeof(HoleClosed).Name, typeof(HoleOpen).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(HoleClosed).Name, typeof(HoleOpen).Name },
                                                        color,
                                                        indexIdleDoEffectIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(HoleClosed), typeof(HoleOpen) },
-                                new D(new string[][] { new string[] { typeof(HoleOpen).Name},
+                                new NameCombinations(new string[][] { new string[] { typeof(HoleOpen).Name},
                                                        color,
                                                        new [] { "_" + typeof(Crate).Name },
                                                        doEffect })),
 
                                 new
                                 Condition(new Type[] { typeof(Hole), typeof(HoleClosed), typeof(HoleOpen) },
-                                new D(new string[][] { new string[] { "" } }),
+                                new NameCombinations(new string[][] { new string[] { "" } }),
                                 new Condition[] {
                                     new
                                     Condition(new Type[] { typeof(Crate) },
-                                    new D(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(Hole).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(Hole).Name },
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Crate) },
-                                    new D(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(HoleOpen).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Crate).Name + "In" + typeof(HoleOpen).Name },
                                                            indexIdleDoEffectIdle })),
 
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(Hole).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "In" + typeof(Hole).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(Hole).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "In" + typeof(Hole).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle })),
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(Hole).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "In" + typeof(Hole).Name },
                                                            directionIdle,
                                                            indexIdleDoEffectIdle }))
                                 }),
@@ -346,133 +346,133 @@ namespace Game
                                 #region Simple Conditions
                                 new
                                 Condition(new Type[] { typeof(Money) },
-                                new D(new string[][] { new string[] { typeof(Money).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Money).Name },
                                                       doEffect,
                                                       directionIndexIdle }),
                                 new
                                 Condition[] {
                                     new
                                     Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                    new D(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Money).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Money).Name },
                                                            directionIdle })),
                                     new
                                     Condition(new Type[] { typeof(Lizard_Down), typeof(Lizard_Left), typeof(Lizard_Right), typeof(Lizard_Up) },
-                                    new D(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(Money).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Lizard).Name + "_" + typeof(Money).Name },
                                                            directionIdle })),
                                     new
                                     Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                    new D(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Money).Name },
+                                    new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Money).Name },
                                                            directionIdle }))
                                 }),
 
                                 new
                                 Condition(new Type[] { typeof(Money) },
-                                new D(new string[][] { new string[] { typeof(TakenMoney).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(TakenMoney).Name },
                                                       indexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Mushrooms) },
-                                new D(new string[][] { new string[] { typeof(Mushrooms).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Mushrooms).Name },
                                                       doEffect,
                                                       directionIndexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Mushrooms) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Mushrooms).Name }, directionIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Mushrooms).Name }, directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Mushrooms) },
-                                new D(new string[][] { new string[] { typeof(EatenMushrooms).Name }, indexIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(EatenMushrooms).Name }, indexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Obstacle) },
-                                new D(new string[][] { new string[] { typeof(Obstacle).Name + "_PostDoEffect" }, new string[] { "" } })),
+                                new NameCombinations(new string[][] { new string[] { typeof(Obstacle).Name + "_PostDoEffect" }, new string[] { "" } })),
 
                                 new
                                 Condition(new Type[] { typeof(Obstacle) },
-                                new D(new string[][] { new string[] { typeof(Obstacle).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(Obstacle).Name },
                                                       doEffect,
                                                       directionIndexIdle }),
                                 new
                                 Condition[] {
                                 new
                                 Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                new D(new string[][] { new string[] { typeof(Obstacle).Name + doEffect[0] + "_" + typeof(FurEgg).Name }, directionIndexIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(Obstacle).Name + doEffect[0] + "_" + typeof(FurEgg).Name }, directionIndexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(FurEgg_Down), typeof(FurEgg_Left), typeof(FurEgg_Right), typeof(FurEgg_Up) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Obstacle).Name }, directionIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(Obstacle).Name }, directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                new D(new string[][] { new string[] { typeof(Obstacle).Name + doEffect[0] + "_" + typeof(Robot).Name }, directionIndexIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(Obstacle).Name + doEffect[0] + "_" + typeof(Robot).Name }, directionIndexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Robot_Down), typeof(Robot_Left), typeof(Robot_Right), typeof(Robot_Up) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Obstacle).Name }, directionIdle })) }),
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Obstacle).Name }, directionIdle })) }),
 
                                 new
                                 Condition(new Type[] { typeof(RegrowingMushrooms) },
-                                new D(new string[][] { new string[] { typeof(RegrowingMushrooms).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(RegrowingMushrooms).Name },
                                                       doEffect,
                                                       directionIndexIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(RegrowingMushrooms) },
-                                new D(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(RegrowingMushrooms).Name }, directionIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(FurEgg).Name + "_" + typeof(RegrowingMushrooms).Name }, directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Switch) },
-                                new D(new string[][] { new string[] { typeof(SwitchedSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(SwitchedSwitch).Name },
                                                       color,
                                                       indexIdleDoEffectIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Switch) },
-                                new D(new string[][] { new string[] { typeof(SwitchedSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(SwitchedSwitch).Name },
                                                       color,
                                                       doEffect,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(Switch) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Switch).Name }, directionIdle })),
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "_" + typeof(Switch).Name }, directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(ToggleSwitch) },
-                                new D(new string[][] { new string[] { typeof(ToggleSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(ToggleSwitch).Name },
                                                       color,
                                                       indexIdleDoEffectIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(ToggleSwitch) },
-                                new D(new string[][] { new string[] { typeof(ToggleSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(ToggleSwitch).Name },
                                                       color,
                                                       doEffect,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(ToggleSwitch) },
-                                new D(new string[][] { new string[] { typeof(SwitchedToggleSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(SwitchedToggleSwitch).Name },
                                                       color,
                                                       indexIdleDoEffectIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(ToggleSwitch) },
-                                new D(new string[][] { new string[] { typeof(SwitchedToggleSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(SwitchedToggleSwitch).Name },
                                                       color,
                                                       doEffect,
                                                       directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(ToggleSwitch) },
-                                new D(new string[][] { new string[] { typeof(Robot).Name + "_" },
+                                new NameCombinations(new string[][] { new string[] { typeof(Robot).Name + "_" },
                                                        new string[] { typeof(ToggleSwitch).Name, typeof(SwitchedToggleSwitch).Name },
                                                        directionIdle })),
 
                                 new
                                 Condition(new Type[] { typeof(WeightSwitch) },
-                                new D(new string[][] { new string[] { typeof(WeightedWeightSwitch).Name },
+                                new NameCombinations(new string[][] { new string[] { typeof(WeightedWeightSwitch).Name },
                                                        color,
                                                        indexIdle }))
                                 #endregion

@@ -16,16 +16,16 @@ namespace Game {
                 if ((character.CurrentPosition - CurrentPosition).LengthSquared() == 1) {
                     if (Math.Abs(character.Direction.X) != Math.Abs((CurrentPosition-character.CurrentPosition).X)) {
                         bool PreviousTileContainsMushrooms = false;
-                        foreach (Tile T in Tile.Tiles[character.CurrentPosition - (this.CurrentPosition - character.CurrentPosition)]) {
+                        foreach (Tile tile in Tile.Tiles[character.CurrentPosition - (this.CurrentPosition - character.CurrentPosition)]) {
                             PreviousTileContainsMushrooms = true;
-                            if (T is RegrowingMushrooms || (T is Item && !((Item)T).IsPassable(character))) {
+                            if (tile is RegrowingMushrooms || (tile is Item && !((Item)tile).IsPassable(character))) {
                                 PreviousTileContainsMushrooms = false;
                                 break;
                             }
                         }
                         if (PreviousTileContainsMushrooms) {
-                            foreach (Tile T in Tile.Tiles[character.CurrentPosition]) {
-                                if (T is Diversion && ((Diversion)T).Direction == this.CurrentPosition - character.CurrentPosition) {
+                            foreach (Tile tile in Tile.Tiles[character.CurrentPosition]) {
+                                if (tile is Diversion && ((Diversion)tile).Direction == this.CurrentPosition - character.CurrentPosition) {
                                     PreviousTileContainsMushrooms = false;
                                     break;
                                 }

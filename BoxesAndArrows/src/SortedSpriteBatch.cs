@@ -122,24 +122,24 @@ namespace Game
 			}
 			animationNumber = -1; sliceIndex = -1; orderInSlice = -1; frameNumber = -1; endFrameNumber = -1;
 			Int32[] animation = { -1 }, slice = { -1 }, order = { -1 }, frame = { -1 }, endFrame = { -1 };
-			string install = name;
+			string stem = name;
 			Func<KeyValuePair<Int32[], Char>, bool> takeNumber = data =>
 			{
 				Int32 value = -1;
-				string rest = install;
+				string rest = stem;
 				Int32 index = rest.LastIndexOf(data.Value);
 				if(index != -1
 				&& Int32.TryParse(rest.Substring(index + 1), out value)
-				&& (rest = rest.Substring(0, index)) + data.Value + value == install
-				) { install = rest; data.Key[0] = value; return true; }
+				&& (rest = rest.Substring(0, index)) + data.Value + value == stem
+				) { stem = rest; data.Key[0] = value; return true; }
 				return false;
 			};
 			if(!takeNumber(new KeyValuePair<Int32[], Char>(endFrame, '-')) || !takeNumber(new KeyValuePair<Int32[], Char>(frame, '_'))) {
-				install = name;
+				stem = name;
 				frame[0] = -1;
 				endFrame[0] = -1;
 			}
-			string withoutSlice = install;
+			string withoutSlice = stem;
 			if(takeNumber(new KeyValuePair<Int32[], Char>(order, '_'))) {
 				bool frameTaken = false;
 				if(frame[0] == -1) {
@@ -150,14 +150,14 @@ namespace Game
 					}
 				}
 				for(Int32 i = 0; i < slicesNamesAndValues.Count; i++)
-					if(Game.EndsWith(install.ToLower(), "_" + slicesNamesAndValues[i].Key.ToLower())) {
+					if(Game.EndsWith(stem.ToLower(), "_" + slicesNamesAndValues[i].Key.ToLower())) {
 						slice[0] = i;
-						install = install.Substring(0, install.Length - slicesNamesAndValues[i].Key.Length - 1);
+						stem = stem.Substring(0, stem.Length - slicesNamesAndValues[i].Key.Length - 1);
 						break;
 					}
 				if(slice[0] == -1) {
 					if(frameTaken) frame[0] = -1;
-					install = withoutSlice;
+					stem = withoutSlice;
 					order[0] = -1;
 				}
 			}
@@ -170,10 +170,10 @@ namespace Game
 				frame[0] = animation[0]; animation[0] = -1;
 			}
 			postFix = (animation[0] != -1 ? "_" + animation[0] : "") + (slice[0] != -1 && order[0] != -1 ? "_" + slicesNamesAndValues[slice[0]].Key + "_" + order[0] : "");
-			string sq = install + postFix + (frame[0] != -1 ? "_" + frame[0] + (endFrame[0] != -1 ? "-" + endFrame[0] : "") : "");
-			if(sq.ToLower() != name.ToLower()) {postFix = ""; return false;}
+			string recomposed = stem + postFix + (frame[0] != -1 ? "_" + frame[0] + (endFrame[0] != -1 ? "-" + endFrame[0] : "") : "");
+			if(recomposed.ToLower() != name.ToLower()) {postFix = ""; return false;}
 			animationNumber = animation[0]; sliceIndex = slice[0]; orderInSlice = order[0]; frameNumber = frame[0]; endFrameNumber = endFrame[0];
-			name = install;
+			name = stem;
 			return true;
 		}
 		#endregion
@@ -214,17 +214,17 @@ namespace Game
 				if(allAccessTypes.Count > 0) {
 					Sprite lastConstructedSprite = null;
 					Dictionary<string, Int32[]> access = null;
-					var z = allAccessTypes.Count > 1 ? Random.Next(allAccessTypes.Count) : 0;
+					var randomIndex = allAccessTypes.Count > 1 ? Random.Next(allAccessTypes.Count) : 0;
 					foreach(var types in allAccessTypes) {
 						access = types.Value;
-						if(z-- == 0) break;
+						if(randomIndex-- == 0) break;
 					}
 					List<Sprite> spritesEmpty = null;
 					var keysToRemove = new List<KeyValuePair<string, Int32[]>>();
-					foreach(var ak in access) {
+					foreach(var animation in access) {
 						Sprite s = null;
 						foreach(var sp in sprites)
-							if(sp.Texture == null || (name == "Empty" && String.IsNullOrEmpty(contentFolder)) || (sp.DrawOrder - drawOrderOffset & ~(Slice - 1)) == ak.Value[0] && (sp.DrawOrder - drawOrderOffset & 0xF << 6) == (ak.Value[1] << 6)) {
+							if(sp.Texture == null || (name == "Empty" && String.IsNullOrEmpty(contentFolder)) || (sp.DrawOrder - drawOrderOffset & ~(Slice - 1)) == animation.Value[0] && (sp.DrawOrder - drawOrderOffset & 0xF << 6) == (animation.Value[1] << 6)) {
 								s = sp;
 								break;
 							}
@@ -242,7 +242,7 @@ namespace Game
 							}
 							s = lastConstructedSprite;
 						}
-						if(s.SetAnimation(ak.Key, s.Texture != null ? new Vector2(s.Texture.Width, s.Texture.Height) : Vector2.Zero, lengthInSeconds, start, end, loop)) {
+						if(s.SetAnimation(animation.Key, s.Texture != null ? new Vector2(s.Texture.Width, s.Texture.Height) : Vector2.Zero, lengthInSeconds, start, end, loop)) {
 							set = true;
 							Animation = name;
 							if(spritesEmpty == null) {
@@ -251,10 +251,10 @@ namespace Game
 							}
 							if(s.Texture == null && name != "Empty") {
 								if(name == Name || name == Name + "_Idle") {
-									s.Texture = Game.ContentLoad<TextureSections>(ak.Key);
+									s.Texture = Game.ContentLoad<TextureSections>(animation.Key);
 									if(s.Texture == null)
 										for(Int32 loopi = 0; loopi < 12 && s.Texture == null; loopi++)
-											foreach(string file in Game.Instance.GetFiles(ak.Key + "_" + loopi, null))
+											foreach(string file in Game.Instance.GetFiles(animation.Key + "_" + loopi, null))
 												if((s.Texture = Game.ContentLoad<TextureSections>(file)) != null)
 													break;
 								}
@@ -298,11 +298,11 @@ namespace Game
 							}
 							if(name != "Empty" || !String.IsNullOrEmpty(contentFolder)) {
 								if(name == "Empty") Game.BreakHere(Game.BreakReason.SortedSpriteBatchEmptyAnimation);
-								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch0);
-								s.DrawOrder = (ak.Value[0] + (ak.Value[1] << 6)) + drawOrderOffset;
-								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != ak.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (ak.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch1);
+								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != animation.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (animation.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch0);
+								s.DrawOrder = (animation.Value[0] + (animation.Value[1] << 6)) + drawOrderOffset;
+								if((s.DrawOrder - drawOrderOffset & ~(Slice - 1)) != animation.Value[0] || (s.DrawOrder - drawOrderOffset & 0xF << 6) != (animation.Value[1] << 6)) Game.BreakHere(Game.BreakReason.SortedSpriteBatchDrawOrderMismatch1);
 							}
-						} else keysToRemove.Add(ak);
+						} else keysToRemove.Add(animation);
 					}
 					foreach(var ktr in keysToRemove)
 						access.Remove(ktr.Key);
@@ -310,9 +310,9 @@ namespace Game
 					if(set) {
 						foreach(var sp in spritesEmpty) sp.SetAnimation("Empty", sp.Texture != null ? new Vector2(sp.Texture.Width, sp.Texture.Height) : Vector2.Zero, lengthInSeconds, start, end, loop);
 						float ownSpeed = AnimationSpeed;
-						string slan = name;
-						if(Game.EndsWith(slan, "_Idle")) slan = slan.Substring(0, slan.Length - "_Idle".Length);
-						if(AnimationSpeedMultipliers == null || !AnimationSpeedMultipliers.TryGetValue(slan, out animationSpeedMultiplier)) animationSpeedMultiplier = 1;
+						string multiplierName = name;
+						if(Game.EndsWith(multiplierName, "_Idle")) multiplierName = multiplierName.Substring(0, multiplierName.Length - "_Idle".Length);
+						if(AnimationSpeedMultipliers == null || !AnimationSpeedMultipliers.TryGetValue(multiplierName, out animationSpeedMultiplier)) animationSpeedMultiplier = 1;
 						foreach(var sp in sprites) sp.AnimationSpeed = ownSpeed * animationSpeedMultiplier;
 						SetPosition(Position);
 					}
@@ -424,12 +424,12 @@ namespace Game
 			if(!Single.IsNaN(Position.X) && screenMinMax.Count > 0) {
 				Vector2 screen = screenMinMax[sp.Layer][0];
 				Vector2 screenSz = screenMinMax[sp.Layer][1] - screen;
-				Vector2 dos = SortPosition;
-				dos = new Vector2((Int32) HorizontalSortingOrder * dos.X, dos.Y) + 0.5f * new Vector2(Sprite.Layers[sp.Layer].Base.Width, Sprite.Layers[sp.Layer].Base.Height) - screen;
+				Vector2 sortPosition = SortPosition;
+				sortPosition = new Vector2((Int32) HorizontalSortingOrder * sortPosition.X, sortPosition.Y) + 0.5f * new Vector2(Sprite.Layers[sp.Layer].Base.Width, Sprite.Layers[sp.Layer].Base.Height) - screen;
 				sp.DrawOrder = drawOrderOffset
 					+ (sp.DrawOrder - drawOrderOffset & (~(Slice - 1) | 0xF << 6))
-					+ ((Int32) (MathHelper.Clamp(dos.Y, 0, screenSz.Y) * (0x7FF / screenSz.Y)) << 10)
-					+ (Int32) (MathHelper.Clamp(dos.X, 0, screenSz.X) * (0x3F / screenSz.X));
+					+ ((Int32) (MathHelper.Clamp(sortPosition.Y, 0, screenSz.Y) * (0x7FF / screenSz.Y)) << 10)
+					+ (Int32) (MathHelper.Clamp(sortPosition.X, 0, screenSz.X) * (0x3F / screenSz.X));
 			}}} 
 		#endregion
 		#region Rotation

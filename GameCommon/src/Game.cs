@@ -1123,15 +1123,15 @@ namespace Game
 							var dictFieldValue = (System.Collections.IDictionary)null;
 							dictFieldValue = fieldInfo.GetValue( settings ) as System.Collections.IDictionary;
 							var key = (object)null;
-							var type1 = dictFieldValue.GetType().GetGenericArguments()[ 0 ];
-							var type2 = dictFieldValue.GetType().GetGenericArguments()[ 1 ];
+							var keyType = dictFieldValue.GetType().GetGenericArguments()[ 0 ];
+							var valueType = dictFieldValue.GetType().GetGenericArguments()[ 1 ];
 							while( !values[ i ].StartsWith( "[" ) && l < lines.Length )
 							{
-								var key2 = (object)Convert.ChangeType( values[ i ], type1, CultureInfo.InvariantCulture );
+								var key2 = (object)Convert.ChangeType( values[ i ], keyType, CultureInfo.InvariantCulture );
 								var value = (object)null;
 								try
 								{
-									value = Convert.ChangeType( values[ i + 1 ], type2, CultureInfo.InvariantCulture );
+									value = Convert.ChangeType( values[ i + 1 ], valueType, CultureInfo.InvariantCulture );
 									key = key2;
 								}
 								catch( IndexOutOfRangeException )
@@ -1295,14 +1295,14 @@ namespace Game
 		{
 			simulationStep = 0;
 
-			var invokeOrdered = (Action<Action<GameTime>>)( ( SimulationStep ) =>
+			var invokeOrdered = (Action<Action<GameTime>>)( ( simulationStepHandlers ) =>
 				{
-					if( SimulationStep != null )
+					if( simulationStepHandlers != null )
 					{
 						var delegates = new List<KeyValuePair<int, Action<GameTime>>>();
 
 						var j = 0;
-						foreach( Action<GameTime> invocation in SimulationStep.GetInvocationList() )
+						foreach( Action<GameTime> invocation in simulationStepHandlers.GetInvocationList() )
 						{
 							var orderGameObject = int.MinValue + j;
 							if( invocation.Target is IUpdateable ) orderGameObject = ( (IUpdateable)invocation.Target ).UpdateOrder;

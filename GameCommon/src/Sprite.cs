@@ -217,8 +217,8 @@ namespace Game
                 var textureOffset = frameAnimationTextures.Count == 1 ? new Vector2(frame * animationFrameSize.X % frameAnimationTextures[0].Width, frame * animationFrameSize.X / frameAnimationTextures[0].Width) : Vector2.Zero;
                 var frameTexture = frameAnimationTextures[frameAnimationTextures.Count > 1 ? frame : 0];
                 CreateDefaultDrawDescription(frameTexture, Vector2.One / Layers[Layer].Base.Scale * Scale * (frameAnimationTextures.Count == 1 ? animationFrameSize : new Vector2(frameAnimationTextures[frame].Width, frameAnimationTextures[frame].Height)));
-                var mod = frameAnimationTextures.Count == 1 ? animationFrameSize : new Vector2(frameTexture.Width, frameTexture.Height);
-                if (EmptyTexture == null || frameTexture != EmptyTexture) { defaultDrawDescription.SourceRectangle = new Rectangle((int)textureOffset.X, (int)((int)textureOffset.Y * mod.Y), (int)mod.X, (int)mod.Y); }
+                var frameSize = frameAnimationTextures.Count == 1 ? animationFrameSize : new Vector2(frameTexture.Width, frameTexture.Height);
+                if (EmptyTexture == null || frameTexture != EmptyTexture) { defaultDrawDescription.SourceRectangle = new Rectangle((int)textureOffset.X, (int)((int)textureOffset.Y * frameSize.Y), (int)frameSize.X, (int)frameSize.Y); }
                 if (animationStart <= animationEnd && animationPosition >= animationEnd || animationStart > animationEnd && animationPosition <= animationEnd)
                 {
                     if (animationLoop) { animationPosition = animationStart; }
@@ -730,10 +730,10 @@ namespace Game
                                         }
                                         foreach (var offset in offsets)
                                         {
-                                            foreach (var sprite in draw.Texture)
+                                            foreach (var section in draw.Texture)
                                             {
-                                                if (sprite.Texture != null)
-                                                    internalLayer.SpriteBatch.SpriteBatch.Draw(sprite.Texture, draw.Position + Game.Rotate(draw.Scale * sprite.Offset + offset * draw.Scale * new Vector2(draw.Texture.Width, draw.Texture.Height), draw.Rotation), sprite.Rectangle, draw.Color, draw.Rotation, draw.Origin + 0.5f * ((sprite.Rectangle.HasValue ? new Vector2(sprite.Rectangle.Value.Width, sprite.Rectangle.Value.Height) : new Vector2(sprite.Texture.Width, sprite.Texture.Height)) - new Vector2(draw.Texture.Width, draw.Texture.Height)), TextureSections.PixelScale * draw.Scale, SpriteEffects.None, 0);
+                                                if (section.Texture != null)
+                                                    internalLayer.SpriteBatch.SpriteBatch.Draw(section.Texture, draw.Position + Game.Rotate(draw.Scale * section.Offset + offset * draw.Scale * new Vector2(draw.Texture.Width, draw.Texture.Height), draw.Rotation), section.Rectangle, draw.Color, draw.Rotation, draw.Origin + 0.5f * ((section.Rectangle.HasValue ? new Vector2(section.Rectangle.Value.Width, section.Rectangle.Value.Height) : new Vector2(section.Texture.Width, section.Texture.Height)) - new Vector2(draw.Texture.Width, draw.Texture.Height)), TextureSections.PixelScale * draw.Scale, SpriteEffects.None, 0);
                                             }
                                         }
                                     }
