@@ -10,8 +10,8 @@ namespace Game
     private LinkedListNode<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>> attachedSound;
 
     private static readonly System.Collections.Generic.LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>> currentSounds = new System.Collections.Generic.LinkedList<KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>>();
-    private static readonly List<SoundEffectInstance> dispose = new List<SoundEffectInstance>();
-    private static readonly List<string> sameFrameDuplicateProxies = new List<string>();
+    private static readonly List<SoundEffectInstance> fadingSounds = new List<SoundEffectInstance>();
+    private static readonly List<string> startedThisFrame = new List<string>();
     private static readonly Random Random = new Random();
 
     public static class Sounds
@@ -56,16 +56,16 @@ namespace Game
     {
       global::Game.Game.Instance.DrawEnds += gameTime =>
       {
-        sameFrameDuplicateProxies.Clear();
+        startedThisFrame.Clear();
 
-        for (int i = 0; i < dispose.Count; i++)
+        for (int i = 0; i < fadingSounds.Count; i++)
         {
-          dispose[i].Volume = Math.Max(0, dispose[i].Volume - 4 * (float)gameTime.ElapsedGameTime.TotalSeconds);
-          if (dispose[i].Volume == 0)
+          fadingSounds[i].Volume = Math.Max(0, fadingSounds[i].Volume - 4 * (float)gameTime.ElapsedGameTime.TotalSeconds);
+          if (fadingSounds[i].Volume == 0)
           {
-            dispose[i].Stop();
-            dispose[i].Dispose();
-            dispose.RemoveAt(i--);
+            fadingSounds[i].Stop();
+            fadingSounds[i].Dispose();
+            fadingSounds.RemoveAt(i--);
           }
         }
       };
@@ -115,14 +115,14 @@ namespace Game
       {
         firstDraw = false;
 
-        bool gameTimeCreated = this is Particle && (((Particle)this).ParticleSystem == null || ((Particle)this).ParticleSystem.UsesGameTime);
+        bool usesGameTime = this is Particle && (((Particle)this).ParticleSystem == null || ((Particle)this).ParticleSystem.UsesGameTime);
 
         if (attachedSound != null)
         {
-          if (attachedSound.Value.Value.Value[0] != gameTimeCreated)
+          if (attachedSound.Value.Value.Value[0] != usesGameTime)
           {
-            attachedSound.Value.Value.Value[0] = gameTimeCreated;
-            if (!gameTimeCreated)
+            attachedSound.Value.Value.Value[0] = usesGameTime;
+            if (!usesGameTime)
               if (attachedSound.Value.Key.State == SoundState.Paused)
                 attachedSound.Value.Key.Resume();
           }
@@ -177,9 +177,9 @@ namespace Game
 
                 if (effect != null)
                 {
-                  if (!sameFrameDuplicateProxies.Contains(files[index].Key))
+                  if (!startedThisFrame.Contains(files[index].Key))
                   {
-                    sameFrameDuplicateProxies.Add(files[index].Key);
+                    startedThisFrame.Add(files[index].Key);
 
                     this.attachedSound = currentSounds.AddLast(new KeyValuePair<SoundEffectInstance, KeyValuePair<string, bool[]>>(effect.CreateInstance(), new KeyValuePair<string, bool[]>(files[index].Key, new bool[] { (this is Particle && ((Particle)this).ParticleSystem != null) ? ((Particle)this).ParticleSystem.UsesGameTime : true })));
                     attachedSound.Value.Key.Volume = Sounds.Volume;
@@ -208,11 +208,11 @@ namespace Game
     {
       if (attachedSound != null)
       {
-        dispose.Add(attachedSound.Value.Key);
+        fadingSounds.Add(attachedSound.Value.Key);
 
         currentSounds.Remove(attachedSound);
 
-        sameFrameDuplicateProxies.Remove(attachedSound.Value.Value.Key);
+        startedThisFrame.Remove(attachedSound.Value.Value.Key);
 
         attachedSound = null;
       }

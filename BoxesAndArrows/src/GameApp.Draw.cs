@@ -363,11 +363,11 @@ namespace Game
                             IsMouseVisible=false;
                         if (timeout < 0)
                             timeout = gameTime.TotalGameTime.TotalSeconds - timeout;
-                        bool legacy = false;
-                        for (int num = 0; num < 3; ++num)
+                        bool inputPressed = false;
+                        for (int mouseButton = 0; mouseButton < 3; ++mouseButton)
                         {
                             ButtonState current;
-                            switch (num)
+                            switch (mouseButton)
                             {
                                 case 0:
                                     current = Input.Mouse.GetState().LeftButton;
@@ -380,7 +380,7 @@ namespace Game
                                     break;
                             }
                             ButtonState last;
-                            switch (num)
+                            switch (mouseButton)
                             {
                                 case 0:
                                     last = lastMouseState.LeftButton;
@@ -394,21 +394,21 @@ namespace Game
                             }
                             if (current == ButtonState.Pressed && last == ButtonState.Released)
                             {
-                                legacy = true;
+                                inputPressed = true;
                                 break;
                             }
                         }
-                        if(!legacy)
+                        if(!inputPressed)
                         {
                             var keyboard = Input.Keyboard.GetState();
                             foreach (Keys v in keyboard.GetPressedKeys())
                                 if (!lastKeyState.IsKeyDown(v))
                                 {
-                                    legacy = true;
+                                    inputPressed = true;
                                     break;
                                 }
                         }
-                        if (legacy)
+                        if (inputPressed)
                             timeout = 0;
                         if (timeout <= gameTime.TotalGameTime.TotalSeconds)
                         {

@@ -71,10 +71,10 @@ namespace Game {
                 }
             }
             bool replayStepBackEnabled = LoadAdditiveCount <= 0 || LoadAdditiveCount == 1 && !double.IsNaN(endLevelGUI);
-            bool replayBackVisible = replayStepBackEnabled && GameMode != GameModes.NonInteractive && Result != GameApp.Results.Won && steps > 1;
-            if (replayBack != null) replayBack.Enabled = replayBackVisible;
-            if (replayBackFull != null) replayBackFull.Enabled = replayBackVisible;
-            if (replayBackVisible)
+            bool replayBackEnabled = replayStepBackEnabled && GameMode != GameModes.NonInteractive && Result != GameApp.Results.Won && steps > 1;
+            if (replayBack != null) replayBack.Enabled = replayBackEnabled;
+            if (replayBackFull != null) replayBackFull.Enabled = replayBackEnabled;
+            if (replayBackEnabled)
             {
                 if (Input.Keyboard.GetState().IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Left) && !lastKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Left))
                 {
@@ -172,14 +172,14 @@ namespace Game {
                 }
             }
 
-            bool offmapClear = false;
+            bool showCanChangeOrder = false;
 
             if (!clearOrder && IsActive)
             {
                 // Вычисляем перетаскиваемые фишки
                 if (draggedOrder == null)
                 {
-                    bool dragAlwaysAvailableOrders = false;
+                    bool adjustAlwaysAvailableOrders = false;
                     foreach (bool dragMapFirst in new bool[] { true, false })
                         foreach (Microsoft.Xna.Framework.Vector2 dragCenter in (dragMapFirst ? new Microsoft.Xna.Framework.Vector2[] { Microsoft.Xna.Framework.Vector2.Zero } : new Microsoft.Xna.Framework.Vector2[] { Microsoft.Xna.Framework.Vector2.Zero, Microsoft.Xna.Framework.Vector2.UnitX, Microsoft.Xna.Framework.Vector2.One, Microsoft.Xna.Framework.Vector2.UnitY, new Microsoft.Xna.Framework.Vector2(-1, 1),
                             -Microsoft.Xna.Framework.Vector2.UnitX, -Microsoft.Xna.Framework.Vector2.One, -Microsoft.Xna.Framework.Vector2.UnitY, new Microsoft.Xna.Framework.Vector2(1, -1), }))
@@ -197,13 +197,13 @@ namespace Game {
                                                 }
                                         if (noItem)
                                         {
-                                            if (IsOnMap(tile.CurrentPosition, tile.Layer)) offmapClear = true;
+                                            if (IsOnMap(tile.CurrentPosition, tile.Layer)) showCanChangeOrder = true;
                                             if (mouseState.LeftButton != lastMouseState.LeftButton && mouseState.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed)
                                             {
                                                 ShowPicked("Picked" + (IsOnMap(tile.CurrentPosition, tile.Layer) ? "Map" : ""), tile);
                                                 if (IsOnMap(tile.CurrentPosition, tile.Layer))
                                                 {
-                                                    if (!IsControlled && tile is AlwaysAvailableOrder) dragAlwaysAvailableOrders = true;
+                                                    if (!IsControlled && tile is AlwaysAvailableOrder) adjustAlwaysAvailableOrders = true;
                                                     lastReplaySteps = steps;
                                                     OrderHistory.Clear(steps + 1);
                                                     OrderHistory.Record(steps, tile, true);
@@ -222,11 +222,11 @@ namespace Game {
                                         }
                                     }
                             }
-                    if (dragAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
+                    if (adjustAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
                 }
             }
             else clearOrder = false;
-            if (offmapClear)
+            if (showCanChangeOrder)
             {
                 if (!Input.UseTouchPanel)
                 {
@@ -242,7 +242,7 @@ namespace Game {
             if (canChangeOrder != null) canChangeOrder.Position = dragged - 0.5f * (Sprite.Layers[mapLayer].Viewport.IsometricTranslation.X + Sprite.Layers[mapLayer].Viewport.IsometricTranslation.Y);
             if (canChangeOrderMap != null) canChangeOrderMap.Position = mapStepCell;
 
-            bool draggedCanBePlacedInMapCell = true;
+            bool noTileAtMapCell = true;
             Microsoft.Xna.Framework.Vector2 draggedCanBePlacedAt = new Microsoft.Xna.Framework.Vector2(float.NaN, float.NaN);
             if (draggedOrder != null)
             {
@@ -251,14 +251,14 @@ namespace Game {
                 {
                     foreach (Tile tile in Tile.Tiles) if (tile.CurrentPosition == mapCell)
                         {
-                            draggedCanBePlacedInMapCell = false;
-                            bool noItem = false;
+                            noTileAtMapCell = false;
+                            bool itemAtMapCell = false;
                             foreach (Tile tile2 in Tile.Tiles) if (tile2 is Item)
                                 {
                                     Microsoft.Xna.Framework.Vector2 tile2Position = (tile2 is MovableItem && SimulationStep < 0.5f && GameMode != GameModes.Reverse) ? ((MovableItem)tile2).LastPosition : tile2.CurrentPosition;
-                                    if (tile2Position == mapCell) { noItem = true; break; }
+                                    if (tile2Position == mapCell) { itemAtMapCell = true; break; }
                                 }
-                            if (noItem) break;
+                            if (itemAtMapCell) break;
                             draggedCanBePlacedAt = mapCell; break;
                         }
                 }
@@ -266,7 +266,7 @@ namespace Game {
             if (float.IsNaN(draggedCanBePlacedAt.X))
             {
                 if (valid != null) { valid.Dispose(); valid = null; }
-                if (draggedCanBePlacedInMapCell)
+                if (noTileAtMapCell)
                 {
                     if (invalid != null) { invalid.Dispose(); invalid = null; }
                     if (cantPlaceDraggedOrder != null) cantPlaceDraggedOrder.Visible = true;
@@ -291,12 +291,12 @@ namespace Game {
                         Microsoft.Xna.Framework.Input.ButtonState mouseStateLeft = mouseState.LeftButton, lastMouseStateLeft = lastMouseState.LeftButton;
                         if (lastMouseStateLeft != mouseStateLeft && (mouseStateLeft == Microsoft.Xna.Framework.Input.ButtonState.Pressed || mouseStateLeft == Microsoft.Xna.Framework.Input.ButtonState.Released && !float.IsNaN(leftButtonDown.X) && (leftButtonDown - dragged).LengthSquared() >= 4f / (Sprite.Layers[mapLayer].Base.Scale.X * Sprite.Layers[mapLayer].Base.Scale.Y)))
                         {
-                            bool dragAlwaysAvailableOrders = false;
+                            bool adjustAlwaysAvailableOrders = false;
                             foreach (Tile tile in Tile.Tiles) if (tile.Name == draggedOrder.Name && !IsOnMap(tile.CurrentPosition, tile.Layer))
                                 {
                                     if (tile is MovableItem) tile.Position = draggedCanBePlacedAt;
                                     tile.CurrentPosition = draggedCanBePlacedAt;
-                                    if (!IsControlled && tile is AlwaysAvailableOrder) dragAlwaysAvailableOrders = true;
+                                    if (!IsControlled && tile is AlwaysAvailableOrder) adjustAlwaysAvailableOrders = true;
                                     lastReplaySteps = steps;
                                     OrderHistory.Clear(steps + 1);
                                     OrderHistory.Record(steps, tile, false);
@@ -305,7 +305,7 @@ namespace Game {
                                     ShowPicked("PlacedMap", tile);
                                     break;
                                 }
-                            if (dragAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
+                            if (adjustAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
                             ClearDraggedOrder(false);
                         }
                     }
@@ -326,7 +326,7 @@ namespace Game {
                         }
                         else
                         {
-                            bool dragAlwaysAvailableOrders = false;
+                            bool adjustAlwaysAvailableOrders = false;
                             foreach (Tile tile in Tile.Tiles) if (double.IsNaN(endLevelGUI) && LoadAdditiveCount <= 0 && IsDraggable(tile.GetType()) && IsOnMap(tile.CurrentPosition, tile.Layer) && tile.CurrentPosition == mapStepCell)
                                 {
                                     bool noItem = true;
@@ -339,13 +339,13 @@ namespace Game {
                                     ShowPicked("DiscardedMap", tile);
                                     PlayPutBackAnimation(tile);
                                     tile.Visible = false;
-                                    if (!IsControlled && tile is AlwaysAvailableOrder) dragAlwaysAvailableOrders = true;
+                                    if (!IsControlled && tile is AlwaysAvailableOrder) adjustAlwaysAvailableOrders = true;
                                     lastReplaySteps = steps;
                                     OrderHistory.Clear(steps + 1);
                                     OrderHistory.Record(steps, tile, true);
                                     tile.CurrentPosition = OFFMAPPOSITION;
                                 }
-                            if (dragAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
+                            if (adjustAlwaysAvailableOrders) AdjustAlwaysAvailableOrders();
                         }
                     }
                 }
@@ -391,14 +391,14 @@ namespace Game {
                     if (clickedByConfirm && endLevelGUI <= 0)
                     {
                         int count = 10;
-                        System.Action<Microsoft.Xna.Framework.GameTime> EndLevel = null;
-                        EndLevel = delegate (Microsoft.Xna.Framework.GameTime time)
+                        System.Action<Microsoft.Xna.Framework.GameTime> endLevelLater = null;
+                        endLevelLater = delegate (Microsoft.Xna.Framework.GameTime time)
                         {
                             if (--count > 0) return;
-                            DrawEnds -= EndLevel;
+                            DrawEnds -= endLevelLater;
                             this.EndLevel(false, time);
                         };
-                        base.DrawEnds += EndLevel;
+                        base.DrawEnds += endLevelLater;
                     }
                 }
             }

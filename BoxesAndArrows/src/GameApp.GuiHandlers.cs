@@ -187,11 +187,11 @@ namespace Game
 							levelScope.textDisplayDecorativeTile.Dispose();
 							levelScope.textDisplayDecorativeTile = null;
 						}
-						charactersPerSecondThreshold += gameTime.ElapsedGameTime.TotalSeconds;
-						if (charactersPerSecondThreshold >= 1f / menu.game.Settings.TextCharactersPerSecond)
+						secondsSinceCharacters += gameTime.ElapsedGameTime.TotalSeconds;
+						if (secondsSinceCharacters >= 1f / menu.game.Settings.TextCharactersPerSecond)
 						{
-							currentCharacter += (int)(charactersPerSecondThreshold * menu.game.Settings.TextCharactersPerSecond);
-							charactersPerSecondThreshold = 0d;
+							currentCharacter += (int)(secondsSinceCharacters * menu.game.Settings.TextCharactersPerSecond);
+							secondsSinceCharacters = 0d;
 							if (pages[currentPage][currentLine - 1].Length < currentCharacter)
 							{
 								currentCharacter = 0;

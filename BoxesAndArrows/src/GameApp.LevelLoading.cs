@@ -378,36 +378,36 @@ namespace Game
 
                     List<string> thisGUILevels = new List<string>();
 
-                    string baseLevel = level;
+                    string helpLevel = level;
                     if (LoadMode != LoadModes.ViewReplay)
                     {
-                        if (baseLevel.StartsWith("..\\"))
-                            baseLevel = baseLevel.Substring("..\\".Length);
-                        if (!string.IsNullOrEmpty(baseLevel))
+                        if (helpLevel.StartsWith("..\\"))
+                            helpLevel = helpLevel.Substring("..\\".Length);
+                        if (!string.IsNullOrEmpty(helpLevel))
                         {
-                            baseLevel = PathGetDirectoryName(baseLevel) + "\\Help\\" + PathGetFileName(baseLevel);
-                            thisGUILevels.Add(baseLevel);
+                            helpLevel = PathGetDirectoryName(helpLevel) + "\\Help\\" + PathGetFileName(helpLevel);
+                            thisGUILevels.Add(helpLevel);
                         }
                     }
 
-                    string helpLevel = null;
-                    if (Settings.Assignments.TryGetValue(LoadMode != LoadModes.ViewReplay ? "LevelGUI" : "ViewReplayGUI", out helpLevel))
-                        thisGUILevels.Add(helpLevel);
+                    string guiLevel = null;
+                    if (Settings.Assignments.TryGetValue(LoadMode != LoadModes.ViewReplay ? "LevelGUI" : "ViewReplayGUI", out guiLevel))
+                        thisGUILevels.Add(guiLevel);
 
                     List<Control> controlList = new List<Control>();
 
                     foreach (string guiLevelName in thisGUILevels)
                     {
-                        string thisLevelName = guiLevelName;
-                        if (!thisLevelName.EndsWith(".lvl"))
-                            thisLevelName = thisLevelName + ".lvl";
+                        string guiLevelFile = guiLevelName;
+                        if (!guiLevelFile.EndsWith(".lvl"))
+                            guiLevelFile = guiLevelFile + ".lvl";
 
                         int thisLevelIndex = -1, guiLevelIndex = -1;
                         for (int i = 0; i < levels.Count; i++)
                         {
                             if (level == levels[i])
                                 thisLevelIndex = i;
-                            if (thisLevelName == levels[i] || "..\\" + thisLevelName == levels[i])
+                            if (guiLevelFile == levels[i] || "..\\" + guiLevelFile == levels[i])
                                 guiLevelIndex = i;
                             if (thisLevelIndex != -1 && guiLevelIndex != -1)
                             {
@@ -425,7 +425,7 @@ namespace Game
                                         StaticBackground.Preserve.Add(DecorativeTile.DecorativeTiles[t]);
                                     }
 
-                                if (guiLevelName == baseLevel)
+                                if (guiLevelName == helpLevel)
                                 {
                                     List<DecorativeTile> decorativeTilesForHelp = new List<DecorativeTile>();
                                     for (int t = tileCnt; t < DecorativeTile.DecorativeTiles.Count; t++)

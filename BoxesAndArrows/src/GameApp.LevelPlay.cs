@@ -32,7 +32,7 @@ namespace Game
 			public int currentLine;
 			public int currentCharacter;
 			public int lastTextDisplayRank;
-			public double charactersPerSecondThreshold;
+			public double secondsSinceCharacters;
 			public bool detach;
 			public Action<GameTime> ShowText;
 			public KeyboardState lastKeyState;

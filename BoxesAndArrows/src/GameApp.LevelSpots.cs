@@ -31,7 +31,7 @@ namespace Game
             }
             if (button == null || states == null || states.Length == 0 || states[0] != LockedLevelState)
             {
-                string success = "";
+                string postAutoload = "";
                 if (load.StartsWith("AutoloadOnce"))
                 {
                     int value = 0;
@@ -46,17 +46,17 @@ namespace Game
                         {
                             if (target == menu.game.levels[i] || "..\\" + target == menu.game.levels[i])
                             {
-                                success = target;
+                                postAutoload = target;
                                 break;
                             }
                         }
-                        for (int i = 0; i < levelScope.groups.Count && string.IsNullOrEmpty(success); i++)
+                        for (int i = 0; i < levelScope.groups.Count && string.IsNullOrEmpty(postAutoload); i++)
                         {
                             for (int j = 0; j < levelScope.groups[i].Spots.Count; j++)
                             {
                                 if (levelScope.groups[i].Spots[j].Button == button)
                                 {
-                                    success = menu.game.level + " " + i + " " + j;
+                                    postAutoload = menu.game.level + " " + i + " " + j;
                                     
                                     break;
                                 }
@@ -77,19 +77,19 @@ namespace Game
                     directory = directory.Substring(0, directory.Length - 1);
                 }
                 List<string> levelsInFolder = new List<string>();
-                int now = -1;
-                int main = -1;
+                int currentIndex = -1;
+                int loadIndex = -1;
                 for (int i = 0; i < menu.game.levels.Count; i++)
                 {
                     if (menu.game.level == menu.game.levels[i])
                     {
-                        now = i;
+                        currentIndex = i;
                     }
                     if (load == menu.game.levels[i] || "..\\" + load == menu.game.levels[i])
                     {
-                        main = i;
+                        loadIndex = i;
                     }
-                    if (now != -1 && main != -1)
+                    if (currentIndex != -1 && loadIndex != -1)
                     {
                         levelScope.loadSuccessful = true;
                         if (additive)
@@ -123,9 +123,9 @@ namespace Game
                                 menu.game.noFade = true;
                             }
                         }
-                        menu.game.ChangeLevel(main - now);
+                        menu.game.ChangeLevel(loadIndex - currentIndex);
                         menu.game.noFade = false;
-                        menu.game.postAutoloadOnce = success;
+                        menu.game.postAutoloadOnce = postAutoload;
                         menu.game.LoadAdditiveTo = null;
                         break;
                     }
@@ -168,25 +168,25 @@ namespace Game
                         GroupsDescription.LastLoadedSpot = GroupsDescription.LastLoadedSpot.Substring(0, GroupsDescription.LastLoadedSpot.Length - ".lvl".Length);
                     }
                     string archetype = Game.PathGetDirectoryName(load) + '\\' + Game.PathGetFileNameWithoutExtension(menu.game.level) + levelsInFolder.Count + ".lvl";
-                    int searchedColor = -1;
-                    int target = -1;
+                    int menuIndex = -1;
+                    int layoutIndex = -1;
                     for (int i = 0; i < menu.game.levels.Count; i++)
                     {
                         if (menu.game.level == menu.game.levels[i])
                         {
-                            searchedColor = i;
+                            menuIndex = i;
                         }
                         if (archetype == menu.game.levels[i] || "..\\" + archetype == menu.game.levels[i])
                         {
-                            target = i;
+                            layoutIndex = i;
                         }
-                        if (searchedColor != -1 && target != -1)
+                        if (menuIndex != -1 && layoutIndex != -1)
                         {
-                            string base_ = menu.game.level;
+                            string savedLevel = menu.game.level;
                             menu.game.LoadAdditiveTo = menu.game.level;
-                            menu.game.ChangeLevel(target - searchedColor);
+                            menu.game.ChangeLevel(layoutIndex - menuIndex);
                             menu.game.LoadAdditiveTo = null;
-                            menu.game.level = base_;
+                            menu.game.level = savedLevel;
                             break;
                         }
                     }
@@ -226,24 +226,24 @@ namespace Game
                             }
                         }
                         string spot = levelsInFolder[i];
-                        int ahead = 0;
+                        int firstUnsolved = 0;
                         while (true)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, ahead, LockedLevelState);
-                            if (solved == GroupsDescription.LevelState.End)
+                            GroupsDescription.LevelState state = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, firstUnsolved, LockedLevelState);
+                            if (state == GroupsDescription.LevelState.End)
                             {
-                                ahead = int.MaxValue;
+                                firstUnsolved = int.MaxValue;
                                 break;
                             }
-                            if (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited)
+                            if (state == GroupsDescription.LevelState.Unvisited || state == GroupsDescription.LevelState.Visited)
                             {
                                 break;
                             }
-                            ahead++;
+                            firstUnsolved++;
                         }
                         GroupsDescription.LevelState consideredStateValue = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, i, LockedLevelState);
                         bool locked = false;
-                        if (i > ahead && i < (levelsInFolder.Count - bonusLevels))
+                        if (i > firstUnsolved && i < (levelsInFolder.Count - bonusLevels))
                         {
                             locked = true;
                         }
@@ -300,8 +300,8 @@ namespace Game
                         Action<Button> LoadSpotLevel = null;
                         LoadSpotLevel = delegate(Button b)
                         {
-                            GroupsDescription.LevelState solved = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
-                            menu.game.jokerAvailable = bonusLevels == 0 && menu.game.jokers > 0 && (solved == GroupsDescription.LevelState.Unvisited || solved == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot != null && selectedGroupAndSpot.Group < levelScope.groups.Count - 1;
+                            GroupsDescription.LevelState state = (GroupsDescription.LevelState)stateScope.ChangeState(selectedGroupAndSpot == null ? 0ul : levelScope.groups[selectedGroupAndSpot.Group].Spots[selectedGroupAndSpot.Spot].LevelsStates, index, LockedLevelState);
+                            menu.game.jokerAvailable = bonusLevels == 0 && menu.game.jokers > 0 && (state == GroupsDescription.LevelState.Unvisited || state == GroupsDescription.LevelState.Visited) && selectedGroupAndSpot != null && selectedGroupAndSpot.Group < levelScope.groups.Count - 1;
                             load = spot;
                             menu.game.GroupedLevelWon = delegate(Results result)
                             {
@@ -446,19 +446,19 @@ namespace Game
                                         }
                                     }
                                     {
-                                        int update = -1;
-                                        int operation = -1;
+                                        int playedIndex = -1;
+                                        int groupedMenuIndex = -1;
                                         for (int k = 0; k < menu.game.levels.Count; k++)
                                         {
                                             if (menu.game.level == menu.game.levels[k])
                                             {
-                                                update = k;
+                                                playedIndex = k;
                                             }
                                             if (groupedLevelMenu == menu.game.levels[k])
                                             {
-                                                operation = k;
+                                                groupedMenuIndex = k;
                                             }
-                                            if (update != -1 && operation != -1)
+                                            if (playedIndex != -1 && groupedMenuIndex != -1)
                                             {
                                                 GroupsDescription.SelectedGroupAndSpot = selectedGroupAndSpot;
                                                 //Shows interstitial if (player takes more than 30 seconds to solve a level) && (interstitial is cached)
@@ -471,7 +471,7 @@ namespace Game
                                                     }
                                                 }
                                                 menu.game.levelStartTicks = 0;
-                                                menu.game.ChangeLevel(operation - update); //Returns to GroupedLevelMenu
+                                                menu.game.ChangeLevel(groupedMenuIndex - playedIndex); //Returns to GroupedLevelMenu
                                                 break;
                                             }
                                         }

@@ -72,22 +72,22 @@ namespace Game
                 }
                 else if (GameMode == GameModes.Pathfinder)
                 {
-                    bool moneyRemains = true;
+                    bool noneLeft = true;
                     Type type = WinningCondition == WinningConditions.NoMoney ? typeof(Money) : WinningCondition == WinningConditions.NoCrates ? typeof(Crate) : null;
-                    if (type == null) { moneyRemains = false; }
+                    if (type == null) { noneLeft = false; }
                     else
                     {
                         foreach (Tile item in Tile.Tiles)
                         {
                             if (item.GetType() == type || item.GetType().IsSubclassOf(type))
                             {
-                                moneyRemains = false;
+                                noneLeft = false;
                                 break;
                             }
                         }
                     }
 
-                    if (moneyRemains)
+                    if (noneLeft)
                     {
                         Result = Results.Won;
                     }
@@ -97,7 +97,7 @@ namespace Game
 
             Sprite.DefaultFont = base.ContentLoad<SpriteFont>("DefaultFont");
             
-            Action<Sprite.LayerValue> postFx = (layer) =>
+            Action<Sprite.LayerValue> copyMapLayer = (layer) =>
             {
                 layer.ClippingSize = Sprite.Layers[0].ClippingSize;
                 layer.Base.Width = Sprite.Layers[0].Base.Width;
@@ -277,15 +277,15 @@ namespace Game
                         Particle characterChangeSource = new Particle("CharacterChangeSource", "");
                         characterChangeSource.Position = source.Position;
                         Particle characterChangeTrail = null;
-                        float remainingTime = -Math.Abs(Settings.CharacterChangeLatencyAndDuration.X);
+                        float elapsedTime = -Math.Abs(Settings.CharacterChangeLatencyAndDuration.X);
                         Action<GameTime> showEnableChanged = null;
                         showEnableChanged = (gameTime) =>
                         {
-                            remainingTime += gameTime.ElapsedGameTime.Milliseconds;
-                            if (characterChangeTrail == null && remainingTime >= 0)
+                            elapsedTime += gameTime.ElapsedGameTime.Milliseconds;
+                            if (characterChangeTrail == null && elapsedTime >= 0)
                             {
                                 characterChangeTrail = new Particle();
-                                characterChangeTrail.Position = Vector2.Lerp(source.Position, target.Position, (remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / 1000);
+                                characterChangeTrail.Position = Vector2.Lerp(source.Position, target.Position, (elapsedTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / 1000);
                                 characterChangeTrail.Position = Vector2.Floor(characterChangeTrail.Position / new Vector2(Settings.CharacterChangeTrail.X)) * new Vector2(Settings.CharacterChangeTrail.X);
                                 string spriteName = "CharacterChangeTrail";
                                 if (IsometricPosition.DiagonalOnly != -1)
@@ -344,15 +344,15 @@ namespace Game
                                 characterChangeTrail.Position = target.Position - characterChangeTrail.Position;
                                 characterChangeTrail.SetTexture(spriteName, CurrentContentFolder);
                             }
-                            if (remainingTime >= 0)
+                            if (elapsedTime >= 0)
                             {
-                                characterChangeSource.Position = Vector2.Lerp(source.Position, target.Position, (remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
+                                characterChangeSource.Position = Vector2.Lerp(source.Position, target.Position, (elapsedTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
                                 if (characterChangeTrail != null)
                                 {
-                                    characterChangeTrail.Position = Vector2.Lerp(characterChangeTrail.Position, target.Position, (remainingTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
+                                    characterChangeTrail.Position = Vector2.Lerp(characterChangeTrail.Position, target.Position, (elapsedTime - Math.Abs(Settings.CharacterChangeLatencyAndDuration.X)) / Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X));
                                 }
                             }
-                            if (remainingTime >= Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X))
+                            if (elapsedTime >= Math.Abs(Settings.CharacterChangeLatencyAndDuration.Y - Settings.CharacterChangeLatencyAndDuration.X))
                             {
                                 base.DrawEnds -= showEnableChanged;
                                 characterChangeSource.Dispose();
@@ -404,7 +404,7 @@ namespace Game
                 Sprite.Layers[0].Base.Scale = new Vector2(scale, scale);
             }
 
-            postFx(Sprite.Layers[0]);
+            copyMapLayer(Sprite.Layers[0]);
 
             Sprite.Layers[EDITORGUI].Base.Width = Sprite.Layers[GUI].Base.Width = Settings.BaseSize.X;
             Sprite.Layers[EDITORGUI].Base.Height = Sprite.Layers[GUI].Base.Height = Settings.BaseSize.Y;
@@ -424,7 +424,7 @@ namespace Game
             {
                 if (item != Sprite.Layers[0] && item != Sprite.Layers[GUI] && item != Sprite.Layers[EDITORGUI])
                 {
-                    postFx(item);
+                    copyMapLayer(item);
                 }
             }
 

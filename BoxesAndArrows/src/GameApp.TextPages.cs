@@ -42,8 +42,8 @@ namespace Game
 								if (!Localization.FromSheet)
 								{
 									string language = ((GameApp)Game.Instance).Language;
-									string txtbuffer = language + (text.StartsWith("..\\") ? text.Substring("..\\".Length) : text);
-									content = Game.Instance.ContentLoad<byte[]>("..\\" + txtbuffer) ?? Game.Instance.ContentLoad<byte[]>(txtbuffer) ?? Game.Instance.ContentLoad<byte[]>(text);
+									string localizedName = language + (text.StartsWith("..\\") ? text.Substring("..\\".Length) : text);
+									content = Game.Instance.ContentLoad<byte[]>("..\\" + localizedName) ?? Game.Instance.ContentLoad<byte[]>(localizedName) ?? Game.Instance.ContentLoad<byte[]>(text);
 									if (content == null)
 									{
 										content = Game.Instance.ContentLoad<byte[]>(text);
@@ -69,10 +69,10 @@ namespace Game
 								text = "";
 								if (content != null)
 								{
-									string xmlString = System.Text.Encoding.UTF8.GetString(content, 0, content.Length);
-									for (int c = 0; c < xmlString.Length; c++)
+									string fileText = System.Text.Encoding.UTF8.GetString(content, 0, content.Length);
+									for (int c = 0; c < fileText.Length; c++)
 									{
-										char letter = xmlString[c];
+										char letter = fileText[c];
 										try
 										{
 											char measured = (letter == '\u00A0' || letter == '�') ? ' ' : letter;
@@ -110,8 +110,8 @@ namespace Game
 								text = "";
 								var words = new List<string>();
 
-								var borderdiff = (Vector2.Transform(leftTopBorder * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)) * (Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.X.X / Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.Y.Y);
-								var borderdiff2 = (Vector2.Transform(rightBottomBorder * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)) * (Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.X.X / Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.Y.Y);
+								var leftTopInset = (Vector2.Transform(leftTopBorder * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)) * (Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.X.X / Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.Y.Y);
+								var rightBottomInset = (Vector2.Transform(rightBottomBorder * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)) * (Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.X.X / Sprite.Layers[decorativeTile.Layer].Viewport.IsometricTranslation.Y.Y);
 
 								var offset = GetLineOffset(font, scale, decorativeTile);
 
@@ -139,7 +139,7 @@ namespace Game
 									else
 									{
 										var tempText = text + lines[i] + lines[i + 1];
-										if ((Vector2.Transform((font == null ? Sprite.DefaultFont : font).MeasureString(tempText) * scale * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)).X <= decorativeTile.Width - (borderdiff.X + borderdiff2.X))
+										if ((Vector2.Transform((font == null ? Sprite.DefaultFont : font).MeasureString(tempText) * scale * Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / ((GameApp)Game.Instance).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ((GameApp)Game.Instance).Settings.BaseSize.Y), Sprite.Layers[decorativeTile.Layer].FromViewport) - Vector2.Transform(Vector2.Zero, Sprite.Layers[decorativeTile.Layer].FromViewport)).X <= decorativeTile.Width - (leftTopInset.X + rightBottomInset.X))
 										{
 											words.Add(lines[i]);
 											words.Add(lines[i + 1]);
@@ -164,7 +164,7 @@ namespace Game
 									if (word.StartsWith("\n"))
 									{
 										// add the page to our list if it would exceed height
-										if ((0.5f * offset * lines.Count) > (decorativeTile.Height - (borderdiff.Y + borderdiff2.Y)))
+										if ((0.5f * offset * lines.Count) > (decorativeTile.Height - (leftTopInset.Y + rightBottomInset.Y)))
 										{
 											pages.Add(lines);
 											lines = new List<string>();

@@ -45,9 +45,9 @@ namespace Game
 					ConstructorInfo characterConstructor = characterType.GetConstructor(new[] { typeof(Vector2), typeof(string) } );
 					if (characterConstructor != null)
 					{
-						Tile characterInALoop = characterConstructor.Invoke(new object[] { character.CurrentPosition, hole.ContentFolder } ) as Tile;
-						characterInALoop.AnimationSpeed = hole.AnimationSpeed;
-						characterInALoop.SetAnimation(character.AnimationBaseName + "In" + typeof(Hole).Name + "_" + DirectionName(character.Direction) + "_DoEffect");
+						Tile characterInHole = characterConstructor.Invoke(new object[] { character.CurrentPosition, hole.ContentFolder } ) as Tile;
+						characterInHole.AnimationSpeed = hole.AnimationSpeed;
+						characterInHole.SetAnimation(character.AnimationBaseName + "In" + typeof(Hole).Name + "_" + DirectionName(character.Direction) + "_DoEffect");
 
 						character.Dispose();
 					}

@@ -15,23 +15,23 @@ namespace Game {
             if (character.Order is EatMushrooms) {
                 if ((character.CurrentPosition - CurrentPosition).LengthSquared() == 1) {
                     if (Math.Abs(character.Direction.X) != Math.Abs((CurrentPosition-character.CurrentPosition).X)) {
-                        bool PreviousTileContainsMushrooms = false;
+                        bool otherSideOpen = false;
                         foreach (Tile tile in Tile.Tiles[character.CurrentPosition - (this.CurrentPosition - character.CurrentPosition)]) {
-                            PreviousTileContainsMushrooms = true;
+                            otherSideOpen = true;
                             if (tile is RegrowingMushrooms || (tile is Item && !((Item)tile).IsPassable(character))) {
-                                PreviousTileContainsMushrooms = false;
+                                otherSideOpen = false;
                                 break;
                             }
                         }
-                        if (PreviousTileContainsMushrooms) {
+                        if (otherSideOpen) {
                             foreach (Tile tile in Tile.Tiles[character.CurrentPosition]) {
                                 if (tile is Diversion && ((Diversion)tile).Direction == this.CurrentPosition - character.CurrentPosition) {
-                                    PreviousTileContainsMushrooms = false;
+                                    otherSideOpen = false;
                                     break;
                                 }
                             }
                         }
-                        if (PreviousTileContainsMushrooms) {
+                        if (otherSideOpen) {
                             return false;
                         }
                     }

@@ -1176,28 +1176,28 @@ namespace Game
 			try
 			{
 				var appName = ( (AssemblyProductAttribute)Assembly.GetEntryAssembly().GetCustomAttributes( typeof( AssemblyProductAttribute ), false )[ 0 ] ).Product + VersionSettings.ProductNameAddition + '\\';
-				var localAppDataPath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ) + "\\My Games";
-				if( !string.IsNullOrEmpty( localAppDataPath ) )
-					localAppDataPath.ToLower().EndsWith( Path.DirectorySeparatorChar + ".config" );
+				var storagePath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ) + "\\My Games";
+				if( !string.IsNullOrEmpty( storagePath ) )
+					storagePath.ToLower().EndsWith( Path.DirectorySeparatorChar + ".config" );
 
-				localAppDataPath = localAppDataPath + '\\' + appName;
+				storagePath = storagePath + '\\' + appName;
 
 				if( '\\' != Path.DirectorySeparatorChar )
 				{
-					localAppDataPath = localAppDataPath.Replace( '\\', Path.DirectorySeparatorChar );
+					storagePath = storagePath.Replace( '\\', Path.DirectorySeparatorChar );
 					path = path.Replace( '\\', Path.DirectorySeparatorChar );
 				}
 
 				if( mode == System.IO.FileMode.Open )
 				{
-					stream = new System.IO.FileStream( localAppDataPath + path, System.IO.FileMode.Open, System.IO.FileAccess.Read );
+					stream = new System.IO.FileStream( storagePath + path, System.IO.FileMode.Open, System.IO.FileAccess.Read );
 				}
 				else
 				{
 					var directory = Path.GetDirectoryName( path );
-					if( !Directory.Exists( localAppDataPath + directory ) )
-						Directory.CreateDirectory( localAppDataPath + directory );
-					stream = new System.IO.FileStream( localAppDataPath + path, mode, System.IO.FileAccess.Write );
+					if( !Directory.Exists( storagePath + directory ) )
+						Directory.CreateDirectory( storagePath + directory );
+					stream = new System.IO.FileStream( storagePath + path, mode, System.IO.FileAccess.Write );
 				}
 			}
 			catch( Exception ) { }

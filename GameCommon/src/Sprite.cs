@@ -315,22 +315,22 @@ namespace Game
                         if (name.ToLower() == file.Name) { filePairs.Add(new KeyValuePair<string, int[]>(name, new int[2])); }
                         else
                         {
-                            var extensionRemoved = file.Name;
-                            var lineNumber = -1;
-                            var lineNumberIndex = extensionRemoved.LastIndexOf('-');
-                            if (lineNumberIndex != -1 && extensionRemoved.Length > lineNumberIndex + 1 && int.TryParse(extensionRemoved.Substring(lineNumberIndex + 1), out lineNumber) && extensionRemoved.Substring(0, lineNumberIndex + 1) + lineNumber == extensionRemoved)
+                            var unsuffixedName = file.Name;
+                            var lastFrame = -1;
+                            var separatorIndex = unsuffixedName.LastIndexOf('-');
+                            if (separatorIndex != -1 && unsuffixedName.Length > separatorIndex + 1 && int.TryParse(unsuffixedName.Substring(separatorIndex + 1), out lastFrame) && unsuffixedName.Substring(0, separatorIndex + 1) + lastFrame == unsuffixedName)
                             {
-                                extensionRemoved = extensionRemoved.Substring(0, lineNumberIndex);
+                                unsuffixedName = unsuffixedName.Substring(0, separatorIndex);
                             }
-                            else { lineNumber = -1; }
-                            lineNumberIndex = extensionRemoved.LastIndexOf('_');
-                            var numberName = -1;
-                            if (lineNumberIndex != -1 && extensionRemoved.Length > lineNumberIndex + 1 && int.TryParse(extensionRemoved.Substring(lineNumberIndex + 1), out numberName) && extensionRemoved.Substring(0, lineNumberIndex + 1) + numberName == extensionRemoved)
+                            else { lastFrame = -1; }
+                            separatorIndex = unsuffixedName.LastIndexOf('_');
+                            var firstFrame = -1;
+                            if (separatorIndex != -1 && unsuffixedName.Length > separatorIndex + 1 && int.TryParse(unsuffixedName.Substring(separatorIndex + 1), out firstFrame) && unsuffixedName.Substring(0, separatorIndex + 1) + firstFrame == unsuffixedName)
                             {
-                                if ((name + "_" + numberName + (lineNumber != -1 ? "-" + lineNumber : "")).ToLower() == file.Name)
+                                if ((name + "_" + firstFrame + (lastFrame != -1 ? "-" + lastFrame : "")).ToLower() == file.Name)
                                 {
-                                    if (lineNumber == -1) { lineNumber = numberName; }
-                                    filePairs.Add(new KeyValuePair<string, int[]>(name + file.Name.Substring(name.Length), new[] { Math.Min(numberName, lineNumber), Math.Max(numberName, lineNumber) }));
+                                    if (lastFrame == -1) { lastFrame = firstFrame; }
+                                    filePairs.Add(new KeyValuePair<string, int[]>(name + file.Name.Substring(name.Length), new[] { Math.Min(firstFrame, lastFrame), Math.Max(firstFrame, lastFrame) }));
                                 }
                             }
                         }
