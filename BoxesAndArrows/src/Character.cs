@@ -378,7 +378,7 @@ namespace Game
                                                         SetAnimation(null, 0, 0, 0, false);
                                                     }
                                                 }
-                                                SetAnimation(AnimationBaseName + "_" + ((Item)tile).Name + "_" + DirectionName(Direction), 1, 0, 1, true);
+                                                SetAnimation(AnimationBaseName + "_" + tile.Name + "_" + DirectionName(Direction), 1, 0, 1, true);
                                                 tile.SetAnimation(tile.Name + "_DoEffect", 1, 0, 1, false);
                                                 tile.SetAnimation(tile.Name + "_DoEffect_" + DirectionName(Direction), 1, 0, 1, false);
                                                 if (tile.GetType() == typeof(Obstacle))

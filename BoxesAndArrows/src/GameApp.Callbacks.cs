@@ -25,8 +25,8 @@ namespace Game
 				else {
 					Vector2 size = UserSettings.WindowedSize == Vector2.Zero ? new Vector2(float.PositiveInfinity, float.PositiveInfinity) : UserSettings.WindowedSize;
 
-					GraphicsDeviceManager.PreferredBackBufferWidth = (int)Math.Min((float)(GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width - (GraphicsDeviceManager.IsFullScreen ? 4 : 0)), size.X);
-					GraphicsDeviceManager.PreferredBackBufferHeight = (int)Math.Min((float)(GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height - (GraphicsDeviceManager.IsFullScreen ? 23 : 0)), size.Y);
+					GraphicsDeviceManager.PreferredBackBufferWidth = (int)Math.Min(GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width - (GraphicsDeviceManager.IsFullScreen ? 4 : 0), size.X);
+					GraphicsDeviceManager.PreferredBackBufferHeight = (int)Math.Min(GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height - (GraphicsDeviceManager.IsFullScreen ? 23 : 0), size.Y);
 				}
 				GraphicsDeviceManager.ToggleFullScreen();
 				UserSettings.IsFullScreen = GraphicsDeviceManager.IsFullScreen;
@@ -165,10 +165,10 @@ namespace Game
 									{
 										fadeStart = gameTime.TotalGameTime.TotalSeconds;
 									}
-									double fadeAmount = Math.Min(1.0, 1.0 / (double)this.Settings.FadeDuration * (gameTime.TotalGameTime.TotalSeconds - fadeStart));
+									double fadeAmount = Math.Min(1.0, 1.0 / this.Settings.FadeDuration * (gameTime.TotalGameTime.TotalSeconds - fadeStart));
 									if (fadeStart != -2.0) {
 										for (int j = nonPersistentMessagesElementsStart; j < DecorativeTile.DecorativeTiles.Count; j++) {
-											DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (int)(byte)(((double)(anyKeyPressed ? 1 : 0) != 0) ? ((1.0 - fadeAmount) * 255.0) : (fadeAmount * 255.0)));
+											DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (byte)(anyKeyPressed ? ((1.0 - fadeAmount) * 255.0) : (fadeAmount * 255.0)));
 										}
 										
 										if (fadeAmount == 1.0) {
@@ -251,7 +251,7 @@ namespace Game
 		}
 		System.Action<Microsoft.Xna.Framework.GameTime> Move(SoundScope soundScope, GroupsDescription.MoveDescription.Mover mover, Vector3? positionOffsetAndLayer, Vector2 nextPosition) {
 			// cache initial values
-			Vector3 lastPositionAndLayer = new Vector3(mover.Icon.Position.X, mover.Icon.Position.Y, (float)mover.Icon.Layer);
+			Vector3 lastPositionAndLayer = new Vector3(mover.Icon.Position.X, mover.Icon.Position.Y, mover.Icon.Layer);
 			string particle = soundScope.MoveDescription.Particle;
 			int layer = mover.Icon.Layer;
 			System.Action<Microsoft.Xna.Framework.GameTime> Move = null;
@@ -407,10 +407,10 @@ namespace Game
 							{
 								fadeStart = gT.TotalGameTime.TotalSeconds;
 							}
-							double FadeAmount = Math.Min(1.0, 1.0 / (double)Settings.FadeDuration * (gT.TotalGameTime.TotalSeconds - fadeStart));
+							double FadeAmount = Math.Min(1.0, 1.0 / Settings.FadeDuration * (gT.TotalGameTime.TotalSeconds - fadeStart));
 							for (int j = endLevelGUIElementsStart; j < DecorativeTile.DecorativeTiles.Count; j++)
 							{
-								DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (int)(byte)((FadeAmount) * 255.0));
+								DecorativeTile.DecorativeTiles[j].Color = new Color((int)DecorativeTile.DecorativeTiles[j].Color.R, (int)DecorativeTile.DecorativeTiles[j].Color.G, (int)DecorativeTile.DecorativeTiles[j].Color.B, (byte)((FadeAmount) * 255.0));
 							}
 
 							if (FadeAmount == 1.0) {

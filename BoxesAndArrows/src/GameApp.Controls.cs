@@ -96,7 +96,7 @@ namespace Game
                             Particle particle = new Particle(particleName.Replace("%", stateName), "");
                             particle.Layer = control.Layer;
                             particle.Position = control.Position;
-                            particle.Visible = ((DrawableGameComponent)control).Visible;
+                            particle.Visible = control.Visible;
                             currentParticles.Add(particle);
                         }
                     }
@@ -114,7 +114,7 @@ namespace Game
                 public void OnVisibleChanged(object sender, EventArgs e)
                 {
                     foreach (Particle particle in currentParticles)
-                        particle.Visible = ((DrawableGameComponent)control).Visible;
+                        particle.Visible = control.Visible;
                 }
 
                 /// <summary>

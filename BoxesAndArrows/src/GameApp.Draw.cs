@@ -27,7 +27,7 @@ namespace Game
                     if (max.Y < tile.CurrentPosition.Y) max.Y = tile.CurrentPosition.Y;
                 }
             Vector2 translateTileMapTo = -(min + 0.5f * (max - min));
-            translateTileMapTo = new Vector2((float)(int)Math.Floor(translateTileMapTo.X), (float)(int)Math.Floor(translateTileMapTo.Y));
+            translateTileMapTo = new Vector2((int)Math.Floor(translateTileMapTo.X), (int)Math.Floor(translateTileMapTo.Y));
             foreach (Tile tile in Tile.Tiles)
                 if (!IsDraggable(tile.GetType()))
                     tile.CurrentPosition += translateTileMapTo;

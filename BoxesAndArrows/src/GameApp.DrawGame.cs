@@ -431,7 +431,7 @@ namespace Game {
                         Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Bottom, Microsoft.Xna.Framework.Color.Red, 0f, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
                     Sprite.DrawString(Sprite.DefaultFont, "IM: " + Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory / 1048576uL, 4 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY,
                         Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Bottom, Microsoft.Xna.Framework.Color.Red, 0f, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
-                    Sprite.DrawString(Sprite.DefaultFont, "Ratio: " + string.Format("{0:F1}", (double)Microsoft.Xna.Framework.Graphics.TextureSections.TextureMapsMemory / (double)Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory - 1), 6 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY,
+                    Sprite.DrawString(Sprite.DefaultFont, "Ratio: " + string.Format("{0:F1}", (double)Microsoft.Xna.Framework.Graphics.TextureSections.TextureMapsMemory / Microsoft.Xna.Framework.Graphics.TextureSections.ImagesMemory - 1), 6 * Sprite.DefaultFont.MeasureString(" ").Y * Microsoft.Xna.Framework.Vector2.UnitY,
                         Sprite.HorizontalAlignment.Left, Sprite.VerticalAlignment.Bottom, Microsoft.Xna.Framework.Color.Red, 0f, 2 * Microsoft.Xna.Framework.Vector2.One, GUI);
                 }
             }

@@ -91,7 +91,7 @@ namespace Game
 					return;
 				}
 
-				if ((object)menu.game.start != null && ((DrawableGameComponent)menu.game.start).Visible)
+				if (menu.game.start != null && menu.game.start.Visible)
 					SetMenuButtonsVisible(false);
 
 				if (levelScope.currentTextDisplayRank == int.MaxValue)
@@ -293,7 +293,7 @@ namespace Game
 			{
 				SetVisible(visible, menu.game.exit_level, menu.game.menu, menu.game.restart, menu.game.set_joker, menu.game.solve, menu.game.viewReplay);
 				foreach (Button button in menu.game.speedButtons)
-					((DrawableGameComponent)button).Visible = visible;
+					button.Visible = visible;
 				SetVisible(visible, menu.game.speed, menu.game.start, menu.game.replayBack, menu.game.replayBackFull, menu.game.replayForward, menu.game.replayForwardFull);
 			}
 
@@ -301,8 +301,8 @@ namespace Game
 			{
 				foreach (Control button in buttons)
 				{
-					if ((object)button != null)
-						((DrawableGameComponent)button).Visible = visible;
+					if (button != null)
+						button.Visible = visible;
 				}
 			}
 		}
@@ -323,7 +323,7 @@ namespace Game
 
 			public void Translate()
 			{
-				var sprite = (Sprite)controlToTranslate;
+				var sprite = controlToTranslate;
 				if (float.IsNaN(initialTextScale.X))
 					initialTextScale = sprite.TextScale;
 				if (translatedText != sprite.Text)
@@ -487,8 +487,8 @@ namespace Game
 				if (trophyProgressBarEnd != null)
 					trophyProgressBarEnd.Dispose();
 				trophyProgressBarEnd = null;
-				if ((object)trophyProgressBarText != null)
-					((GameComponent)trophyProgressBarText).Dispose();
+				if (trophyProgressBarText != null)
+					trophyProgressBarText.Dispose();
 				trophyProgressBarText = null;
 			}
 		}
@@ -656,8 +656,8 @@ namespace Game
 			public void Update(GameTime gameTime)
 			{
 				string text = Localization.Translate(stepsDisplay).Replace('_', ' ');
-				if (((Sprite)levelButtonScope.control).Text != text)
-					((Sprite)levelButtonScope.control).Text = text;
+				if (levelButtonScope.control.Text != text)
+					levelButtonScope.control.Text = text;
 			}
 
 			public void OnDisposed(object sender, EventArgs e)

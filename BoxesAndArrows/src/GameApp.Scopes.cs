@@ -431,7 +431,7 @@ namespace Game
           }
           string text = null;
           if (thisButtonState[0] < GroupsDescription.LevelState.Unknown)
-            text = ((GroupsDescription.LevelState)(thisButtonState[0] + 8)).ToString() + "_Occupied";
+            text = (thisButtonState[0] + 8).ToString() + "_Occupied";
           else if (thisButtonState[0] == GroupsDescription.LevelState.Locked)
             text = "Locked";
           else if (thisButtonState[0] == GroupsDescription.LevelState.VisitedJokerSet)

@@ -139,7 +139,7 @@ namespace Game
                     game.tutorial = new Vector2(0f, float.NaN);
                     if (game.start != null)
                     {
-                        ((DrawableGameComponent)game.start).Visible = true;
+                        game.start.Visible = true;
                         tutorialParticle1.Dispose();
                         tutorialParticle1 = CreateDecoration(6);
                         tutorialParticle1.Layer = game.start.Layer;

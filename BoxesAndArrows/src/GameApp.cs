@@ -56,7 +56,7 @@ namespace Game {
 				null
 			),
 			new System.Collections.Generic.KeyValuePair<string, System.Collections.ObjectModel.ReadOnlyCollection<string>>(
-				(string)null,
+				null,
 				new System.Collections.ObjectModel.ReadOnlyCollection<string>(new string[]{
 				})
 			)

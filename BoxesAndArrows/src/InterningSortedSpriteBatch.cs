@@ -13,7 +13,7 @@ namespace Game
 
     public virtual void Dispose()
     {
-      ((GameComponent)internedSortedSpriteBatch).Dispose();
+      internedSortedSpriteBatch.Dispose();
     }
 
     protected virtual void Dispose(bool disposing)
@@ -32,11 +32,11 @@ namespace Game
     {
       get
       {
-         return ((GameComponent)internedSortedSpriteBatch).Enabled;
+         return internedSortedSpriteBatch.Enabled;
        }
       set
       {
-         ((GameComponent)internedSortedSpriteBatch).Enabled = value;
+         internedSortedSpriteBatch.Enabled = value;
        }
      }
 
@@ -60,11 +60,11 @@ namespace Game
     {
       get
       {
-         return ((GameComponent)internedSortedSpriteBatch).UpdateOrder;
+         return internedSortedSpriteBatch.UpdateOrder;
        }
       set
       {
-         ((GameComponent)internedSortedSpriteBatch).UpdateOrder = value;
+         internedSortedSpriteBatch.UpdateOrder = value;
        }
      }
 

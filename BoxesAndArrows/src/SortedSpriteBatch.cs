@@ -482,7 +482,7 @@ namespace Game
 			_disposed = true;
 			ScreenChange -= Resort;
 			foreach(var sp in sprites) 
-				((GameComponent) sp).Dispose();
+				sp.Dispose();
 			Game.Components.Remove(this);
 			base.Dispose(disposing);
 		}

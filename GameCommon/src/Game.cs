@@ -475,7 +475,7 @@ namespace Game
 							stream.WriteByte( (byte)( (string)item ).Length );
 							foreach( var c in (string)item )
 							{
-								if( (int)c > byte.MaxValue ) BreakHere( (BreakReason)( -1 ) );
+								if( c > byte.MaxValue ) BreakHere( (BreakReason)( -1 ) );
 								stream.WriteByte( (byte)c );
 							}
 						}
@@ -647,8 +647,8 @@ namespace Game
 			var storage = content;
 			foreach( var c in prefix )
 			{
-				if( ( storage.Count > c ) && storage[ (int)c ] is List<object> )
-					storage = (List<object>)storage[ (int)c ];
+				if( ( storage.Count > c ) && storage[ c ] is List<object> )
+					storage = (List<object>)storage[ c ];
 				else
 					return ( typeof( T ) == typeof( ContentDescriptor ) ) ? null : result.AsReadOnly() as ReadOnlyCollection<T>;
 			}
@@ -1127,7 +1127,7 @@ namespace Game
 							var valueType = dictFieldValue.GetType().GetGenericArguments()[ 1 ];
 							while( !values[ i ].StartsWith( "[" ) && l < lines.Length )
 							{
-								var key2 = (object)Convert.ChangeType( values[ i ], keyType, CultureInfo.InvariantCulture );
+								var key2 = Convert.ChangeType( values[ i ], keyType, CultureInfo.InvariantCulture );
 								var value = (object)null;
 								try
 								{
