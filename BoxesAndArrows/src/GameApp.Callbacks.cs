@@ -346,7 +346,7 @@ namespace Game
 					{
 						GroupsDescription.LevelState[] speedButtonStates;
 						this.buttonStates.TryGetValue(speedButton, out speedButtonStates);
-						if (speedButtonStates != null && speedButtonStates.Length > 0 && speedButtonStates[0] == (GroupsDescription.LevelState)(-1))
+						if (speedButtonStates != null && speedButtonStates.Length > 0 && speedButtonStates[0] == GroupsDescription.LevelState.Locked)
 						{
 							speedButtonStates[0] = GroupsDescription.LevelState.Unvisited;
 						}
@@ -361,7 +361,7 @@ namespace Game
 						this.buttonStates.TryGetValue(this.restart, out restartStates);
 						if (restartStates != null && restartStates.Length > 0 && restartStates[0] == GroupsDescription.LevelState.Unvisited)
 						{
-							restartStates[0] = (GroupsDescription.LevelState)(-3);
+							restartStates[0] = GroupsDescription.LevelState.Unknown;
 						}
 					}
 					if (this.replayBack != null)
@@ -370,7 +370,7 @@ namespace Game
 						this.buttonStates.TryGetValue(this.replayBack, out replayBackStates);
 						if (replayBackStates != null && replayBackStates.Length > 0 && replayBackStates[0] == GroupsDescription.LevelState.Unvisited)
 						{
-							replayBackStates[0] = (GroupsDescription.LevelState)(-3);
+							replayBackStates[0] = GroupsDescription.LevelState.Unknown;
 						}
 					}
 					this.DrawEnds -= ShowEndLevelGUI;

@@ -42,8 +42,8 @@ namespace Game
                     else
                         state = 0;
                     if (!singleLineText
-                        && (thisButtonState[0] == (GroupsDescription.LevelState)(-1)
-                            || thisButtonState[0] == (GroupsDescription.LevelState)(-3) && !control.Enabled))
+                        && (thisButtonState[0] == GroupsDescription.LevelState.Locked
+                            || thisButtonState[0] == GroupsDescription.LevelState.Unknown && !control.Enabled))
                         state += 3;
                     SpriteFont font = _font[state] ?? _font[0];
                     if (control.Font != font)
@@ -52,13 +52,13 @@ namespace Game
                     if (!textColor.HasValue || control.TextColor != textColor.Value)
                         control.TextColor = textColor.Value;
                     string stateName;
-                    if ((int)thisButtonState[0] < -3)
-                        stateName = ((GroupsDescription.LevelState)((int)thisButtonState[0] + 8)).ToString() + "_Occupied";
-                    else if (thisButtonState[0] == (GroupsDescription.LevelState)(-1))
+                    if (thisButtonState[0] < GroupsDescription.LevelState.Unknown)
+                        stateName = (thisButtonState[0] + 8).ToString() + "_Occupied";
+                    else if (thisButtonState[0] == GroupsDescription.LevelState.Locked)
                         stateName = "Locked";
-                    else if (thisButtonState[0] == (GroupsDescription.LevelState)(-2))
+                    else if (thisButtonState[0] == GroupsDescription.LevelState.VisitedJokerSet)
                         stateName = GroupsDescription.LevelState.Visited.ToString() + "_" + GroupsDescription.LevelState.JokerSet.ToString();
-                    else if (thisButtonState[0] == (GroupsDescription.LevelState)(-3))
+                    else if (thisButtonState[0] == GroupsDescription.LevelState.Unknown)
                         stateName = "";
                     else
                         stateName = thisButtonState[0].ToString();

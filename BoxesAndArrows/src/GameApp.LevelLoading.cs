@@ -240,7 +240,7 @@ namespace Game
                         }
                     }
 
-                    Sprite.Layers[0].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * moved);
+                    Sprite.Layers[MAP].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * moved);
                     Sprite.Layers[DRAGGEDORDER].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * moved);
 
                     float myScale = 1;
@@ -273,15 +273,15 @@ namespace Game
                     foreach (Sprite.LayerValue lv in Sprite.Layers)
                         if ((lv.Index != GUI) && (lv.Index != EDITORGUI) && (lv.Index != OFFMAP))
                         {
-                            if (lv.Index == 0)
+                            if (lv.Index == MAP)
                                 lv.Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * Settings.MapCenterOffset);
 
                             lv.Viewport.Scale = myScale * Vector2.One;
 
-                            if (lv.Index == 0)
+                            if (lv.Index == MAP)
                                 lv.Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -Settings.MapCenterOffset);
                         }
-                    Sprite.Layers[0].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -moved);
+                    Sprite.Layers[MAP].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -moved);
                     Sprite.Layers[DRAGGEDORDER].Viewport.Move(Math.Min(GraphicsDevice.Viewport.Width / Settings.BaseSize.X, GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -moved);
 
                     bool isRobot = false, isFurEgg = false, isLizard = false;

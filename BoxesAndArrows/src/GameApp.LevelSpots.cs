@@ -15,7 +15,7 @@ namespace Game
 {
     public partial class GameApp
     {
-        private const GroupsDescription.LevelState LockedLevelState = (GroupsDescription.LevelState)(-1);
+        private const GroupsDescription.LevelState LockedLevelState = GroupsDescription.LevelState.Locked;
 
         private sealed partial class LevelButtonScope
         {

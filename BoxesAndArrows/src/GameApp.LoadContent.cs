@@ -99,10 +99,10 @@ namespace Game
             
             Action<Sprite.LayerValue> copyMapLayer = (layer) =>
             {
-                layer.ClippingSize = Sprite.Layers[0].ClippingSize;
-                layer.Base.Width = Sprite.Layers[0].Base.Width;
-                layer.Base.Height = Sprite.Layers[0].Base.Height;
-                layer.Base.Scale = Sprite.Layers[0].Base.Scale;
+                layer.ClippingSize = Sprite.Layers[MAP].ClippingSize;
+                layer.Base.Width = Sprite.Layers[MAP].Base.Width;
+                layer.Base.Height = Sprite.Layers[MAP].Base.Height;
+                layer.Base.Scale = Sprite.Layers[MAP].Base.Scale;
             };
 
             Settings.DraggableDistancesAndScaleAndMaxWidth.Z = 1;
@@ -398,13 +398,13 @@ namespace Game
             float scale = Math.Max(Settings.FieldSize.X, Settings.FieldSize.Y);
             if (scale != 0)
             {
-                Sprite.Layers[0].ClippingSize = new Vector2(Settings.ClippingSize.X / scale, Settings.ClippingSize.Y / scale);
-                Sprite.Layers[0].Base.Width = Settings.BaseSize.X / scale;
-                Sprite.Layers[0].Base.Height = Settings.BaseSize.Y / scale;
-                Sprite.Layers[0].Base.Scale = new Vector2(scale, scale);
+                Sprite.Layers[MAP].ClippingSize = new Vector2(Settings.ClippingSize.X / scale, Settings.ClippingSize.Y / scale);
+                Sprite.Layers[MAP].Base.Width = Settings.BaseSize.X / scale;
+                Sprite.Layers[MAP].Base.Height = Settings.BaseSize.Y / scale;
+                Sprite.Layers[MAP].Base.Scale = new Vector2(scale, scale);
             }
 
-            copyMapLayer(Sprite.Layers[0]);
+            copyMapLayer(Sprite.Layers[MAP]);
 
             Sprite.Layers[EDITORGUI].Base.Width = Sprite.Layers[GUI].Base.Width = Settings.BaseSize.X;
             Sprite.Layers[EDITORGUI].Base.Height = Sprite.Layers[GUI].Base.Height = Settings.BaseSize.Y;
@@ -422,7 +422,7 @@ namespace Game
 
             foreach (Sprite.LayerValue item in Sprite.Layers)
             {
-                if (item != Sprite.Layers[0] && item != Sprite.Layers[GUI] && item != Sprite.Layers[EDITORGUI])
+                if (item != Sprite.Layers[MAP] && item != Sprite.Layers[GUI] && item != Sprite.Layers[EDITORGUI])
                 {
                     copyMapLayer(item);
                 }
@@ -431,7 +431,7 @@ namespace Game
             Sprite.Layers[OFFMAP].Viewport.Move(Math.Min(base.GraphicsDevice.Viewport.Width / Settings.BaseSize.X, base.GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * new Vector2(0, -150));
             Sprite.Layers[OFFMAP].Viewport.Scale = 1 / Settings.DraggableDistancesAndScaleAndMaxWidth.Z * Vector2.One;
 
-            Sprite.Layers[0].Viewport.Move(Math.Min(base.GraphicsDevice.Viewport.Width / Settings.BaseSize.X, base.GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -Settings.MapCenterOffset);
+            Sprite.Layers[MAP].Viewport.Move(Math.Min(base.GraphicsDevice.Viewport.Width / Settings.BaseSize.X, base.GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -Settings.MapCenterOffset);
             Sprite.Layers[DRAGGEDORDER].Viewport.Move(Math.Min(base.GraphicsDevice.Viewport.Width / Settings.BaseSize.X, base.GraphicsDevice.Viewport.Height / Settings.BaseSize.Y) * -Settings.MapCenterOffset);
 
             new ViewReplayPlaceOrders();
@@ -444,7 +444,7 @@ namespace Game
                 black.Layer = FADE; 
                 CoverScreen(black);
 
-                GameMode = (GameModes)(-1);
+                GameMode = GameModes.Unknown;
 
                 Action<GameTime> unhide = null;
                 unhide = (gameTime) =>

@@ -267,7 +267,7 @@ namespace Game
 					public readonly int BonusLevels;
 					public ulong LevelsStates;
 					public bool Available = true;
-					public LevelState State = ( LevelState )( -1 );
+					public LevelState State = LevelState.Locked;
 					public LevelState[] ModeState = new LevelState[ 1 ];
 					public readonly Button Button;
 					public readonly Action<Button> ButtonAction;

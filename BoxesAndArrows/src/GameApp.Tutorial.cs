@@ -77,7 +77,7 @@ namespace Game
                     tutorialText.Font = _font;
                     tutorialText.TextColor = _textColor;
                     tutorialText.TextScale = _textScale;
-                    tutorialText.SetText(LevelText(7), new Vector2(Setting(8), Setting(9)), new Vector2(Setting(10), Setting(DRAGGEDORDER)));
+                    tutorialText.SetText(LevelText(7), new Vector2(Setting(8), Setting(9)), new Vector2(Setting(10), Setting(11)));
                     tutorialText.Visible = false;
                     Hide(game.menu);
                     Hide(game.restart);
