@@ -156,9 +156,8 @@ namespace Game
               var files = new List<KeyValuePair<string, bool>>();
               foreach (var i in global::Game.Game.Instance.GetFiles(contentFolder + attachedSoundKey, "wav"))
               {
-                bool isLooped = false;
                 string t = i.Substring(0, i.Length - ".wav".Length);
-                isLooped = global::Game.Game.EndsWith(t.ToLower(), "_looped");
+                bool isLooped = global::Game.Game.EndsWith(t.ToLower(), "_looped");
                 if (isLooped)
                   t = t.Substring(0, t.Length - "_Looped".Length);
 

@@ -78,7 +78,6 @@ namespace Game
 							break;
 						}
 					} while (DateTime.Now - start < TimeSpan.FromSeconds(0.04));
-					float c = (txsIndex + wavIndex) / (float)(txs.Count + wav.Count);
 				}
 			};
 			return Preload;
@@ -185,8 +184,7 @@ namespace Game
 										if (!anyKeyPressed) {
 											Keys[] pressedKeys = Input.Keyboard.GetState().GetPressedKeys();
 											for (int id = 0; id < pressedKeys.Length; id++) {
-												Keys key = pressedKeys[id];
-												if (!lastKeyState.IsKeyDown(key)) {
+												if (!lastKeyState.IsKeyDown(pressedKeys[id])) {
 													anyKeyPressed = true;
 													break;
 												}
@@ -255,9 +253,6 @@ namespace Game
 			string particle = soundScope.MoveDescription.Particle;
 			int layer = mover.Icon.Layer;
 			System.Action<Microsoft.Xna.Framework.GameTime> Move = null;
-			EventHandler<EventArgs> MoveCleanup = delegate(object sender, EventArgs e) {
-				this.UpdateEnds -= Move;
-			};
 			Move = delegate(Microsoft.Xna.Framework.GameTime gameTime) {
 				if (!soundScope.messagesPresent) {
 					if (soundScope.MoveDescription.ParticleStartTime < 0) {

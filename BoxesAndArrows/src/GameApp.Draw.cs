@@ -221,8 +221,7 @@ namespace Game
                                         draggableCounterDisplays[placementIndex].Text = "";
                                     for (int j = 0; j < putBackAnimations.Count; ++j)
                                     {
-                                        var p = putBackAnimations[j];
-                                        if (p.Key[0].Name == prev.Name)
+                                        if (putBackAnimations[j].Key[0].Name == prev.Name)
                                         {
                                             Vector2 pos = prev.Position;
                                             pos = Vector2.Transform(pos + .5f * new Vector2(Sprite.Layers[OFFMAP].Base.Width - mapSize.X, Sprite.Layers[OFFMAP].Base.Height - mapSize.Y) +
@@ -311,8 +310,7 @@ namespace Game
                     offmap.Visible = false;
                 for (int num = 0; num < putBackAnimations.Count; ++num)
                 {
-                    KeyValuePair<Particle[], Vector2[]> pair = putBackAnimations[num];
-                    if (!float.IsNaN(pair.Value[1].X))
+                    if (!float.IsNaN(putBackAnimations[num].Value[1].X))
                     {
                         if (putBackAnimations[num].Value[0].X <= gameTime.ElapsedGameTime.TotalSeconds)
                         {
@@ -400,8 +398,7 @@ namespace Game
                         }
                         if(!inputPressed)
                         {
-                            var keyboard = Input.Keyboard.GetState();
-                            foreach (Keys v in keyboard.GetPressedKeys())
+                            foreach (Keys v in Input.Keyboard.GetState().GetPressedKeys())
                                 if (!lastKeyState.IsKeyDown(v))
                                 {
                                     inputPressed = true;

@@ -91,7 +91,7 @@ namespace Game
                                     filename = PathGetDirectoryName(level) + '\\' + filename.Substring(1);
                                 try
                                 {
-                                    DecorativeTile dt = new DecorativeTile(filename)
+                                    new DecorativeTile(filename)
                                     {
                                         Position = new Vector2(
                                             float.Parse(split[1], CultureInfo.InvariantCulture),
@@ -136,8 +136,7 @@ namespace Game
                                             float.Parse(split[2], CultureInfo.InvariantCulture)
                                         ), out tileTileSets))
                                     {
-                                        string[] ts = new[] { "", "" };
-                                        ts = tileTileSets.Split('@');
+                                        string[] ts = tileTileSets.Split('@');
                                         if (ts.Length == 1)
                                             ts = new[] { ts[0], "" };
                                         tileTileSets = ts[tileType == typeof(Floor) ? 0 : 1];

@@ -386,9 +386,7 @@ namespace Game
 				{
 					color = new Color( decorativeTile.Color.R * color.R / 255f / 255f, decorativeTile.Color.G * color.G / 255f / 255f, decorativeTile.Color.B * color.B / 255f / 255f, decorativeTile.Color.A * color.A / 255f / 255f );
 
-					var viewport = Game.Instance.GraphicsDevice.Viewport;
-
-					Vector2 fixedLeftTopBorder = ( Vector2.Transform( Math.Min( viewport.Width / ( ( GameApp )Game.Instance ).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ( ( GameApp )Game.Instance ).Settings.BaseSize.Y ) * leftTopBorder, Sprite.Layers[ decorativeTile.Layer ].FromViewport ) - Vector2.Transform( Vector2.Zero, Sprite.Layers[ decorativeTile.Layer ].FromViewport ) ) * ( Sprite.Layers[ decorativeTile.Layer ].Viewport.IsometricTranslation.X.X / Sprite.Layers[ decorativeTile.Layer ].Viewport.IsometricTranslation.Y.Y );
+					Vector2 fixedLeftTopBorder = ( Vector2.Transform( Math.Min( Game.Instance.GraphicsDevice.Viewport.Width / ( ( GameApp )Game.Instance ).Settings.BaseSize.X, Game.Instance.GraphicsDevice.Viewport.Height / ( ( GameApp )Game.Instance ).Settings.BaseSize.Y ) * leftTopBorder, Sprite.Layers[ decorativeTile.Layer ].FromViewport ) - Vector2.Transform( Vector2.Zero, Sprite.Layers[ decorativeTile.Layer ].FromViewport ) ) * ( Sprite.Layers[ decorativeTile.Layer ].Viewport.IsometricTranslation.X.X / Sprite.Layers[ decorativeTile.Layer ].Viewport.IsometricTranslation.Y.Y );
 					float lineOffset = GetLineOffset( font, scale, decorativeTile );
 					for ( int line = 0; line < currentLine; line++ )
 						if ( line != currentLine - 1 || pages[ currentPage ][ line ].Length >= currentCharacter )

@@ -289,8 +289,7 @@ namespace Game
           bool match = false;
           for (int j = 0; j < nextSounds.Count; j++)
           {
-            KeyValuePair<string, SoundEffectInstance> key = this.menu.game.currentSounds[i];
-            if (key.Key == nextSounds[j] && j == 0 == (i == 0))
+            if (this.menu.game.currentSounds[i].Key == nextSounds[j] && j == 0 == (i == 0))
             {
               match = true;
               break;
@@ -298,8 +297,7 @@ namespace Game
           }
           if (!match)
           {
-            KeyValuePair<string, SoundEffectInstance> key = this.menu.game.currentSounds[i];
-            if (null != key.Value)
+            if (null != this.menu.game.currentSounds[i].Value)
               this.menu.game.silence.Add(this.menu.game.currentSounds[i].Value);
             if (i == 0)
             {

@@ -41,8 +41,7 @@ namespace Game
 								byte[] content = null;
 								if (!Localization.FromSheet)
 								{
-									string language = ((GameApp)Game.Instance).Language;
-									string localizedName = language + (text.StartsWith("..\\") ? text.Substring("..\\".Length) : text);
+									string localizedName = ((GameApp)Game.Instance).Language + (text.StartsWith("..\\") ? text.Substring("..\\".Length) : text);
 									content = Game.Instance.ContentLoad<byte[]>("..\\" + localizedName) ?? Game.Instance.ContentLoad<byte[]>(localizedName) ?? Game.Instance.ContentLoad<byte[]>(text);
 									if (content == null)
 									{

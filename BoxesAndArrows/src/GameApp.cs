@@ -253,9 +253,8 @@ namespace Game {
 		private float SoundsVolume {
 			get { return AudibleSortedSpriteBatch.Sounds.Volume; }
 			set {
-				float volume = value;
 				AudibleSortedSpriteBatch.Sounds.Volume =
-				Button.Volume = volume;
+				Button.Volume = value;
 			}
 		}
 

@@ -1011,9 +1011,7 @@ namespace Game
 		{
 			try
 			{
-				var content = Instance.ContentLoad<byte[]>( file );
-
-				return LoadSettings( content, settings );
+				return LoadSettings( Instance.ContentLoad<byte[]>( file ), settings );
 			}
 			catch( Exception ) { return settings; }
 		}
@@ -1090,8 +1088,7 @@ namespace Game
 						{
 							try
 							{
-								var listFieldValue = (System.Collections.IList)null;
-								listFieldValue = fieldInfo.GetValue( settings ) as System.Collections.IList;
+								var listFieldValue = fieldInfo.GetValue( settings ) as System.Collections.IList;
 								var type = listFieldValue.GetType().GetGenericArguments()[ 0 ];
 								while( !values[ i ].StartsWith( "[" ) )
 								{
@@ -1120,8 +1117,7 @@ namespace Game
 						}
 						else if( fieldInfo.FieldType.GetInterface( typeof( System.Collections.IDictionary ).Name, false ) != null )
 						{
-							var dictFieldValue = (System.Collections.IDictionary)null;
-							dictFieldValue = fieldInfo.GetValue( settings ) as System.Collections.IDictionary;
+							var dictFieldValue = fieldInfo.GetValue( settings ) as System.Collections.IDictionary;
 							var key = (object)null;
 							var keyType = dictFieldValue.GetType().GetGenericArguments()[ 0 ];
 							var valueType = dictFieldValue.GetType().GetGenericArguments()[ 1 ];

@@ -591,8 +591,7 @@ namespace Game
             {
                 get
                 {
-                    var viewport = Game.Instance.GraphicsDevice.Viewport;
-                    return Math.Min(viewport.Width / Layer.Base.Width, Game.Instance.GraphicsDevice.Viewport.Height / Layer.Base.Height);
+                    return Math.Min(Game.Instance.GraphicsDevice.Viewport.Width / Layer.Base.Width, Game.Instance.GraphicsDevice.Viewport.Height / Layer.Base.Height);
                 }
             }
             public Vector3 BaseCenter { get { return 0.5f * new Vector3(Layer.Base.Width, Layer.Base.Height, 0); } }
