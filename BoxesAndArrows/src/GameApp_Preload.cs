@@ -23,7 +23,7 @@ namespace Game
                     }
 
                     Condition result = null;
-                    foreach (KeyValuePair<string, Dictionary<Type, object>> comb in foldersTiles)
+                    foreach (KeyValuePair<string, Dictionary<Type, object>> folder in foldersTiles)
                     {
                         string[]
                             color = { "", "_Color" },
@@ -36,8 +36,8 @@ namespace Game
                             walk = { "_Walk" },
                             stuck = { "_Stuck" };
 
-                        string path = comb.Key;
-                        Dictionary<Type, object> keys = comb.Value;
+                        string path = folder.Key;
+                        Dictionary<Type, object> tileTypes = folder.Value;
 
                         if (!preload.TryGetValue(path, out result))
                         {
@@ -46,9 +46,9 @@ namespace Game
                             {
                                 mixedkeys = new Dictionary<string, object>();
 
-                                foreach (KeyValuePair<string, string> name in ((GameApp)Instance).Settings.AttachedDecorativeTiles)
+                                foreach (KeyValuePair<string, string> attachedTiles in ((GameApp)Instance).Settings.AttachedDecorativeTiles)
                                 {
-                                    foreach (string animationName in name.Value.Split())
+                                    foreach (string animationName in attachedTiles.Value.Split())
                                     {
                                         if (!mixedkeys.ContainsKey(animationName))
                                         {
@@ -480,7 +480,7 @@ namespace Game
                                 });
                         }
                         SortedSpriteBatch.checkAnimationSliceCount = false;
-                        result.Process(path, keys);
+                        result.Process(path, tileTypes);
                         SortedSpriteBatch.checkAnimationSliceCount = true;
                     }
                 }
