@@ -434,24 +434,24 @@ namespace Game
 
                                     Action<Button> helpToggle = delegate(Button which)
                                     {
-                                        bool tmp = false;
+                                        bool helpShown = false;
                                         foreach (DecorativeTile dt in decorativeTilesForHelp)
-                                            tmp = (dt.Visible = !dt.Visible);
+                                            helpShown = (dt.Visible = !dt.Visible);
                                         if (which != null)
                                         {
                                             if (which.Texture != null)
-                                                which.Texture = ContentLoad<TextureSections>(tmp ? which.Texture.Name + "_Active" : which.Texture.Name.Replace("_Active", "")) ?? which.Texture;
+                                                which.Texture = ContentLoad<TextureSections>(helpShown ? which.Texture.Name + "_Active" : which.Texture.Name.Replace("_Active", "")) ?? which.Texture;
                                             if (which.TextureOver != null)
-                                                which.TextureOver = ContentLoad<TextureSections>(tmp ? which.TextureOver.Name.Replace("_Over", "_Active_Over") : which.TextureOver.Name.Replace("_Active_Over", "_Over")) ?? which.TextureOver;
+                                                which.TextureOver = ContentLoad<TextureSections>(helpShown ? which.TextureOver.Name.Replace("_Over", "_Active_Over") : which.TextureOver.Name.Replace("_Active_Over", "_Over")) ?? which.TextureOver;
                                             if (which.TexturePush != null)
-                                                which.TexturePush = ContentLoad<TextureSections>(tmp ? which.TexturePush.Name.Replace("_Push", "_Active_Push") : which.TexturePush.Name.Replace("_Active_Push", "_Push")) ?? which.TexturePush;
+                                                which.TexturePush = ContentLoad<TextureSections>(helpShown ? which.TexturePush.Name.Replace("_Push", "_Active_Push") : which.TexturePush.Name.Replace("_Active_Push", "_Push")) ?? which.TexturePush;
 
                                             if (particles != null)
                                                 for (int p = 0; p < particles.Length; p++)
                                                     for (int q = 0; q < particles[p].Length; q++)
                                                         if (!string.IsNullOrEmpty(particles[p][q]))
                                                         {
-                                                            TextureSections ts = ContentLoad<TextureSections>(tmp ? particles[p][q] + "_Active" : particles[p][q].Replace("_Active", ""));
+                                                            TextureSections ts = ContentLoad<TextureSections>(helpShown ? particles[p][q] + "_Active" : particles[p][q].Replace("_Active", ""));
                                                             if (ts != null)
                                                                 particles[p][q] = ts.Name;
                                                         }
